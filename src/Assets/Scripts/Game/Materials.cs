@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace MissionMoon
+{
+    public enum IronMaterial
+    {
+        None,
+        Ore,
+        Ingot
+    }
+
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace MissionMoon
+{
+    public enum PowerPortDirection { Input, Output }
+    public enum PowerDeviceKind { Solar, Storage, Furnace }
+}
