@@ -148,7 +148,7 @@ namespace MissionMoon
             {
                 PowerPort output = a.direction == PowerPortDirection.Output ? a : b;
                 PowerPort input = output == a ? b : a;
-                if (input.device.kind == PowerDeviceKind.Storage && output.device.kind != PowerDeviceKind.Generator) reason = "ВХОД СТАНЦИИ ПОДКЛЮЧАЕТСЯ К СОЛНЕЧНОЙ ПАНЕЛИ";
+                if (input.device.kind == PowerDeviceKind.Storage && output.device.kind != PowerDeviceKind.Solar) reason = "ВХОД СТАНЦИИ ПОДКЛЮЧАЕТСЯ К СОЛНЕЧНОЙ ПАНЕЛИ";
                 else if (Reaches(input.device, output.device, new HashSet<PowerDevice>())) reason = "НЕЛЬЗЯ ЗАМКНУТЬ ЦЕПЬ В КОЛЬЦО";
             }
             return reason.Length == 0;

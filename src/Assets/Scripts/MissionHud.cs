@@ -516,7 +516,7 @@ namespace MissionMoon
             if (action) action.gameObject.SetActive(!visible);
             if (interactionRegion) interactionRegion.gameObject.SetActive(!visible && !tabletOpen && !string.IsNullOrWhiteSpace(action.text));
             if (!visible) return;
-            var charge = throwInventory.ThrowCharge01, ready = Mathf.Approximately(charge, 1);
+            var charge = throwInventory.ThrowCharge01; var ready = Mathf.Approximately(charge, 1);
             throwFill.fillAmount = ready ? 1 : charge;
             throwReady.SetActive(ready);
         }

@@ -235,4 +235,23 @@ namespace MissionMoon
             rect.SetParent(parent, false); rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.offsetMin = rect.offsetMax = Vector2.zero;
         }
     }
+
+    /// <summary>The onboard terminal's scan lines: faint horizontal strokes across its rect.</summary>
+    [RequireComponent(typeof(CanvasRenderer))]
+    public sealed class MissionTerminalGraphic : MaskableGraphic
+    {
+        protected override void OnPopulateMesh(VertexHelper mesh)
+        {
+            mesh.Clear();
+            Rect r = rectTransform.rect;
+            Color line = new Color(.4f, 1f, .75f, .05f * color.a);
+            for (float y = r.yMin; y + 1f <= r.yMax; y += 4f)
+            {
+                int i = mesh.currentVertCount;
+                mesh.AddVert(new Vector2(r.xMin, y), line, Vector2.zero); mesh.AddVert(new Vector2(r.xMin, y + 1f), line, Vector2.zero);
+                mesh.AddVert(new Vector2(r.xMax, y + 1f), line, Vector2.zero); mesh.AddVert(new Vector2(r.xMax, y), line, Vector2.zero);
+                mesh.AddTriangle(i, i + 1, i + 2); mesh.AddTriangle(i, i + 2, i + 3);
+            }
+        }
+    }
 }

@@ -241,7 +241,7 @@ namespace MissionMoon
                 if (d < best) { nearest = item; best = d; }
             }
             if (!nearest) return "";
-            if (FreeSlot() < 0 && nearest.material == PickupMaterial.None)
+            if (FreeSlot() < 0 && nearest.material == IronMaterial.None)
                 return "ИНВЕНТАРЬ ПОЛОН · Q — БРОСИТЬ ПРЕДМЕТ";
             string label = "E — ВЗЯТЬ " + nearest.displayName.ToUpperInvariant();
             if (pressed) PickUp(nearest);
@@ -250,7 +250,7 @@ namespace MissionMoon
         public bool PickUp(CarryableItem item)
         {
             if (!item || item.Stored) return false;
-            if (item.material != PickupMaterial.None)
+            if (item.material != IronMaterial.None)
                 return economy && economy.Collect(item);
             CancelThrowCharge();
             int target = FreeSlot();

@@ -20,7 +20,7 @@ namespace MissionMoon
         {
             if (button && button.IsInteractable())
             {
-                GameAudio.Play(AudioCue.Ui, volume: 0.35f);
+                GameAudio.Play(AudioCue.Ui, gain: 0.35f);
             }
         }
         public void OnPointerEnter(PointerEventData data)

@@ -133,7 +133,7 @@ namespace MissionMoon
                         throw new InvalidDataException("Unknown saved equipment");
                 foreach (Item item in save.items)
                     if (item == null || item.pose == null ||
-                        (item.kind != SupplyItemId.Ore && catalog.Find(item.kind) == null))
+                        (item.kind != SupplyItemId.None && catalog.Find(item.kind) == null))
                         throw new InvalidDataException("Unknown saved item");
                 restoring = true; StartCoroutine(RestoreSafely(save));
             }
@@ -318,7 +318,7 @@ namespace MissionMoon
             foreach (Item rec in s.items)
             {
                 CarryableItem item = null;
-                if (rec.kind == SupplyItemId.Ore && rec.material == IronMaterial.Ore)
+                if (rec.kind == SupplyItemId.None && rec.material == IronMaterial.Ore)
                     item = Array.Find(allItems, c => c && c.name == rec.name);
                 else
                 {
@@ -333,7 +333,7 @@ namespace MissionMoon
                 else if (rec.station >= 0 && rec.station < structures.Count && rec.dock >= 0 && rec.dock < 2 &&
                     structures[rec.station].TryGetComponent(out ChargingStation charger)) charger.RestoreBattery(rec.dock, item);
             }
-            if (s.undelivered != SupplyItemId.Ore)
+            if (s.undelivered != SupplyItemId.None)
             {
                 SupplyCatalog.Product product = economy.Catalog.Find(s.undelivered);
                 if (product != null)

@@ -3,5 +3,5 @@ using UnityEngine;
 namespace MissionMoon
 {
     public enum PowerPortDirection { Input, Output }
-    public enum PowerDeviceKind { Solar, Storage, Furnace }
+    public enum PowerDeviceKind { Solar, Storage, Furnace, Bed }
 }

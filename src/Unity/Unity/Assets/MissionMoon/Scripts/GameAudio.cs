@@ -135,7 +135,7 @@ namespace MissionMoon
                 if (Ready)
                     foreach (PowerDevice device in FindObjectsByType<PowerDevice>(FindObjectsSortMode.None))
                     {
-                        if (device.kind == PowerProfileKind.Bed || !device.Powered || device.NetworkConsumption < 0.01f) continue;
+                        if (device.kind == PowerDeviceKind.Bed || !device.Powered || device.NetworkConsumption < 0.01f) continue;
                         float d = Vector3.Distance(device.transform.position, director.view.transform.position);
                         if (d < best) { best = d; activeMachine = device; }
                     }

@@ -1,0 +1,198 @@
+// Stand-in for Unity's Transform and RectTransform: hierarchy, local and world space, rect layout on a 1920x1080 screen.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum Space { World, Self }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform parentField;
+        internal readonly List<Transform> children = new List<Transform>();
+        Vector3 localPositionField;
+        Quaternion localRotationField = Quaternion.identity;
+        Vector3 localScaleField = Vector3.one;
+
+        public Transform parent { get => parentField; set => SetParent(value, true); }
+        internal Transform parentRaw { set => parentField = value; }
+        public Transform root { get { Transform t = this; while (t.parentField != null) t = t.parentField; return t; } }
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+
+        public Vector3 localPosition { get => localPositionField; set => localPositionField = value; }
+        public Quaternion localRotation { get => localRotationField; set => localRotationField = value; }
+        public Vector3 localScale { get => localScaleField; set => localScaleField = value; }
+        public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotationField = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => parentField == null ? localPositionField : parentField.TransformPoint(localPositionField);
+            set => localPositionField = parentField == null ? value : parentField.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => parentField == null ? localRotationField : parentField.rotation * localRotationField;
+            set => localRotationField = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => parentField == null ? localScaleField : Vector3.Scale(parentField.lossyScale, localScaleField);
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { localPositionField = localPosition; localRotationField = localRotation; }
+        public void Rotate(float xAngle, float yAngle, float zAngle) => localRotationField = localRotationField * Quaternion.Euler(xAngle, yAngle, zAngle);
+        public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
+
+        public Vector3 TransformPoint(Vector3 position)
+        {
+            Vector3 p = localPositionField + localRotationField * Vector3.Scale(localScaleField, position);
+            return parentField == null ? p : parentField.TransformPoint(p);
+        }
+        public Vector3 InverseTransformPoint(Vector3 position)
+        {
+            Vector3 p = parentField == null ? position : parentField.InverseTransformPoint(position);
+            return Divide(Quaternion.Inverse(localRotationField) * (p - localPositionField), localScaleField);
+        }
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
+        static Vector3 Divide(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
+
+        public void SetParent(Transform parent) => SetParent(parent, true);
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (parent == parentField) return;
+            Vector3 p = position, s = lossyScale; Quaternion r = rotation;
+            bool wasActive = gameObject.activeInHierarchy;
+            SetParentRaw(parent);
+            if (worldPositionStays)
+            {
+                rotation = r; position = p;
+                localScaleField = parent == null ? s : Divide(s, parent.lossyScale);
+            }
+            gameObject.SetScene(parent == null ? gameObject.sceneField : parent.gameObject.scene);
+            bool nowActive = gameObject.activeInHierarchy;
+            if (wasActive && !nowActive) Engine.Deactivate(gameObject);
+            else if (!wasActive && nowActive) Engine.Activate(gameObject);
+        }
+        internal void SetParentRaw(Transform parent)
+        {
+            parentField?.children.Remove(this);
+            parentField = parent;
+            parent?.children.Add(this);
+        }
+
+        public Transform Find(string n)
+        {
+            Transform at = this;
+            foreach (string part in n.Split('/'))
+            {
+                at = at.children.FirstOrDefault(c => c.name == part && !c.gameObject.destroyed);
+                if (at == null) return null;
+            }
+            return at;
+        }
+        public bool IsChildOf(Transform parent) { for (Transform t = this; t != null; t = t.parentField) if (t == parent) return true; return false; }
+        public int GetSiblingIndex() => parentField == null ? 0 : parentField.children.IndexOf(this);
+        public void SetSiblingIndex(int index)
+        {
+            if (parentField == null) return;
+            parentField.children.Remove(this);
+            parentField.children.Insert(Mathf.Clamp(index, 0, parentField.children.Count), this);
+        }
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        internal virtual void CopyLocalTo(Transform other)
+        {
+            other.localPositionField = localPositionField; other.localRotationField = localRotationField; other.localScaleField = localScaleField;
+        }
+
+        internal IEnumerable<Transform> SelfAndDescendants(bool includeInactive)
+        {
+            if (!includeInactive && !gameObject.activeInHierarchy) yield break;
+            yield return this;
+            foreach (Transform child in children.ToArray())
+                if (!child.gameObject.destroyed)
+                    foreach (Transform t in child.SelfAndDescendants(includeInactive)) yield return t;
+        }
+        internal new T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        internal new T[] GetComponentsInChildren<T>(bool includeInactive) =>
+            SelfAndDescendants(includeInactive).SelectMany(t => t.gameObject.components.Where(c => !c.destroyed).OfType<T>()).ToArray();
+        internal new T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = this; t != null; t = t.parentField)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                {
+                    T found = t.gameObject.components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
+                    if (found != null) return found;
+                }
+            return default;
+        }
+    }
+
+    public sealed class RectTransform : Transform
+    {
+        public enum Axis { Horizontal, Vertical }
+        public Vector2 anchorMin = new Vector2(0.5f, 0.5f), anchorMax = new Vector2(0.5f, 0.5f), pivot = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta = new Vector2(100, 100), anchoredPosition;
+
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set { Vector2 d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); }
+        }
+        public Vector2 offsetMax
+        {
+            get => offsetMin + sizeDelta;
+            set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
+        }
+
+        Vector2 ParentSize
+        {
+            get
+            {
+                if (parentField is RectTransform p) return p.rect.size;
+                Canvas canvas = GetComponent<Canvas>();
+                return canvas != null && canvas.renderMode != RenderMode.WorldSpace ? new Vector2(1920, 1080) : Vector2.zero;
+            }
+        }
+
+        public Rect rect
+        {
+            get
+            {
+                Canvas canvas = parentField is RectTransform ? null : GetComponent<Canvas>();
+                Vector2 size = canvas != null && canvas.renderMode != RenderMode.WorldSpace
+                    ? new Vector2(1920, 1080)
+                    : Vector2.Scale(anchorMax - anchorMin, ParentSize) + sizeDelta;
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            int i = (int)axis;
+            Vector2 s = sizeDelta;
+            s[i] = size - ParentSize[i] * (anchorMax[i] - anchorMin[i]);
+            sizeDelta = s;
+        }
+
+        internal override void CopyLocalTo(Transform other)
+        {
+            base.CopyLocalTo(other);
+            if (other is RectTransform r) { r.anchorMin = anchorMin; r.anchorMax = anchorMax; r.pivot = pivot; r.sizeDelta = sizeDelta; r.anchoredPosition = anchoredPosition; }
+        }
+    }
+
+    public static class RectTransformUtility
+    {
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => false;
+    }
+}

@@ -1,0 +1,110 @@
+// Stand-in for the Input System's Keyboard and Mouse (UnityEngine.InputSystem): one of each, always
+// present, holding the controls the game reads; the host drives them through InputHost.
+using System.Collections.Generic;
+using UnityEngine.InputSystem.Controls;
+
+namespace UnityEngine.InputSystem
+{
+    public class Keyboard
+    {
+        public static Keyboard current { get; } = new Keyboard();
+
+        public KeyControl aKey { get; } = new KeyControl(); public KeyControl bKey { get; } = new KeyControl();
+        public KeyControl cKey { get; } = new KeyControl(); public KeyControl dKey { get; } = new KeyControl();
+        public KeyControl eKey { get; } = new KeyControl(); public KeyControl fKey { get; } = new KeyControl();
+        public KeyControl gKey { get; } = new KeyControl(); public KeyControl hKey { get; } = new KeyControl();
+        public KeyControl iKey { get; } = new KeyControl(); public KeyControl jKey { get; } = new KeyControl();
+        public KeyControl kKey { get; } = new KeyControl(); public KeyControl lKey { get; } = new KeyControl();
+        public KeyControl mKey { get; } = new KeyControl(); public KeyControl nKey { get; } = new KeyControl();
+        public KeyControl oKey { get; } = new KeyControl(); public KeyControl pKey { get; } = new KeyControl();
+        public KeyControl qKey { get; } = new KeyControl(); public KeyControl rKey { get; } = new KeyControl();
+        public KeyControl sKey { get; } = new KeyControl(); public KeyControl tKey { get; } = new KeyControl();
+        public KeyControl uKey { get; } = new KeyControl(); public KeyControl vKey { get; } = new KeyControl();
+        public KeyControl wKey { get; } = new KeyControl(); public KeyControl xKey { get; } = new KeyControl();
+        public KeyControl yKey { get; } = new KeyControl(); public KeyControl zKey { get; } = new KeyControl();
+        public KeyControl digit0Key { get; } = new KeyControl(); public KeyControl digit1Key { get; } = new KeyControl();
+        public KeyControl digit2Key { get; } = new KeyControl(); public KeyControl digit3Key { get; } = new KeyControl();
+        public KeyControl digit4Key { get; } = new KeyControl(); public KeyControl digit5Key { get; } = new KeyControl();
+        public KeyControl digit6Key { get; } = new KeyControl(); public KeyControl digit7Key { get; } = new KeyControl();
+        public KeyControl digit8Key { get; } = new KeyControl(); public KeyControl digit9Key { get; } = new KeyControl();
+        public KeyControl spaceKey { get; } = new KeyControl();
+        public KeyControl escapeKey { get; } = new KeyControl();
+        public KeyControl tabKey { get; } = new KeyControl();
+        public KeyControl enterKey { get; } = new KeyControl();
+        public KeyControl leftShiftKey { get; } = new KeyControl();
+        public KeyControl rightShiftKey { get; } = new KeyControl();
+        public KeyControl leftArrowKey { get; } = new KeyControl();
+        public KeyControl rightArrowKey { get; } = new KeyControl();
+        public KeyControl upArrowKey { get; } = new KeyControl();
+        public KeyControl downArrowKey { get; } = new KeyControl();
+
+        internal IEnumerable<KeyControl> Keys(string name)
+        {
+            switch (name)
+            {
+                case "space": yield return spaceKey; break;
+                case "esc": yield return escapeKey; break;
+                case "tab": yield return tabKey; break;
+                case "enter": yield return enterKey; break;
+                case "shift": yield return leftShiftKey; yield return rightShiftKey; break;
+                case "left": yield return leftArrowKey; break;
+                case "right": yield return rightArrowKey; break;
+                case "up": yield return upArrowKey; break;
+                case "down": yield return downArrowKey; break;
+                default:
+                    if (name != null && name.Length == 1 && (char.IsAsciiLetterLower(name[0]) || char.IsAsciiDigit(name[0])))
+                    {
+                        string property = char.IsAsciiDigit(name[0]) ? "digit" + name + "Key" : name + "Key";
+                        yield return (KeyControl)typeof(Keyboard).GetProperty(property).GetValue(this);
+                    }
+                    break;
+            }
+        }
+
+        internal IEnumerable<KeyControl> All()
+        {
+            foreach (var property in typeof(Keyboard).GetProperties())
+                if (property.PropertyType == typeof(KeyControl)) yield return (KeyControl)property.GetValue(this);
+        }
+    }
+
+    public class Mouse
+    {
+        public static Mouse current { get; } = new Mouse();
+
+        public ButtonControl leftButton { get; } = new ButtonControl();
+        public ButtonControl rightButton { get; } = new ButtonControl();
+        public Vector2Control position { get; } = new Vector2Control { value = new Vector2(960f, 540f) };
+        public Vector2Control delta { get; } = new Vector2Control();
+    }
+
+    internal static class InputHost
+    {
+        static Vector2 pendingDelta;
+
+        internal static void SetKey(string name, bool down)
+        {
+            if (name == "lmb") Mouse.current.leftButton.Set(down);
+            else if (name == "rmb") Mouse.current.rightButton.Set(down);
+            else
+            {
+                bool known = false;
+                foreach (KeyControl key in Keyboard.current.Keys(name)) { key.Set(down); known = true; }
+                if (!known) throw new System.ArgumentException("Unknown key: " + name, nameof(name));
+            }
+        }
+
+        internal static void AddMouseDelta(Vector2 d) => pendingDelta += d;
+
+        internal static void SetMousePosition(Vector2 p) => Mouse.current.position.value = p;
+
+        internal static void NewFrame()
+        {
+            foreach (KeyControl key in Keyboard.current.All()) key.NewFrame();
+            Mouse.current.leftButton.NewFrame();
+            Mouse.current.rightButton.NewFrame();
+            Mouse.current.delta.value = pendingDelta;
+            pendingDelta = Vector2.zero;
+        }
+    }
+}
