@@ -36,7 +36,21 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool isStatic { get; set; }
         public bool activeSelf => activeSelfField;
-        public bool activeInHierarchy => activeSelfField && (transformField.parent == null || transformField.parent.gameObject.activeInHierarchy);
+        internal static int activeEpoch;
+        int activeCachedEpoch = -1;
+        bool activeCached;
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (activeCachedEpoch != activeEpoch)
+                {
+                    activeCached = activeSelfField && (transformField.parent == null || transformField.parent.gameObject.activeInHierarchy);
+                    activeCachedEpoch = activeEpoch;
+                }
+                return activeCached;
+            }
+        }
         public Scene scene => transformField.root.gameObject.sceneField;
         public bool CompareTag(string tag) => this.tag == tag;
 
@@ -51,6 +65,7 @@ namespace UnityEngine
             if (activeSelfField == value) return;
             bool was = activeInHierarchy;
             activeSelfField = value;
+            activeEpoch++;
             if (was && !activeInHierarchy) Engine.Deactivate(this);
             else if (!was && activeInHierarchy) Engine.Activate(this);
         }
@@ -80,12 +95,13 @@ namespace UnityEngine
             Transform made = rect ? new RectTransform() : new Transform();
             made.Init(this);
             old.CopyLocalTo(made);
-            made.parent = old.parent;
+            made.parentField = old.parent;
             if (old.parent != null) old.parent.children[old.parent.children.IndexOf(old)] = made;
             made.children.AddRange(old.children);
-            foreach (Transform child in made.children) child.parent = made;
+            foreach (Transform child in made.children) child.parentField = made;
             components[components.IndexOf(old)] = made;
             transformField = made;
+            activeEpoch++; Transform.epoch++;
             old.destroyed = true;
         }
 

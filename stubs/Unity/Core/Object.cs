@@ -80,14 +80,12 @@ namespace UnityEngine
             if (original is ScriptableObject asset)
             {
                 var copy = (ScriptableObject)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(asset, copy, new Dictionary<Object, Object>(), typeof(Object));
+                CopyFields(asset, copy, new Dictionary<Object, Object>());
                 copy.name = asset.name + "(Clone)";
                 return copy;
             }
             GameObject source = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
-            bool wasBuilding = buildingAssets;
-            buildingAssets = false;
             GameObject root;
             Engine.suspended++;
             try
@@ -95,7 +93,7 @@ namespace UnityEngine
                 root = CloneTree(source, map);
                 foreach (var pair in map)
                     if (pair.Key is Component from && pair.Value is Component to && from is not Transform)
-                        CopyFields(from, to, map, from is MonoBehaviour && from.GetType().Assembly != typeof(Object).Assembly ? typeof(MonoBehaviour) : null);
+                        CopyFields(from, to, map);
                 root.name = source.name + "(Clone)";
                 Transform t = root.transform, s = source.transform;
                 if (parent) t.SetParent(parent, false);
@@ -103,7 +101,7 @@ namespace UnityEngine
                 else if (parent && worldPositionStays) t.SetPositionAndRotation(s.position, s.rotation);
                 if (!parent) root.SetScene(SceneManagement.SceneManager.GetActiveScene());
             }
-            finally { Engine.suspended--; buildingAssets = wasBuilding; }
+            finally { Engine.suspended--; }
             Engine.Activate(root);
             return map[original];
         }
@@ -112,6 +110,7 @@ namespace UnityEngine
         {
             var copy = new GameObject(source.name) { layer = source.layer, tag = source.tag, isStatic = source.isStatic };
             copy.activeSelfField = source.activeSelf;
+            GameObject.activeEpoch++;
             map[source] = copy;
             copy.ReplaceTransform(source.transform is RectTransform);
             source.transform.CopyLocalTo(copy.transform);
@@ -133,7 +132,7 @@ namespace UnityEngine
         }
 
         // Unity copies what it serializes: public and [SerializeField] fields of scripts; built-in (stand-in) types keep all their state.
-        internal static void CopyFields(object from, object to, Dictionary<Object, Object> map, Type scriptBase)
+        internal static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             for (Type type = from.GetType(); type != null && type != typeof(Object) && type != typeof(Component) && type != typeof(Behaviour) && type != typeof(MonoBehaviour); type = type.BaseType)
             {

@@ -14,6 +14,12 @@ namespace UnityEngine
         Vector3 localPositionField;
         Quaternion localRotationField = Quaternion.identity;
         Vector3 localScaleField = Vector3.one;
+        // World values are cached until any transform in the scene changes.
+        internal static int epoch;
+        int cachedEpoch = -1;
+        Vector3 worldX, worldY, worldZ, worldPosition, worldScale, inverseX, inverseY, inverseZ;
+        Quaternion worldRotation;
+        bool invertible;
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
         internal Transform parentRaw { set => parentField = value; }
@@ -22,39 +28,64 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public Vector3 localPosition { get => localPositionField; set => localPositionField = value; }
-        public Quaternion localRotation { get => localRotationField; set => localRotationField = value; }
-        public Vector3 localScale { get => localScaleField; set => localScaleField = value; }
-        public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotationField = Quaternion.Euler(value); }
+        public Vector3 localPosition { get => localPositionField; set { localPositionField = value; epoch++; } }
+        public Quaternion localRotation { get => localRotationField; set { localRotationField = value; epoch++; } }
+        public Vector3 localScale { get => localScaleField; set { localScaleField = value; epoch++; } }
+        public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
-            get => parentField == null ? localPositionField : parentField.TransformPoint(localPositionField);
-            set => localPositionField = parentField == null ? value : parentField.InverseTransformPoint(value);
+            get { Refresh(); return worldPosition; }
+            set => localPosition = parentField == null ? value : parentField.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
-            get => parentField == null ? localRotationField : parentField.rotation * localRotationField;
-            set => localRotationField = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
+            get { Refresh(); return worldRotation; }
+            set => localRotation = parentField == null ? value : Quaternion.Inverse(parentField.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => parentField == null ? localScaleField : Vector3.Scale(parentField.lossyScale, localScaleField);
+        public Vector3 lossyScale { get { Refresh(); return worldScale; } }
+
+        void Refresh()
+        {
+            if (cachedEpoch == epoch) return;
+            Vector3 x = localRotationField * new Vector3(localScaleField.x, 0, 0), y = localRotationField * new Vector3(0, localScaleField.y, 0), z = localRotationField * new Vector3(0, 0, localScaleField.z);
+            if (parentField == null)
+            {
+                worldX = x; worldY = y; worldZ = z; worldPosition = localPositionField; worldRotation = localRotationField; worldScale = localScaleField;
+            }
+            else
+            {
+                Transform p = parentField;
+                p.Refresh();
+                worldX = p.Linear(x); worldY = p.Linear(y); worldZ = p.Linear(z);
+                worldPosition = p.Linear(localPositionField) + p.worldPosition;
+                worldRotation = p.worldRotation * localRotationField;
+                worldScale = Vector3.Scale(p.worldScale, localScaleField);
+            }
+            float det = Vector3.Dot(worldX, Vector3.Cross(worldY, worldZ));
+            invertible = Mathf.Abs(det) > 1e-12f;
+            if (invertible)
+            {
+                inverseX = Vector3.Cross(worldY, worldZ) / det; inverseY = Vector3.Cross(worldZ, worldX) / det; inverseZ = Vector3.Cross(worldX, worldY) / det;
+            }
+            cachedEpoch = epoch;
+        }
+        Vector3 Linear(Vector3 v) => worldX * v.x + worldY * v.y + worldZ * v.z;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { localPositionField = localPosition; localRotationField = localRotation; }
-        public void Rotate(float xAngle, float yAngle, float zAngle) => localRotationField = localRotationField * Quaternion.Euler(xAngle, yAngle, zAngle);
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
+        public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = localRotationField * Quaternion.Euler(xAngle, yAngle, zAngle);
         public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
 
-        public Vector3 TransformPoint(Vector3 position)
-        {
-            Vector3 p = localPositionField + localRotationField * Vector3.Scale(localScaleField, position);
-            return parentField == null ? p : parentField.TransformPoint(p);
-        }
+        public Vector3 TransformPoint(Vector3 position) { Refresh(); return Linear(position) + worldPosition; }
         public Vector3 InverseTransformPoint(Vector3 position)
         {
+            Refresh();
+            if (invertible) { Vector3 d = position - worldPosition; return new Vector3(Vector3.Dot(inverseX, d), Vector3.Dot(inverseY, d), Vector3.Dot(inverseZ, d)); }
             Vector3 p = parentField == null ? position : parentField.InverseTransformPoint(position);
             return Divide(Quaternion.Inverse(localRotationField) * (p - localPositionField), localScaleField);
         }
@@ -74,7 +105,7 @@ namespace UnityEngine
             if (worldPositionStays)
             {
                 rotation = r; position = p;
-                localScaleField = parent == null ? s : Divide(s, parent.lossyScale);
+                localScale = parent == null ? s : Divide(s, parent.lossyScale);
             }
             gameObject.SetScene(parent == null ? gameObject.sceneField : parent.gameObject.scene);
             bool nowActive = gameObject.activeInHierarchy;
@@ -83,6 +114,7 @@ namespace UnityEngine
         }
         internal void SetParentRaw(Transform parent)
         {
+            epoch++; GameObject.activeEpoch++;
             parentField?.children.Remove(this);
             parentField = parent;
             parent?.children.Add(this);
@@ -112,6 +144,7 @@ namespace UnityEngine
         internal virtual void CopyLocalTo(Transform other)
         {
             other.localPositionField = localPositionField; other.localRotationField = localRotationField; other.localScaleField = localScaleField;
+            epoch++;
         }
 
         internal IEnumerable<Transform> SelfAndDescendants(bool includeInactive)

@@ -3,6 +3,7 @@
 // isGrounded and velocity, and sending OnTriggerEnter to the triggers it enters.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -21,7 +22,7 @@ namespace UnityEngine
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
 
-        HashSet<Collider> inside;
+        static readonly ConditionalWeakTable<CharacterController, HashSet<Collider>> inside = new ConditionalWeakTable<CharacterController, HashSet<Collider>>();
         List<Piece> solids;
         List<Collider> triggers;
         HashSet<Collider> touched;
@@ -72,11 +73,12 @@ namespace UnityEngine
 
             var now = new HashSet<Collider>();
             foreach (var c in triggers) if (Touches(c, bottom + delta, top + delta, r)) now.Add(c);
-            var before = inside ?? new HashSet<Collider>();
-            inside = now;
-            foreach (var c in touched)
-                if (!before.Contains(c) && c != null && c.Live) c.gameObject.SendToBehaviours("OnTriggerEnter", this);
+            var before = inside.GetOrCreateValue(this);
+            inside.AddOrUpdate(this, now);
+            var entered = new List<Collider>(touched);
             solids = null; triggers = null; touched = null;
+            foreach (var c in entered)
+                if (!before.Contains(c) && c != null && c.Live) c.gameObject.SendToBehaviours("OnTriggerEnter", this);
             return flags;
         }
 
@@ -132,7 +134,8 @@ namespace UnityEngine
                             float d = p.Distance(local + delta, out _, out var normal);
                             if (d >= r - 1e-5f) continue;
                             float depth = r - d; Vector3 push;
-                            if (normal.y >= walkable) { flags |= CollisionFlags.Below; push = Vector3.up * (depth / normal.y); }
+                            if (normal.y >= walkable || phase == 2 && normal.y > 0.05f && !p.Face(normal))
+                            { flags |= CollisionFlags.Below; push = Vector3.up * Math.Min(depth / normal.y, r); }
                             else if (normal.y <= -0.5f) { flags |= CollisionFlags.Above; push = normal * depth; }
                             else
                             {

@@ -4,6 +4,7 @@
 // sleeps after resting for half a second.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -18,7 +19,7 @@ namespace UnityEngine
         Vector3 velocity, spinRate, acceleration, angularAcceleration;
         bool sleeping;
         float restTime, sleepCheck;
-        Dictionary<Collider, float> touching;
+        static readonly ConditionalWeakTable<Rigidbody, Dictionary<Collider, float>> touching = new ConditionalWeakTable<Rigidbody, Dictionary<Collider, float>>();
 
         const float Skin = 0.005f, RestSpeed = 0.08f, RestSpin = 0.15f;
 
@@ -34,8 +35,8 @@ namespace UnityEngine
         public Vector3 centerOfMass { get => m_CenterOfMass; set => m_CenterOfMass = value; }
         public int solverIterations { get => m_SolverIterations; set => m_SolverIterations = value; }
         public int solverVelocityIterations { get => m_SolverVelocityIterations; set => m_SolverVelocityIterations = value; }
-        public Vector3 linearVelocity { get => velocity; set { velocity = value; if (value.sqrMagnitude > 0f) WakeUp(); } }
-        public Vector3 angularVelocity { get => spinRate; set { spinRate = value; if (value.sqrMagnitude > 0f) WakeUp(); } }
+        public Vector3 linearVelocity { get => velocity; set { velocity = value; if (sleeping && value.sqrMagnitude > 0f) WakeUp(); } }
+        public Vector3 angularVelocity { get => spinRate; set { spinRate = value; if (sleeping && value.sqrMagnitude > 0f) WakeUp(); } }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -49,7 +50,7 @@ namespace UnityEngine
                 case ForceMode.Impulse: velocity += force / m_Mass; break;
                 default: velocity += force; break;
             }
-            if (force.sqrMagnitude > 0f) WakeUp();
+            if (sleeping && force.sqrMagnitude > 0f) WakeUp();
         }
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
@@ -62,7 +63,7 @@ namespace UnityEngine
                 case ForceMode.Impulse: spinRate += torque / m_Mass; break;
                 default: spinRate += torque; break;
             }
-            if (torque.sqrMagnitude > 0f) WakeUp();
+            if (sleeping && torque.sqrMagnitude > 0f) WakeUp();
         }
 
         public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.rotation * torque, mode);
@@ -96,11 +97,9 @@ namespace UnityEngine
             spinRate /= 1f + Math.Max(0f, m_AngularDamping) * dt;
             if (spinRate.magnitude > m_MaxAngularVelocity) spinRate = spinRate.normalized * m_MaxAngularVelocity;
 
-            var region = Region(own).Grow(velocity.magnitude * dt + 0.3f);
-            if (wheels.Count > 0) foreach (var w in wheels) region = region.Union(w.WorldBox().Grow(w.Radius + w.suspensionDistance));
-            var solids = Physics.Gather(live, region, Obstacle);
+            var solids = Physics.Gather(live, Region(own).Grow(velocity.magnitude * dt + 0.3f), Obstacle);
             bool touched = false;
-            var contacts = new List<(Collider, Vector3)>();
+            var contacts = new List<(Collider mine, Collider other, Vector3 relative)>();
 
             // Turn, unless that would swing part of the body through a surface.
             if (spinRate.sqrMagnitude > 1e-10f)
@@ -117,7 +116,7 @@ namespace UnityEngine
             for (int i = 0; i < 3 && move.sqrMagnitude > 1e-14f; i++)
             {
                 float length = move.magnitude; var dir = move / length;
-                if (!Sweep(own, solids, dir, length + Skin, out float t, out var normal, out var other))
+                if (!Sweep(own, solids, dir, length + Skin, out float t, out var normal, out var mine, out var other))
                 { transform.position += move; break; }
                 float travel = Math.Max(0f, Math.Min(length, t - Skin));
                 transform.position += dir * travel;
@@ -126,7 +125,7 @@ namespace UnityEngine
                 if (into < 0f)
                 {
                     var otherBody = other.attachedRigidbody;
-                    contacts.Add((other, (otherBody != null ? otherBody.velocity : Vector3.zero) - velocity));
+                    contacts.Add((mine, other, (otherBody != null ? otherBody.velocity : Vector3.zero) - velocity));
                     velocity -= normal * into;
                     var slide = velocity - normal * Vector3.Dot(velocity, normal); float drag = 0.6f * -into;
                     velocity -= slide.magnitude > drag ? slide.normalized * drag : slide;
@@ -138,17 +137,16 @@ namespace UnityEngine
 
             if (wheels.Count > 0 && Wheels(wheels, live, dt)) touched = true;
 
-            touching ??= new Dictionary<Collider, float>();
+            var touches = touching.GetOrCreateValue(this);
             float now = Time.time;
-            foreach (var (other, relative) in contacts)
+            foreach (var (mine, other, relative) in contacts)
             {
-                bool fresh = !touching.TryGetValue(other, out float last) || now - last > 0.25f;
-                touching[other] = now;
+                bool fresh = !touches.TryGetValue(other, out float last) || now - last > 0.25f;
+                touches[other] = now;
                 if (!fresh) continue;
                 gameObject.SendToBehaviours("OnCollisionEnter", new Collision(other, relative));
                 var otherBody = other.attachedRigidbody; var target = otherBody != null ? otherBody.gameObject : other.gameObject;
-                Collider mine = own.Count > 0 ? own[0] : null;
-                if (target != null && mine != null) target.SendToBehaviours("OnCollisionEnter", new Collision(mine, -relative));
+                if (target != null && other != null) target.SendToBehaviours("OnCollisionEnter", new Collision(mine, -relative));
             }
 
             restTime = touched && velocity.magnitude < RestSpeed && spinRate.magnitude < RestSpin ? restTime + dt : 0f;
@@ -170,9 +168,9 @@ namespace UnityEngine
         }
 
         // Earliest surface the body's probes (box corners and face centres, spheres) meet along dir.
-        static bool Sweep(List<Collider> own, List<Piece> solids, Vector3 dir, float max, out float best, out Vector3 normal, out Collider other)
+        static bool Sweep(List<Collider> own, List<Piece> solids, Vector3 dir, float max, out float best, out Vector3 normal, out Collider mine, out Collider other)
         {
-            best = float.PositiveInfinity; normal = Vector3.up; other = null;
+            best = float.PositiveInfinity; normal = Vector3.up; mine = other = null;
             foreach (var probe in Probes(own))
             {
                 var box = Aabb.Around(probe.p, probe.r).Union(Aabb.Around(probe.p + dir * max, probe.r));
@@ -188,7 +186,7 @@ namespace UnityEngine
                         if (Vector3.Dot(n, dir) >= 0f) continue;
                         t = 0f;
                     }
-                    if (t < best) { best = t; normal = n; other = p.owner; }
+                    if (t < best) { best = t; normal = n; mine = probe.owner; other = p.owner; }
                 }
             }
             return other != null;
@@ -214,7 +212,7 @@ namespace UnityEngine
             foreach (var w in wheels) if (w.Probe(live, out _, out _)) return true;
             var region = Region(own).Grow(0.1f);
             var solids = Physics.Gather(live, region, c => !c.isTrigger && c.attachedRigidbody != this);
-            return Sweep(own, solids, Vector3.down, 0.03f, out _, out _, out _);
+            return Sweep(own, solids, Vector3.down, 0.03f, out _, out _, out _, out _);
         }
 
         // Grounded wheels hold the body at their suspension's rest height, align it with the ground,
@@ -241,11 +239,8 @@ namespace UnityEngine
                     transform.position += up * error;
                     float down = Vector3.Dot(velocity, up); if (down < 0f) velocity -= up * down;
                 }
-                var align = Quaternion.FromToRotation(up, normal);
-                var pivot = transform.position;
-                var turn = Quaternion.Slerp(Quaternion.identity, align, Math.Min(1f, 8f * dt));
-                transform.rotation = turn * transform.rotation; transform.position = pivot;
-                up = transform.up;
+                var turn = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(up, normal), Math.Min(1f, 8f * dt));
+                transform.rotation = turn * transform.rotation;
                 var forward = Vector3.ProjectOnPlane(transform.forward, normal).normalized; var side = Vector3.Cross(normal, forward);
                 velocity -= side * Vector3.Dot(velocity, side);
                 float speed = Vector3.Dot(velocity, forward);

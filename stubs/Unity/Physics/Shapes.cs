@@ -207,6 +207,10 @@ namespace UnityEngine
             return 0;
         }
 
+        // Is n the normal of a flat face of this piece (rather than of an edge or corner)?
+        public bool Face(Vector3 n) => kind == ShapeKind.Triangle ? Math.Abs(Vector3.Dot(n, az)) > 0.995f
+            : kind != ShapeKind.Box || Math.Max(Math.Abs(Vector3.Dot(n, ax)), Math.Max(Math.Abs(Vector3.Dot(n, ay)), Math.Abs(Vector3.Dot(n, az)))) > 0.995f;
+
         // Does this piece overlap the given box piece?
         public bool Overlaps(Piece box)
         {

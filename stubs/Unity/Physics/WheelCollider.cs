@@ -45,12 +45,13 @@ namespace UnityEngine
         // Ground distance at which the suspension sits at its target position.
         internal float RestDistance => m_SuspensionDistance * (1f - Math.Clamp(m_Spring.targetPosition, 0f, 1f)) + Radius;
 
-        // Casts down from the wheel by suspension distance plus radius, past its own rigidbody.
+        // Casts down from the wheel by suspension distance plus radius, past its own rigidbody; distance is from the mount.
         internal bool Probe(List<Collider> live, out WheelHit hit, out float distance)
         {
             hit = default; distance = 0f;
-            if (!Live) return false;
-            var body = attachedRigidbody; var o = Origin; var d = Down; float max = m_SuspensionDistance + Radius;
+            if (!Live || Down.y > -0.2f) return false; // a wheel on its side or upside down touches nothing
+            // The ray starts a radius above the mount so that ground risen past the mount still holds the wheel.
+            var body = attachedRigidbody; var d = Down; var o = Origin - d * Radius; float max = m_SuspensionDistance + 2f * Radius;
             var pieces = new List<Piece>(); float best = float.PositiveInfinity;
             foreach (var c in live)
             {
@@ -62,7 +63,7 @@ namespace UnityEngine
                 hit = new WheelHit { point = h.point, normal = h.normal, collider = c, forwardDir = forward, sidewaysDir = Vector3.Cross(h.normal, forward),
                     force = body != null ? body.mass * 9.81f / 4f : 0f };
             }
-            distance = best;
+            distance = best - Radius;
             return best < float.PositiveInfinity;
         }
 
