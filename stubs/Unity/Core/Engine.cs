@@ -35,6 +35,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in GameObject.live.ToArray()) go.destroyed = true;
             GameObject.live.Clear();
+            GameObject.activeEpoch++;
             destroyQueue.Clear(); delayed.Clear();
             Time.Reset(); fixedTime = 0; suspended = 0; quitRequested = false;
             SceneManager.Reset();
@@ -154,11 +155,12 @@ namespace UnityEngine
                 go.transform.SetParentRaw(null);
                 go.destroyed = true;
                 GameObject.live.Remove(go);
+                GameObject.activeEpoch++;
             }
             else if (o is Component c)
             {
                 if (c is Transform) DestroyNow(c.gameObject);
-                else { DestroyComponent(c); c.gameObject.components.Remove(c); }
+                else { DestroyComponent(c); c.gameObject.components.Remove(c); GameObject.activeEpoch++; }
             }
             else o.destroyed = true;
         }

@@ -26,7 +26,7 @@ namespace UnityEngine
             transformField.Init(this);
             this.components.Add(transformField);
             sceneField = SceneManager.GetActiveScene();
-            if (!isAsset) live.Add(this);
+            if (!isAsset) { live.Add(this); activeEpoch++; }
             foreach (Type type in components) if (type != typeof(RectTransform) || !(transformField is RectTransform)) AddComponent(type);
         }
 
@@ -81,6 +81,7 @@ namespace UnityEngine
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.Init(this);
             components.Add(component);
+            activeEpoch++;
             if (Engine.suspended == 0 && !isAsset && activeInHierarchy) Engine.Activate(component);
             return component;
         }
@@ -95,13 +96,13 @@ namespace UnityEngine
             Transform made = rect ? new RectTransform() : new Transform();
             made.Init(this);
             old.CopyLocalTo(made);
-            made.parentField = old.parent;
+            made.parentField = old.parent; made.Touch();
             if (old.parent != null) old.parent.children[old.parent.children.IndexOf(old)] = made;
             made.children.AddRange(old.children);
             foreach (Transform child in made.children) child.parentField = made;
             components[components.IndexOf(old)] = made;
             transformField = made;
-            activeEpoch++; Transform.epoch++;
+            activeEpoch++;
             old.destroyed = true;
         }
 

@@ -55,7 +55,18 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
+        // Results are kept until an object is made, destroyed, activated, moved in the hierarchy or given a component.
+        static readonly Dictionary<(Type, FindObjectsInactive, FindObjectsSortMode), (int epoch, Array found)> findCache = new Dictionary<(Type, FindObjectsInactive, FindObjectsSortMode), (int, Array)>();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        {
+            var key = (typeof(T), findObjectsInactive, sortMode);
+            if (findCache.TryGetValue(key, out var cached) && cached.epoch == GameObject.activeEpoch) return (T[])cached.found.Clone();
+            T[] result = Search<T>(findObjectsInactive, sortMode);
+            findCache[key] = (GameObject.activeEpoch, result);
+            return (T[])result.Clone();
+        }
+
+        static T[] Search<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
             var found = new List<T>();
             foreach (GameObject go in GameObject.live)
@@ -91,6 +102,7 @@ namespace UnityEngine
             try
             {
                 root = CloneTree(source, map);
+                GameObject.activeEpoch++;
                 foreach (var pair in map)
                     if (pair.Key is Component from && pair.Value is Component to && from is not Transform)
                         CopyFields(from, to, map);

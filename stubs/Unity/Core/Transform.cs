@@ -14,9 +14,9 @@ namespace UnityEngine
         Vector3 localPositionField;
         Quaternion localRotationField = Quaternion.identity;
         Vector3 localScaleField = Vector3.one;
-        // World values are cached until any transform in the scene changes.
-        internal static int epoch;
-        int cachedEpoch = -1;
+        // World values are cached until this transform or one above it changes.
+        static int lastVersion;
+        int version = ++lastVersion, cachedVersion = -1, cachedParentVersion = -1, worldVersion;
         Vector3 worldX, worldY, worldZ, worldPosition, worldScale, inverseX, inverseY, inverseZ;
         Quaternion worldRotation;
         bool invertible;
@@ -28,9 +28,9 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public Vector3 localPosition { get => localPositionField; set { localPositionField = value; epoch++; } }
-        public Quaternion localRotation { get => localRotationField; set { localRotationField = value; epoch++; } }
-        public Vector3 localScale { get => localScaleField; set { localScaleField = value; epoch++; } }
+        public Vector3 localPosition { get => localPositionField; set { localPositionField = value; version = ++lastVersion; } }
+        public Quaternion localRotation { get => localRotationField; set { localRotationField = value; version = ++lastVersion; } }
+        public Vector3 localScale { get => localScaleField; set { localScaleField = value; version = ++lastVersion; } }
         public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
@@ -46,9 +46,13 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale { get { Refresh(); return worldScale; } }
 
-        void Refresh()
+        internal int WorldVersion => Refresh();
+
+        // Brings the cached world values up to date and returns a number that changes whenever they may have.
+        int Refresh()
         {
-            if (cachedEpoch == epoch) return;
+            int parentVersion = parentField == null ? 0 : parentField.Refresh();
+            if (cachedVersion == version && cachedParentVersion == parentVersion) return worldVersion;
             Vector3 x = localRotationField * new Vector3(localScaleField.x, 0, 0), y = localRotationField * new Vector3(0, localScaleField.y, 0), z = localRotationField * new Vector3(0, 0, localScaleField.z);
             if (parentField == null)
             {
@@ -57,7 +61,6 @@ namespace UnityEngine
             else
             {
                 Transform p = parentField;
-                p.Refresh();
                 worldX = p.Linear(x); worldY = p.Linear(y); worldZ = p.Linear(z);
                 worldPosition = p.Linear(localPositionField) + p.worldPosition;
                 worldRotation = p.worldRotation * localRotationField;
@@ -69,7 +72,8 @@ namespace UnityEngine
             {
                 inverseX = Vector3.Cross(worldY, worldZ) / det; inverseY = Vector3.Cross(worldZ, worldX) / det; inverseZ = Vector3.Cross(worldX, worldY) / det;
             }
-            cachedEpoch = epoch;
+            cachedVersion = version; cachedParentVersion = parentVersion;
+            return worldVersion = ++lastVersion;
         }
         Vector3 Linear(Vector3 v) => worldX * v.x + worldY * v.y + worldZ * v.z;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -112,9 +116,10 @@ namespace UnityEngine
             if (wasActive && !nowActive) Engine.Deactivate(gameObject);
             else if (!wasActive && nowActive) Engine.Activate(gameObject);
         }
+        internal void Touch() => version = ++lastVersion;
         internal void SetParentRaw(Transform parent)
         {
-            epoch++; GameObject.activeEpoch++;
+            version = ++lastVersion; GameObject.activeEpoch++;
             parentField?.children.Remove(this);
             parentField = parent;
             parent?.children.Add(this);
@@ -144,7 +149,7 @@ namespace UnityEngine
         internal virtual void CopyLocalTo(Transform other)
         {
             other.localPositionField = localPositionField; other.localRotationField = localRotationField; other.localScaleField = localScaleField;
-            epoch++;
+            other.version = ++lastVersion;
         }
 
         internal IEnumerable<Transform> SelfAndDescendants(bool includeInactive)

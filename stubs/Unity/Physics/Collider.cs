@@ -39,11 +39,15 @@ namespace UnityEngine
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public Vector3 size { get => m_Size; set => m_Size = value; }
 
+        int worldStamp = -1; Vector3 stampCenter, stampSize; Piece world;
         internal Piece World()
         {
-            var t = transform; var s = t.lossyScale;
+            var t = transform; int stamp = t.WorldVersion;
+            if (stamp == worldStamp && stampCenter.Equals(m_Center) && stampSize.Equals(m_Size)) return world;
+            var s = t.lossyScale;
             var half = new Vector3(Math.Abs(m_Size.x * s.x), Math.Abs(m_Size.y * s.y), Math.Abs(m_Size.z * s.z)) * 0.5f;
-            return Own(Piece.Box(t.TransformPoint(m_Center), t.rotation, half));
+            worldStamp = stamp; stampCenter = m_Center; stampSize = m_Size;
+            return world = Own(Piece.Box(t.TransformPoint(m_Center), t.rotation, half));
         }
         internal override Aabb WorldBox() => World().box;
         internal override void Pieces(Aabb region, List<Piece> into) { var p = World(); if (p.box.Overlaps(region)) into.Add(p); }
