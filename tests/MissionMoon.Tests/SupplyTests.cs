@@ -111,6 +111,24 @@ namespace MissionMoon.Tests
             Assert.That(Hand.SlotItem(2), Is.Null);
         }
         [Test]
+        public void AFullHandRefusesAnotherItemUntilQFreesASlot()
+        {
+            MissionCheckpoint.Save save = Save(0);
+            save.items = new[] { Item(SupplyItemId.Hammer, 0), Item(SupplyItemId.Drill, 1), Item(SupplyItemId.Battery, 2), Item(SupplyItemId.Medkit, -1, new Vector3(0.5f, 0.6f, 0.2f)) };
+            Continue(save);
+            Assert.That(Do("wait 0.5"), Does.Contain("ИНВЕНТАРЬ ПОЛОН · Q — БРОСИТЬ ПРЕДМЕТ").And.Contain("Молоток").And.Contain("Дрель"));
+            Do("press e", "wait 0.2");
+            Assert.That(Hand.SlotItem(0).supplyItem, Is.EqualTo(SupplyItemId.Hammer));
+            Do("press 2", "press q", "wait 1.5");
+            Assert.That(Hand.SlotItem(1), Is.Null);
+            Do("press 3");
+            Assert.That(Do("wait 0.2"), Does.Contain("E — ВЗЯТЬ"));
+            Do("press e", "wait 0.2");
+            Assert.That(Hand.SlotItem(1).supplyItem, Is.EqualTo(SupplyItemId.Medkit), "E fills the free slot and selects it");
+            Assert.That(Hand.Selected, Is.EqualTo(1));
+        }
+
+        [Test]
         public void TheTabletOrdersWhatTheOrePaysForAndTheCourierDropsIt()
         {
             Continue(Save(4));
