@@ -190,9 +190,9 @@ namespace MissionMoon.Player
             B("Hatch step", new Vector3(0f, 0.075f, -4.0f), new Vector3(1.4f, 0.15f, 0.8f));
 
             // Cockpit: seat, console, three displays and the power lamp.
-            l.pilotSeat = Art.Node("Pilot seat", visual, new Vector3(0f, 0.3f, 2.3f)).transform;
-            Art.Box("Pilot seat cushion", l.pilotSeat, new Vector3(0f, 0.25f, 0f), new Vector3(0.6f, 0.15f, 0.6f), false);
-            Art.Box("Pilot seat back", l.pilotSeat, new Vector3(0f, 0.7f, -0.3f), new Vector3(0.6f, 0.8f, 0.1f), false);
+            l.pilotSeat = Art.Node("Pilot seat", visual, new Vector3(0f, 0.62f, 2.3f)).transform;   // on the cushion, where the hips sit
+            Art.Box("Pilot seat cushion", l.pilotSeat, new Vector3(0f, -0.07f, 0f), new Vector3(0.6f, 0.15f, 0.6f), false);
+            Art.Box("Pilot seat back", l.pilotSeat, new Vector3(0f, 0.38f, -0.3f), new Vector3(0.6f, 0.8f, 0.1f), false);
             B("Cockpit console", new Vector3(0f, 0.8f, 3.1f), new Vector3(3.2f, 1f, 0.5f));
             var displays = Art.Node("Cockpit displays", visual, new Vector3(0f, 1.55f, 3.3f)).transform;
             displays.localRotation = Quaternion.Euler(0f, 180f, 0f);
