@@ -318,7 +318,7 @@ namespace MissionMoon
             foreach (Item rec in s.items)
             {
                 CarryableItem item = null;
-                if (rec.kind == SupplyItemId.None && rec.material == IronMaterial.Ore)
+                if (rec.kind == SupplyItemId.None && rec.material == IronMaterial.None)
                     item = Array.Find(allItems, c => c && c.name == rec.name);
                 else
                 {
