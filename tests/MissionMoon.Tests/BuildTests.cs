@@ -41,7 +41,7 @@ namespace MissionMoon.Tests
             Assert.That(Do("press e", "wait 0.3"), Does.Contain("ПЕЧЬ · УСТАНОВЛЕНО"));
             Do("press 3", "press e");
             LookAt(0.6f, 0.27f, 12.4f);
-            Assert.That(Do("press e", "wait 0.3"), Does.Contain("ЗАРЯДНАЯ СТАНЦИЯ · УСТАНОВЛЕНО"));
+            Assert.That(Do("press e", "wait 0.3"), Does.Contain("ЗАРЯДНАЯ СТАНЦИЯ · УСТАНОВЛЕНО").And.Contain("ЭНЕРГИЯ"));
             PlacedSupply furnace = Placed(Furnace), station = Placed(Station);
             Assert.That(Port(furnace, Input).device.kind + " " + Port(station, Output, 2).device.kind, Is.EqualTo("Furnace Storage"));
             Assert.That(station.GetComponentsInChildren<BatteryDock>().Length, Is.EqualTo(2));
