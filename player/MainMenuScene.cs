@@ -57,7 +57,7 @@ namespace MissionMoon.Player
             var dialog = dialogImage.transform;
             Label("Settings Title", dialog, "Настройки", new Vector2(0, 250), new Vector2(800, 70), 48, Accent);
             Slider volume = Row(dialog, "Volume", "Громкость", 150, 0, 100, out TMP_Text volumeValue);
-            Slider brightness = Row(dialog, "Brightness", "Яркость", 50, 0, 100, out TMP_Text brightnessValue);
+            Slider brightness = Row(dialog, "Brightness", "Яркость", 50, 50, 150, out TMP_Text brightnessValue);
             Label("Quality Label", dialog, "Качество", new Vector2(-250, -50), new Vector2(260, 60), 32, TextColor, TextAlignmentOptions.Left);
             string[] qualityNames = { "Низкое", "Среднее", "Высокое" };
             var qualityButtons = new Button[3];

@@ -57,7 +57,7 @@ namespace MissionMoon
             drill = Source("Drill contact", motor, true, true);
             machine = Source("Powered equipment", motor, true, true); machine.pitch = 0.45f;
             ui = Source("Interface feedback", null, false, false); ui.ignoreListenerPause = true;
-            SceneManager.sceneLoaded += Bind;
+            SceneManager.sceneLoaded += Bind; Bind(SceneManager.GetActiveScene(), LoadSceneMode.Single);
         }
 
         AudioSource Source(string name, AudioClip clip, bool loop, bool spatial)
