@@ -67,7 +67,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; coroutines.Remove(routine); } }
         public void StopAllCoroutines() { foreach (Coroutine c in coroutines) c.done = true; coroutines.Clear(); }
     }
 }

@@ -36,7 +36,7 @@ namespace UnityEngine
         {
             for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField)))) yield return f;
+                    if (!f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField)))) yield return f;
         }
 
         static JsonNode Write(object value, Type type)

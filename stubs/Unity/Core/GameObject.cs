@@ -7,7 +7,6 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public sealed class GameObject : Object
     {

@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
 
     public class Object
     {
@@ -22,7 +21,6 @@ namespace UnityEngine
         string objectName = "";
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => instanceId;
@@ -158,7 +156,7 @@ namespace UnityEngine
         }
 
         internal static bool Serialized(FieldInfo field) =>
-            !field.IsInitOnly && !field.IsNotSerialized && (field.IsPublic || field.IsDefined(typeof(SerializeField)));
+            !field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute)) && (field.IsPublic || field.IsDefined(typeof(SerializeField)));
 
         static object CopyValue(object value, Dictionary<Object, Object> map, int depth)
         {

@@ -16,8 +16,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => SceneManager.BuildIndexOf(handle);
         public string path => buildIndex >= 0 ? SceneManager.build[buildIndex].path : handle == -1 ? "DontDestroyOnLoad" : "";
         public string name => handle == -1 ? "DontDestroyOnLoad" : Path.GetFileNameWithoutExtension(path);
-        public bool isLoaded => handle != 0;
-        public bool IsValid() => handle != 0;
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -94,7 +92,6 @@ namespace UnityEngine
     {
         public bool isDone { get; private set; }
         public float progress { get; private set; }
-        public bool allowSceneActivation { get; set; } = true;
         internal void Finish() { isDone = true; progress = 1f; }
     }
 }

@@ -5,8 +5,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform parentField;
@@ -31,7 +29,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionField; set { localPositionField = value; version = ++lastVersion; } }
         public Quaternion localRotation { get => localRotationField; set { localRotationField = value; version = ++lastVersion; } }
         public Vector3 localScale { get => localScaleField; set { localScaleField = value; version = ++lastVersion; } }
-        public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -81,7 +78,6 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
         public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = localRotationField * Quaternion.Euler(xAngle, yAngle, zAngle);
         public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
 

@@ -9,24 +9,13 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; } = new Keyboard();
 
-        public KeyControl aKey { get; } = new KeyControl(); public KeyControl bKey { get; } = new KeyControl();
-        public KeyControl cKey { get; } = new KeyControl(); public KeyControl dKey { get; } = new KeyControl();
+        public KeyControl aKey { get; } = new KeyControl(); public KeyControl dKey { get; } = new KeyControl();
         public KeyControl eKey { get; } = new KeyControl(); public KeyControl fKey { get; } = new KeyControl();
-        public KeyControl gKey { get; } = new KeyControl(); public KeyControl hKey { get; } = new KeyControl();
-        public KeyControl iKey { get; } = new KeyControl(); public KeyControl jKey { get; } = new KeyControl();
-        public KeyControl kKey { get; } = new KeyControl(); public KeyControl lKey { get; } = new KeyControl();
-        public KeyControl mKey { get; } = new KeyControl(); public KeyControl nKey { get; } = new KeyControl();
-        public KeyControl oKey { get; } = new KeyControl(); public KeyControl pKey { get; } = new KeyControl();
         public KeyControl qKey { get; } = new KeyControl(); public KeyControl rKey { get; } = new KeyControl();
         public KeyControl sKey { get; } = new KeyControl(); public KeyControl tKey { get; } = new KeyControl();
-        public KeyControl uKey { get; } = new KeyControl(); public KeyControl vKey { get; } = new KeyControl();
-        public KeyControl wKey { get; } = new KeyControl(); public KeyControl xKey { get; } = new KeyControl();
-        public KeyControl yKey { get; } = new KeyControl(); public KeyControl zKey { get; } = new KeyControl();
-        public KeyControl digit0Key { get; } = new KeyControl(); public KeyControl digit1Key { get; } = new KeyControl();
-        public KeyControl digit2Key { get; } = new KeyControl(); public KeyControl digit3Key { get; } = new KeyControl();
-        public KeyControl digit4Key { get; } = new KeyControl(); public KeyControl digit5Key { get; } = new KeyControl();
-        public KeyControl digit6Key { get; } = new KeyControl(); public KeyControl digit7Key { get; } = new KeyControl();
-        public KeyControl digit8Key { get; } = new KeyControl(); public KeyControl digit9Key { get; } = new KeyControl();
+        public KeyControl vKey { get; } = new KeyControl(); public KeyControl wKey { get; } = new KeyControl();
+        public KeyControl digit1Key { get; } = new KeyControl(); public KeyControl digit2Key { get; } = new KeyControl();
+        public KeyControl digit3Key { get; } = new KeyControl();
         public KeyControl spaceKey { get; } = new KeyControl();
         public KeyControl escapeKey { get; } = new KeyControl();
         public KeyControl tabKey { get; } = new KeyControl();
@@ -35,8 +24,11 @@ namespace UnityEngine.InputSystem
         public KeyControl rightShiftKey { get; } = new KeyControl();
         public KeyControl leftArrowKey { get; } = new KeyControl();
         public KeyControl rightArrowKey { get; } = new KeyControl();
-        public KeyControl upArrowKey { get; } = new KeyControl();
-        public KeyControl downArrowKey { get; } = new KeyControl();
+
+        // The host's key names; a letter or digit the game never reads has no control and changes nothing.
+        internal static bool Known(string name) =>
+            name is "space" or "esc" or "tab" or "enter" or "shift" or "left" or "right" ||
+            name != null && name.Length == 1 && (char.IsAsciiLetterLower(name[0]) || char.IsAsciiDigit(name[0]));
 
         internal IEnumerable<KeyControl> Keys(string name)
         {
@@ -49,13 +41,11 @@ namespace UnityEngine.InputSystem
                 case "shift": yield return leftShiftKey; yield return rightShiftKey; break;
                 case "left": yield return leftArrowKey; break;
                 case "right": yield return rightArrowKey; break;
-                case "up": yield return upArrowKey; break;
-                case "down": yield return downArrowKey; break;
                 default:
                     if (name != null && name.Length == 1 && (char.IsAsciiLetterLower(name[0]) || char.IsAsciiDigit(name[0])))
                     {
                         string property = char.IsAsciiDigit(name[0]) ? "digit" + name + "Key" : name + "Key";
-                        yield return (KeyControl)typeof(Keyboard).GetProperty(property).GetValue(this);
+                        if (typeof(Keyboard).GetProperty(property) is { } control) yield return (KeyControl)control.GetValue(this);
                     }
                     break;
             }
@@ -88,9 +78,8 @@ namespace UnityEngine.InputSystem
             else if (name == "rmb") Mouse.current.rightButton.Set(down);
             else
             {
-                bool known = false;
-                foreach (KeyControl key in Keyboard.current.Keys(name)) { key.Set(down); known = true; }
-                if (!known) throw new System.ArgumentException("Unknown key: " + name, nameof(name));
+                if (!Keyboard.Known(name)) throw new System.ArgumentException("Unknown key: " + name, nameof(name));
+                foreach (KeyControl key in Keyboard.current.Keys(name)) key.Set(down);
             }
         }
 

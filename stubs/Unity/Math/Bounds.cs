@@ -33,12 +33,6 @@ namespace UnityEngine
             Vector3 lo = min, hi = max;
             return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
         }
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 aMin = min, aMax = max, bMin = bounds.min, bMax = bounds.max;
-            return aMin.x <= bMax.x && aMax.x >= bMin.x && aMin.y <= bMax.y && aMax.y >= bMin.y && aMin.z <= bMax.z && aMax.z >= bMin.z;
-        }
-        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
 
         public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
         public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);

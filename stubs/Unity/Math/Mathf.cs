@@ -7,7 +7,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI * 2f / 360f;
         public const float Rad2Deg = 1f / Deg2Rad;
         public static readonly float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
 
         public static float Sin(float f) => (float)System.Math.Sin(f);

@@ -5,7 +5,6 @@ namespace UnityEngine
     {
         static System.Random rng = new System.Random(0);
 
-        public static void InitState(int seed) { rng = new System.Random(seed); }
 
         public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);
 
@@ -24,29 +23,6 @@ namespace UnityEngine
                 while (true)
                 {
                     var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector3 v = insideUnitSphere;
-                    float sq = v.sqrMagnitude;
-                    if (sq > 1e-6f) return v / Mathf.Sqrt(sq);
-                }
-            }
-        }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
                     if (v.sqrMagnitude <= 1f) return v;
                 }
             }

@@ -10,17 +10,16 @@ namespace UnityEngine
     public sealed class CharacterController : Collider
     {
         [SerializeField] Vector3 m_Center;
-        [SerializeField] float m_Height = 2f, m_Radius = 0.5f, m_SlopeLimit = 45f, m_StepOffset = 0.3f, m_SkinWidth = 0.08f, m_MinMoveDistance = 0.001f;
+        [SerializeField] float m_Height = 2f, m_Radius = 0.5f, m_SlopeLimit = 45f, m_StepOffset = 0.3f, m_SkinWidth = 0.08f;
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float height { get => m_Height; set => m_Height = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
         public float slopeLimit { get => m_SlopeLimit; set => m_SlopeLimit = value; }
         public float stepOffset { get => m_StepOffset; set => m_StepOffset = value; }
         public float skinWidth { get => m_SkinWidth; set => m_SkinWidth = value; }
-        public float minMoveDistance { get => m_MinMoveDistance; set => m_MinMoveDistance = value; }
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
+        internal CollisionFlags collisionFlags { get; private set; }
 
         static readonly ConditionalWeakTable<CharacterController, HashSet<Collider>> inside = new ConditionalWeakTable<CharacterController, HashSet<Collider>>();
         List<Piece> solids;

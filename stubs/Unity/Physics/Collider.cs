@@ -80,10 +80,8 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         [SerializeField] Mesh m_Mesh;
-        [SerializeField] bool m_Convex;
         static readonly ConditionalWeakTable<MeshCollider, TriangleSet> sets = new ConditionalWeakTable<MeshCollider, TriangleSet>();
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        public bool convex { get => m_Convex; set => m_Convex = value; }
 
         internal TriangleSet Triangles()
         {

@@ -7,11 +7,11 @@ namespace UnityEngine
 {
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 1 << 2;
+        const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
+        const int AllLayers = ~0;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
+        const bool queriesHitTriggers = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

@@ -36,7 +36,7 @@ namespace UnityEngine
 
     public struct WheelHit
     {
-        public Vector3 point, normal, forwardDir, sidewaysDir;
+        public Vector3 point, normal, forwardDir;
         public float force;
         public Collider collider;
     }

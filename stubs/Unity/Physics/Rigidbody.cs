@@ -53,7 +53,7 @@ namespace UnityEngine
             if (sleeping && force.sqrMagnitude > 0f) WakeUp();
         }
 
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (m_IsKinematic) return;
             switch (mode)
@@ -70,7 +70,6 @@ namespace UnityEngine
 
         public bool IsSleeping() => sleeping;
         public void WakeUp() { sleeping = false; restTime = 0f; }
-        public void Sleep() { sleeping = true; velocity = spinRate = Vector3.zero; }
         public void ResetInertiaTensor() { }
 
         internal void Simulate(float dt, List<Collider> live)
@@ -150,7 +149,7 @@ namespace UnityEngine
             }
 
             restTime = touched && velocity.magnitude < RestSpeed && spinRate.magnitude < RestSpin ? restTime + dt : 0f;
-            if (restTime >= 0.5f && wheels.Count == 0) { Sleep(); sleepCheck = 0f; }
+            if (restTime >= 0.5f && wheels.Count == 0) { sleeping = true; velocity = spinRate = Vector3.zero; sleepCheck = 0f; }
         }
 
         Aabb Region(List<Collider> own)
@@ -258,7 +257,6 @@ namespace UnityEngine
                 foreach (var w in wheels)
                 {
                     w.spin += newSpeed / Math.Max(0.01f, w.Radius) * dt * 57.29578f;
-                    w.rpm = newSpeed / (2f * (float)Math.PI * Math.Max(0.01f, w.Radius)) * 60f;
                 }
             }
             return grounded > 0;

@@ -24,7 +24,6 @@ namespace UnityEngine
         public float motorTorque { get; set; }
         public float brakeTorque { get; set; }
         public float steerAngle { get; set; }
-        public float rpm { get; internal set; }
         public bool isGrounded => GetGroundHit(out _);
         internal float spin;
 
@@ -60,7 +59,7 @@ namespace UnityEngine
                 if (body != null && c.attachedRigidbody == body) continue;
                 best = h.distance;
                 var forward = Vector3.ProjectOnPlane(transform.rotation * Quaternion.Euler(0f, steerAngle, 0f) * Vector3.forward, h.normal).normalized;
-                hit = new WheelHit { point = h.point, normal = h.normal, collider = c, forwardDir = forward, sidewaysDir = Vector3.Cross(h.normal, forward),
+                hit = new WheelHit { point = h.point, normal = h.normal, collider = c, forwardDir = forward,
                     force = body != null ? body.mass * 9.81f / 4f : 0f };
             }
             distance = best - Radius;

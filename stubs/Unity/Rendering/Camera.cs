@@ -26,24 +26,5 @@ namespace UnityEngine
             }
         }
 
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            float tan = Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-            float x = ((pos.x - rect.x * ScreenWidth) / pixelWidth * 2f - 1f) * tan * aspect;
-            float y = ((pos.y - rect.y * ScreenHeight) / pixelHeight * 2f - 1f) * tan;
-            Vector3 local = new Vector3(x, y, 1f);
-            Vector3 direction = (transform.rotation * local).normalized;
-            return new Ray(transform.position + transform.rotation * (local * nearClipPlane), direction);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float tan = Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-            float z = Mathf.Abs(local.z) < 1e-6f ? 1e-6f : local.z;
-            float x = (local.x / (z * tan * aspect) + 1f) * 0.5f * pixelWidth + rect.x * ScreenWidth;
-            float y = (local.y / (z * tan) + 1f) * 0.5f * pixelHeight + rect.y * ScreenHeight;
-            return new Vector3(x, y, local.z);
-        }
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine.EventSystems
         GameObject selected;
 
         public static EventSystem current { get { systems.RemoveAll(s => s == null); return systems.Count > 0 ? systems[0] : null; } }
-        public GameObject currentSelectedGameObject => selected;
 
         protected override void OnEnable() { base.OnEnable(); systems.Add(this); }
         protected override void OnDisable() { systems.Remove(this); base.OnDisable(); }
