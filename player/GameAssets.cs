@@ -12,8 +12,7 @@ namespace MissionMoon.Player
     internal static class GameAssets
     {
         // 2 platforms (4) + furnace 2 + station 2 + O2 tank 2 + CH4 tank 2 + medkit 1 = 13 ore; battery, drill, hammer
-        // and five repairs = 8 ingots = 16 ore at 2 ore an ingot.
-        internal const int OreForMissionChain = 29;
+        // and five repairs = 8 ingots = 16 ore at 2 ore an ingot: 29 ore in all; the scene holds some to spare.
         internal const int OreInScene = 36;
         internal const int TabletViewLayer = 8;
 

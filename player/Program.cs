@@ -169,12 +169,7 @@ namespace MissionMoon.Player
             string.Join(" ", button.GetComponentsInChildren<TMP_Text>().Where(t => t.isActiveAndEnabled).Select(Shown).Where(s => s.Length > 0));
 
         // The text as far as maxVisibleCharacters shows it, without rich-text tags, on one line.
-        static string Shown(TMP_Text text)
-        {
-            string plain = Regex.Replace(text.text ?? "", "<[^>]*>", "");
-            if (text.maxVisibleCharacters < plain.Length) plain = plain.Substring(0, Math.Max(0, text.maxVisibleCharacters));
-            return Regex.Replace(plain, @"\s*\n\s*", " / ").Trim();
-        }
+        static string Shown(TMP_Text text) => Regex.Replace(text.visibleText, @"\s*\n\s*", " / ").Trim();
 
         static IEnumerable<T> Visible<T>() where T : Component =>
             UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.InstanceID)

@@ -20,7 +20,6 @@ namespace UnityEngine
         bool invertible;
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
-        internal Transform parentRaw { set => parentField = value; }
         public Transform root { get { Transform t = this; while (t.parentField != null) t = t.parentField; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];

@@ -85,8 +85,6 @@ namespace UnityEngine.InputSystem
 
         internal static void AddMouseDelta(Vector2 d) => pendingDelta += d;
 
-        internal static void SetMousePosition(Vector2 p) => Mouse.current.position.value = p;
-
         internal static void NewFrame()
         {
             foreach (KeyControl key in Keyboard.current.All()) key.NewFrame();

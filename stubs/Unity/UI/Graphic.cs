@@ -55,11 +55,6 @@ namespace UnityEngine.UI
             vh.AddTriangle(2, 3, 0);
         }
 
-        // Host/inspection: the mesh of the last rebuild (null before the first one).
-        internal VertexHelper mesh => built;
-        internal int meshVertexCount => built == null ? 0 : built.currentVertCount;
-        internal int rebuildCount { get; private set; }
-
         internal void RebuildIfDirty()
         {
             Rect r = rectTransform ? rectTransform.rect : default;
@@ -68,7 +63,6 @@ namespace UnityEngine.UI
             builtRect = r;
             built ??= new VertexHelper();
             built.Clear();
-            rebuildCount++;
             OnPopulateMesh(built);
         }
     }
