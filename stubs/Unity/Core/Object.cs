@@ -108,7 +108,7 @@ namespace UnityEngine
                 Transform t = root.transform, s = source.transform;
                 if (parent) t.SetParent(parent, false);
                 if (pose.HasValue) t.SetPositionAndRotation(pose.Value.Item1, pose.Value.Item2);
-                else if (parent && worldPositionStays) t.SetPositionAndRotation(s.position, s.rotation);
+                else if (!parent || worldPositionStays) t.SetPositionAndRotation(s.position, s.rotation);
                 if (!parent) root.SetScene(SceneManagement.SceneManager.GetActiveScene());
             }
             finally { Engine.suspended--; }
