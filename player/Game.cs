@@ -1,4 +1,6 @@
 // The Unity player's part: the build list, the assets, and a fresh start of the game.
+using System;
+using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -21,6 +23,9 @@ namespace MissionMoon.Player
                 registered = true;
             }
             Engine.Reset();
+            // MISSIONMOON_DATA moves the data folder (saves and preferences).
+            string data = Environment.GetEnvironmentVariable("MISSIONMOON_DATA");
+            Application.persistentDataPath = string.IsNullOrEmpty(data) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MissionMoon") : data;
             PlayerPrefs.Reload();
             Cursor.lockState = CursorLockMode.None;
             Engine.Boot(typeof(MoonCrashDirector).Assembly);

@@ -250,16 +250,16 @@ namespace MissionMoon.Player
             return root;
         }
 
-        // The hand-held terminal: a 0.24 m wide screen (1000 × 586 ratio) in a casing held by a glove.
+        // The hand-held terminal: a 0.67 m wide screen (1000 × 586 ratio, the size SupplyTablet frames) in a casing held by a glove.
         static GameObject BuildTablet()
         {
             var root = Root("SupplyTablet");
-            Paint(Art.Box("Casing", root.transform, new Vector3(0, 0, .014f), new Vector3(.28f, .18f, .022f), false), "Tablet_Graphite");
-            Paint(Art.Box("Bumper", root.transform, new Vector3(0, -.1f, .014f), new Vector3(.29f, .02f, .03f), false), "Tablet_Orange");
-            Paint(Art.Box("Grip", root.transform, new Vector3(.16f, -.04f, .03f), new Vector3(.04f, .1f, .04f), false), "Tablet_Teal");
+            Paint(Art.Box("Casing", root.transform, new Vector3(0, 0, .02f), new Vector3(.74f, .45f, .03f), false), "Tablet_Graphite");
+            Paint(Art.Box("Bumper", root.transform, new Vector3(0, -.24f, .02f), new Vector3(.76f, .04f, .04f), false), "Tablet_Orange");
+            Paint(Art.Box("Grip", root.transform, new Vector3(.41f, -.1f, .04f), new Vector3(.08f, .25f, .06f), false), "Tablet_Teal");
             Art.Node("DisplayCenter", root.transform, Vector3.zero);
-            Art.Node("DisplayRight", root.transform, new Vector3(.12f, 0, 0));
-            Art.Node("DisplayTop", root.transform, new Vector3(0, .12f * 586f / 1000f, 0));
+            Art.Node("DisplayRight", root.transform, new Vector3(.335f, 0, 0));
+            Art.Node("DisplayTop", root.transform, new Vector3(0, .335f * 586f / 1000f, 0));
             return root;
         }
 

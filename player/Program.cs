@@ -51,7 +51,7 @@ namespace MissionMoon.Player
                 case "hold": Keys(words, true); Frames(1); break;
                 case "release": Keys(words, false); Frames(1); break;
                 case "look": InputHost.AddMouseDelta(new Vector2(Number(words, 1), Number(words, 2))); Frames(1); break;
-                case "click": Click(rest); Frames(1); break;
+                case "click": Click(rest); break;
                 case "slide": Slide(words); Frames(1); break;
                 case "screen": shown = null; break;
                 case "quit": Finished = true; break;
@@ -85,8 +85,11 @@ namespace MissionMoon.Player
         {
             Button button = Visible<Button>().FirstOrDefault(b => b.IsInteractable() && Label(b).Contains(text, StringComparison.OrdinalIgnoreCase));
             if (button == null) throw new ArgumentException("no button: " + text);
+            // The pointer comes over the button a moment before it is pressed, as a real pointer does.
             EventSystem.current?.SendPointerEnter(button.gameObject);
-            button.Press();
+            Frames(6);
+            if (button.IsInteractable() && button.isActiveAndEnabled) button.Press();
+            Frames(1);
         }
 
         void Slide(string[] words)

@@ -22,7 +22,12 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out JsonElement v) && v.TryGetInt32(out int i) ? i : defaultValue;
         public static void SetFloat(string key, float value) => Values[key] = JsonSerializer.SerializeToElement(value);
         public static void SetInt(string key, int value) => Values[key] = JsonSerializer.SerializeToElement(value);
-        public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
+        // Unity's PlayerPrefs makes its folder and reports a failed write without throwing.
+        public static void Save()
+        {
+            try { Directory.CreateDirectory(Application.persistentDataPath); File.WriteAllText(FilePath, JsonSerializer.Serialize(Values)); }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { Debug.LogWarning("PlayerPrefs: " + e.Message); }
+        }
         // Forgets unsaved values, as a new start of the program would.
         internal static void Reload() => values = null;
     }

@@ -238,17 +238,8 @@ namespace UnityEngine
         public static bool isFocused => true;
         public static bool isPlaying => true;
         public static bool runInBackground { get; set; }
-        // MISSIONMOON_DATA moves the data folder (saves and preferences).
-        public static string persistentDataPath
-        {
-            get
-            {
-                string path = Environment.GetEnvironmentVariable("MISSIONMOON_DATA");
-                if (string.IsNullOrEmpty(path)) path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MissionMoon");
-                System.IO.Directory.CreateDirectory(path);
-                return path;
-            }
-        }
+        // The host names the data folder, as a Unity project's product name would.
+        public static string persistentDataPath { get; internal set; } = "";
         public static void Quit() => Engine.quitRequested = true;
     }
 

@@ -131,7 +131,9 @@ namespace UnityEngine
             return at;
         }
         public bool IsChildOf(Transform parent) { for (Transform t = this; t != null; t = t.parentField) if (t == parent) return true; return false; }
-        public int GetSiblingIndex() => parentField == null ? 0 : parentField.children.IndexOf(this);
+        // A root object's index is its place among its scene's roots.
+        public int GetSiblingIndex() => parentField != null ? parentField.children.IndexOf(this)
+            : GameObject.live.Where(g => g.transform.parentField == null && g.scene == gameObject.scene).TakeWhile(g => g != gameObject).Count();
         public void SetSiblingIndex(int index)
         {
             if (parentField == null) return;
@@ -226,6 +228,28 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => false;
+        // The ray from the camera through the screen point meets the rect's plane inside the rect.
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+        {
+            Transform eye = cam.transform;
+            float halfHeight = Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad * 0.5f);
+            float u = ((screenPoint.x - cam.rect.x * Camera.ScreenWidth) / cam.pixelWidth * 2f - 1f) * halfHeight * cam.aspect;
+            float v = ((screenPoint.y - cam.rect.y * Camera.ScreenHeight) / cam.pixelHeight * 2f - 1f) * halfHeight;
+            Vector3 a = InRect(rect, eye.position), b = InRect(rect, eye.position + eye.rotation * new Vector3(u, v, 1f));
+            if (Mathf.Abs(a.z - b.z) < 1e-6f) return false;
+            float distance = a.z / (a.z - b.z);
+            return distance > 0f && rect.rect.Contains((Vector2)(a + (b - a) * distance));
+        }
+
+        // A world point in the rect's own space, with each rect placed in its parent's by its anchors and anchoredPosition.
+        static Vector3 InRect(RectTransform rect, Vector3 world)
+        {
+            if (rect.parentField is not RectTransform parent) return rect.InverseTransformPoint(world);
+            Rect area = parent.rect;
+            Vector2 anchor = rect.anchorMin + Vector2.Scale(rect.anchorMax - rect.anchorMin, rect.pivot);
+            Vector3 offset = rect.localPosition + (Vector3)(new Vector2(area.xMin, area.yMin) + Vector2.Scale(anchor, area.size) + rect.anchoredPosition);
+            Vector3 local = Quaternion.Inverse(rect.localRotation) * (InRect(parent, world) - offset), scale = rect.localScale;
+            return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
+        }
     }
 }

@@ -91,6 +91,10 @@ namespace UnityEngine.InputSystem
             Mouse.current.leftButton.NewFrame();
             Mouse.current.rightButton.NewFrame();
             Mouse.current.delta.value = pendingDelta;
+            // Unlocked, the deltas move the pointer over the screen; locked, it stays at the centre.
+            Vector2 point = Mouse.current.position.value + pendingDelta;
+            Mouse.current.position.value = Cursor.lockState == CursorLockMode.Locked ? new Vector2(Camera.ScreenWidth, Camera.ScreenHeight) * 0.5f
+                : new Vector2(Mathf.Clamp(point.x, 0f, Camera.ScreenWidth), Mathf.Clamp(point.y, 0f, Camera.ScreenHeight));
             pendingDelta = Vector2.zero;
         }
     }

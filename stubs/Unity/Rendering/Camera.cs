@@ -1,5 +1,5 @@
-// Stand-in for Unity's Camera: keeps its settings, draws nothing; rays and screen points are
-// computed from the transform and fieldOfView on a 1920x1080 screen.
+// Stand-in for Unity's Camera: keeps its settings and draws nothing; its pose, fieldOfView and rect on a
+// 1920x1080 screen place screen points (RectTransformUtility).
 namespace UnityEngine
 {
     public sealed class Camera : Behaviour

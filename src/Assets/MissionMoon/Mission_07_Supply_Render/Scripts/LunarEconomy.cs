@@ -242,7 +242,7 @@ namespace MissionMoon
         }
         internal bool ConsumeDrillCharge(float amount = .04f)
         {
-            var drill = DrillCharge; if (drill + .00001f < amount) { Notify("БУР РАЗРЯЖЕН · ЗАРЯДИТЕ АККУМУЛЯТОР"); return false; }
+            var drill = DrillCharge; if (drill + .00001f < amount) { if (drill > 0) inventory.VisibleItem.SetCharge(0); Notify("БУР РАЗРЯЖЕН · ЗАРЯДИТЕ АККУМУЛЯТОР"); return false; }
             inventory.VisibleItem.SetCharge(Mathf.Max(0, drill - amount)); return true;
         }
         private void OnDisable() { RefundPending(); if (courier) Destroy(courier); courier = null; }
