@@ -26,14 +26,13 @@ namespace UnityEngine
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         public float time;
         internal AudioClip lastOneShot;
-        internal int oneShots;
 
         public bool isPlaying { get; private set; }
 
         public void Play() { if (clip) isPlaying = true; }
         public void Stop() { isPlaying = false; time = 0f; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip) { lastOneShot = clip; oneShots++; } }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip) lastOneShot = clip; }
     }
 
     public sealed class AudioListener : Behaviour

@@ -103,7 +103,6 @@ namespace UnityEngine
     {
         internal static readonly Dictionary<string, int> names = new Dictionary<string, int> { ["Default"] = 0, ["TransparentFX"] = 1, ["Ignore Raycast"] = 2, ["Water"] = 4, ["UI"] = 5 };
         public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
         public static int NameToLayer(string layerName) => names.TryGetValue(layerName, out int layer) ? layer : -1;
     }

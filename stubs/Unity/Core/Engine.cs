@@ -13,7 +13,6 @@ namespace UnityEngine
         internal static int suspended;
         internal static bool quitRequested;
         static readonly List<Object> destroyQueue = new List<Object>();
-        static readonly List<(Object target, float time)> delayed = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
         static float fixedTime;
@@ -36,7 +35,7 @@ namespace UnityEngine
             foreach (GameObject go in GameObject.live.ToArray()) go.destroyed = true;
             GameObject.live.Clear();
             GameObject.activeEpoch++;
-            destroyQueue.Clear(); delayed.Clear();
+            destroyQueue.Clear();
             Time.Reset(); fixedTime = 0; suspended = 0; quitRequested = false;
             SceneManager.Reset();
         }
@@ -60,8 +59,6 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Running()) if (b.isActiveAndEnabled) Send(b, "Update", null);
             foreach (MonoBehaviour b in Running()) foreach (Coroutine c in b.coroutines.ToArray()) if (!c.done && b.gameObject.activeInHierarchy) Step(c);
             foreach (MonoBehaviour b in Running()) if (b.isActiveAndEnabled) Send(b, "LateUpdate", null);
-            UI.CanvasUpdateRegistry.Rebuild();
-            foreach (var d in delayed.Where(d => d.time <= Time.time).ToList()) { delayed.Remove(d); Object.Destroy(d.target); }
             while (destroyQueue.Count > 0)
             {
                 var batch = destroyQueue.ToArray();
@@ -143,7 +140,6 @@ namespace UnityEngine
         }
 
         internal static void QueueDestroy(Object o) { if (!o.destroyQueued) { o.destroyQueued = true; destroyQueue.Add(o); } }
-        internal static void DestroyLater(Object o, float delay) => delayed.Add((o, Time.time + delay));
 
         internal static void DestroyNow(Object o)
         {
@@ -194,7 +190,6 @@ namespace UnityEngine
                 object yielded = top.Current;
                 if (yielded is IEnumerator nested) { c.stack.Push(nested); continue; }
                 if (yielded is Coroutine || yielded is AsyncOperation) { if (!Ready(yielded)) { c.waitingFor = yielded; return; } continue; }
-                if (yielded is WaitForSeconds wait) { wait.until = Time.time + wait.seconds; c.waitingFor = wait; }
                 return;
             }
             c.done = true;
@@ -205,16 +200,8 @@ namespace UnityEngine
         {
             Coroutine other => other.done,
             AsyncOperation op => op.isDone,
-            WaitForSeconds wait => Time.time >= wait.until,
             _ => true
         };
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        internal float until;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
     public static class Time
@@ -262,7 +249,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);

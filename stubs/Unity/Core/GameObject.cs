@@ -16,7 +16,6 @@ namespace UnityEngine
         internal Scene sceneField;
         Transform transformField;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -30,7 +29,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transformField;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool isStatic { get; set; }
@@ -74,9 +72,8 @@ namespace UnityEngine
         {
             if (NeedsRectTransform(componentType) && !(transformField is RectTransform)) ReplaceTransform(true);
             foreach (RequireComponent need in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type required in new[] { need.m_Type0, need.m_Type1 })
-                    if (required != null && required != typeof(Transform) && GetComponent(required) == null)
-                        if (required == typeof(RectTransform)) ReplaceTransform(true); else AddComponent(required);
+                if (need.m_Type0 != typeof(Transform) && GetComponent(need.m_Type0) == null)
+                    if (need.m_Type0 == typeof(RectTransform)) ReplaceTransform(true); else AddComponent(need.m_Type0);
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.Init(this);
             components.Add(component);

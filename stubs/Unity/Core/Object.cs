@@ -40,7 +40,6 @@ namespace UnityEngine
         sealed class Scope : IDisposable { readonly Action end; public Scope(Action end) { this.end = end; } public void Dispose() => end(); }
 
         public static void Destroy(Object obj) { if (obj && !obj.isAsset) Engine.QueueDestroy(obj); }
-        public static void Destroy(Object obj, float t) { if (t <= 0f) Destroy(obj); else Engine.DestroyLater(obj, t); }
         public static void DestroyImmediate(Object obj) { if (obj) Engine.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object target)
         {
@@ -49,7 +48,6 @@ namespace UnityEngine
         }
 
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None).FirstOrDefault();
         public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
@@ -77,13 +75,11 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, (position, rotation));
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, (position, rotation));
 
-        static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? pose)
+        static Object Clone(Object original, Transform parent, (Vector3, Quaternion)? pose)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is ScriptableObject asset)
@@ -108,7 +104,7 @@ namespace UnityEngine
                 Transform t = root.transform, s = source.transform;
                 if (parent) t.SetParent(parent, false);
                 if (pose.HasValue) t.SetPositionAndRotation(pose.Value.Item1, pose.Value.Item2);
-                else if (!parent || worldPositionStays) t.SetPositionAndRotation(s.position, s.rotation);
+                else if (!parent) t.SetPositionAndRotation(s.position, s.rotation);
                 if (!parent) root.SetScene(SceneManagement.SceneManager.GetActiveScene());
             }
             finally { Engine.suspended--; }

@@ -15,7 +15,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { this.handle = handle; }
         public int buildIndex => SceneManager.BuildIndexOf(handle);
         public string path => buildIndex >= 0 ? SceneManager.build[buildIndex].path : handle == -1 ? "DontDestroyOnLoad" : "";
-        public string name => handle == -1 ? "DontDestroyOnLoad" : Path.GetFileNameWithoutExtension(path);
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -42,7 +41,6 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(int sceneBuildIndex) => Queue(sceneBuildIndex);
         public static void LoadScene(string sceneName) => Queue(IndexOf(sceneName));
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => Queue(sceneBuildIndex);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(IndexOf(sceneName));
 
         static int IndexOf(string nameOrPath) =>
             build.FindIndex(s => s.path == nameOrPath || Path.GetFileNameWithoutExtension(s.path) == nameOrPath);

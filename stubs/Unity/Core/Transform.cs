@@ -21,8 +21,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentField != null) t = t.parentField; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 localPosition { get => localPositionField; set { localPositionField = value; version = ++lastVersion; } }
@@ -78,7 +76,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
         public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = localRotationField * Quaternion.Euler(xAngle, yAngle, zAngle);
-        public void Rotate(Vector3 eulers) => Rotate(eulers.x, eulers.y, eulers.z);
 
         public Vector3 TransformPoint(Vector3 position) { Refresh(); return Linear(position) + worldPosition; }
         public Vector3 InverseTransformPoint(Vector3 position)
@@ -90,7 +87,6 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
         public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
         static Vector3 Divide(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 

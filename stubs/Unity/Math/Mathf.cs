@@ -7,7 +7,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI * 2f / 360f;
         public const float Rad2Deg = 1f / Deg2Rad;
         public static readonly float Epsilon = float.Epsilon;
-        public const float NegativeInfinity = float.NegativeInfinity;
 
         public static float Sin(float f) => (float)System.Math.Sin(f);
         public static float Cos(float f) => (float)System.Math.Cos(f);
@@ -18,11 +17,9 @@ namespace UnityEngine
         public static float Sqrt(float f) => (float)System.Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)System.Math.Pow(f, p);
         public static float Exp(float power) => (float)System.Math.Exp(power);
-        public static float Log(float f) => (float)System.Math.Log(f);
         public static float Log(float f, float p) => (float)System.Math.Log(f, p);
 
         public static float Abs(float f) => System.Math.Abs(f);
-        public static int Abs(int value) => System.Math.Abs(value);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static float Min(float a, float b) => a < b ? a : b;
@@ -34,13 +31,6 @@ namespace UnityEngine
             return m;
         }
         public static int Min(int a, int b) => a < b ? a : b;
-        public static int Min(params int[] values)
-        {
-            if (values.Length == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Max(params float[] values)
         {
@@ -50,13 +40,6 @@ namespace UnityEngine
             return m;
         }
         public static int Max(int a, int b) => a > b ? a : b;
-        public static int Max(params int[] values)
-        {
-            if (values.Length == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;

@@ -44,9 +44,6 @@ namespace UnityEngine
             return a >= 360f ? 0f : a + 0f;
         }
 
-        public Quaternion normalized => Normalize(this);
-        public void Normalize() { this = Normalize(this); }
-
         public static Quaternion Normalize(Quaternion q)
         {
             float mag = (float)System.Math.Sqrt(Dot(q, q));

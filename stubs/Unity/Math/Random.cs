@@ -9,12 +9,6 @@ namespace UnityEngine
         public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-        public static int Range(int minInclusive, int maxExclusive)
-        {
-            if (minInclusive == maxExclusive) return minInclusive;
-            if (minInclusive < maxExclusive) return rng.Next(minInclusive, maxExclusive);
-            return rng.Next(maxExclusive + 1, minInclusive + 1);
-        }
 
         public static Vector3 insideUnitSphere
         {

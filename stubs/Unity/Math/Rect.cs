@@ -9,22 +9,15 @@ namespace UnityEngine
         public float x, y, width, height;
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) { x = position.x; y = position.y; width = size.x; height = size.y; }
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
-        public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
-        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
-        public Vector2 center { get => new Vector2(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
-        public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-        public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
-        public float xMin { get => x; set { float old = xMax; x = value; width = old - x; } }
-        public float yMin { get => y; set { float old = yMax; y = value; height = old - y; } }
-        public float xMax { get => x + width; set => width = value - x; }
-        public float yMax { get => y + height; set => height = value - y; }
+        public Vector2 size => new Vector2(width, height);
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
+        public float xMin => x;
+        public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
 
         public static bool operator ==(Rect lhs, Rect rhs) => lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;
         public static bool operator !=(Rect lhs, Rect rhs) => !(lhs == rhs);

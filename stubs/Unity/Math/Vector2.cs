@@ -27,17 +27,13 @@ namespace UnityEngine
         public float magnitude => (float)System.Math.Sqrt(x * x + y * y);
         public Vector2 normalized { get { var v = this; v.Normalize(); return v; } }
 
-        public void Set(float newX, float newY) { x = newX; y = newY; }
         public void Normalize()
         {
             float mag = magnitude;
             if (mag > 1e-5f) this /= mag; else this = zero;
         }
-        public void Scale(Vector2 scale) { x *= scale.x; y *= scale.y; }
 
-        public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 ClampMagnitude(Vector2 vector, float maxLength)
         {
@@ -48,9 +44,6 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
@@ -76,12 +69,6 @@ namespace UnityEngine
 
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 
-        public static Vector2Int zero => new Vector2Int(0, 0);
-        public static Vector2Int one => new Vector2Int(1, 1);
-
-        public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
-        public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
-        public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
         public static bool operator ==(Vector2Int lhs, Vector2Int rhs) => lhs.x == rhs.x && lhs.y == rhs.y;
         public static bool operator !=(Vector2Int lhs, Vector2Int rhs) => !(lhs == rhs);
 

@@ -11,12 +11,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
-        public float this[int index]
-        {
-            get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new System.IndexOutOfRangeException("Invalid Vector3 index!") };
-            set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new System.IndexOutOfRangeException("Invalid Vector3 index!"); } }
-        }
-
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -30,9 +24,7 @@ namespace UnityEngine
         public float magnitude => (float)System.Math.Sqrt(x * x + y * y + z * z);
         public Vector3 normalized => Normalize(this);
 
-        public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
         public void Normalize() { this = Normalize(this); }
-        public void Scale(Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
 
         public static Vector3 Normalize(Vector3 value)
         {
@@ -63,11 +55,6 @@ namespace UnityEngine
             float sq = vector.sqrMagnitude;
             if (sq > maxLength * maxLength) return vector / (float)System.Math.Sqrt(sq) * maxLength;
             return vector;
-        }
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sq = Dot(onNormal, onNormal);
-            return sq < Mathf.Epsilon ? zero : onNormal * (Dot(vector, onNormal) / sq);
         }
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {

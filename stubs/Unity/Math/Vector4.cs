@@ -1,6 +1,4 @@
-// Stand-in for Unity's UnityEngine.Vector4 (shader vectors; converts to and from Vector2/Vector3 and Color).
-using System.Globalization;
-
+// Stand-in for Unity's UnityEngine.Vector4 (shader vectors; made from a Vector2 or a Color).
 namespace UnityEngine
 {
     [System.Serializable]
@@ -9,38 +7,19 @@ namespace UnityEngine
         public float x, y, z, w;
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0f; }
-        public Vector4(float x, float y) { this.x = x; this.y = y; z = 0f; w = 0f; }
 
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-        public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
 
         public float sqrMagnitude => x * x + y * y + z * z + w * w;
-        public float magnitude => (float)System.Math.Sqrt(sqrMagnitude);
 
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
         public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < 9.99999944e-11f;
         public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
 
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
         public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-        public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
 
         public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Vector4 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-        public override string ToString() => ToString(null);
-        public string ToString(string format)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F2";
-            var c = CultureInfo.InvariantCulture;
-            return "(" + x.ToString(format, c) + ", " + y.ToString(format, c) + ", " + z.ToString(format, c) + ", " + w.ToString(format, c) + ")";
-        }
     }
 }

@@ -62,15 +62,13 @@ namespace UnityEngine
 
     public sealed class SphereCollider : Collider
     {
-        [SerializeField] Vector3 m_Center;
         [SerializeField] float m_Radius = 0.5f;
-        public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
 
         internal Piece World()
         {
             var t = transform; var s = t.lossyScale;
-            return Own(Piece.Sphere(t.TransformPoint(m_Center), Math.Abs(m_Radius) * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)))));
+            return Own(Piece.Sphere(t.position, Math.Abs(m_Radius) * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)))));
         }
         internal override Aabb WorldBox() => World().box;
         internal override void Pieces(Aabb region, List<Piece> into) { var p = World(); if (p.box.Overlaps(region)) into.Add(p); }

@@ -29,15 +29,11 @@ namespace UnityEngine
         internal Collision(Collider collider, Vector3 relativeVelocity) { this.collider = collider; this.relativeVelocity = relativeVelocity; }
         public Vector3 relativeVelocity { get; }
         public Collider collider { get; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public struct WheelHit
     {
-        public Vector3 point, normal, forwardDir;
-        public float force;
+        public Vector3 point, normal;
         public Collider collider;
     }
 

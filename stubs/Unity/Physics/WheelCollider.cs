@@ -8,12 +8,10 @@ namespace UnityEngine
 {
     public sealed class WheelCollider : Collider
     {
-        [SerializeField] Vector3 m_Center;
         [SerializeField] float m_Radius = 0.5f, m_SuspensionDistance = 0.3f, m_Mass = 20f, m_ForceAppPointDistance;
         [SerializeField] JointSpring m_Spring = new JointSpring { spring = 35000f, damper = 4500f, targetPosition = 0.5f };
         [SerializeField] WheelFrictionCurve m_Forward = new WheelFrictionCurve { extremumSlip = 0.4f, extremumValue = 1f, asymptoteSlip = 0.8f, asymptoteValue = 0.5f, stiffness = 1f };
         [SerializeField] WheelFrictionCurve m_Sideways = new WheelFrictionCurve { extremumSlip = 0.2f, extremumValue = 1f, asymptoteSlip = 0.5f, asymptoteValue = 0.75f, stiffness = 1f };
-        public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
         public float suspensionDistance { get => m_SuspensionDistance; set => m_SuspensionDistance = value; }
         public float mass { get => m_Mass; set => m_Mass = value; }
@@ -24,7 +22,6 @@ namespace UnityEngine
         public float motorTorque { get; set; }
         public float brakeTorque { get; set; }
         public float steerAngle { get; set; }
-        public bool isGrounded => GetGroundHit(out _);
         internal float spin;
 
         public void ConfigureVehicleSubsteps(float speedThreshold, int stepsBelowThreshold, int stepsAboveThreshold) { }
@@ -38,7 +35,7 @@ namespace UnityEngine
             quat = transform.rotation * Quaternion.Euler(0f, steerAngle, 0f) * Quaternion.Euler(spin, 0f, 0f);
         }
 
-        internal Vector3 Origin => transform.TransformPoint(m_Center);
+        internal Vector3 Origin => transform.position;
         internal Vector3 Down => -transform.up;
         internal float Radius => Math.Abs(m_Radius) * Math.Abs(transform.lossyScale.y);
         // Ground distance at which the suspension sits at its target position.
@@ -58,9 +55,7 @@ namespace UnityEngine
                 if (!Physics.CastCollider(c, o, d, max, 0f, pieces, out var h) || h.distance >= best) continue;
                 if (body != null && c.attachedRigidbody == body) continue;
                 best = h.distance;
-                var forward = Vector3.ProjectOnPlane(transform.rotation * Quaternion.Euler(0f, steerAngle, 0f) * Vector3.forward, h.normal).normalized;
-                hit = new WheelHit { point = h.point, normal = h.normal, collider = c, forwardDir = forward,
-                    force = body != null ? body.mass * 9.81f / 4f : 0f };
+                hit = new WheelHit { point = h.point, normal = h.normal, collider = c };
             }
             distance = best - Radius;
             return best < float.PositiveInfinity;

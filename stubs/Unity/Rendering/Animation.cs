@@ -25,7 +25,6 @@ namespace UnityEngine
         internal string state;
 
         public RuntimeAnimatorController runtimeAnimatorController;
-        public float speed = 1f;
 
         public static int StringToHash(string name)
         {

@@ -49,8 +49,6 @@ namespace UnityEngine
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) && v is float f ? f : 0f;
     }
 
     public sealed class MaterialPropertyBlock
@@ -61,7 +59,6 @@ namespace UnityEngine
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out object v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
         public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;

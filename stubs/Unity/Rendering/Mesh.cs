@@ -1,5 +1,5 @@
-// Stand-in for Unity's Mesh: vertices, normals, uv and per-submesh triangles are kept; bounds are
-// recomputed whenever vertices are set and on RecalculateBounds.
+// Stand-in for Unity's Mesh: vertices, uv and per-submesh triangles are kept; bounds are recomputed
+// whenever vertices are set and on RecalculateBounds; normals are not computed.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -7,7 +7,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] m_Vertices = new Vector3[0];
-        Vector3[] m_Normals = new Vector3[0];
         Vector2[] m_UV = new Vector2[0];
         readonly List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         Bounds m_Bounds;
@@ -21,12 +20,6 @@ namespace UnityEngine
         {
             get => (Vector3[])m_Vertices.Clone();
             set { m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); RecalculateBounds(); }
-        }
-
-        public Vector3[] normals
-        {
-            get => (Vector3[])m_Normals.Clone();
-            set => m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone();
         }
 
         public Vector2[] uv
@@ -71,7 +64,7 @@ namespace UnityEngine
 
         public void Clear()
         {
-            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_UV = new Vector2[0];
+            m_Vertices = new Vector3[0]; m_UV = new Vector2[0];
             m_SubMeshes.Clear(); m_SubMeshes.Add(new int[0]); m_Bounds = default;
         }
 
@@ -85,19 +78,6 @@ namespace UnityEngine
             m_Bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        public void RecalculateNormals()
-        {
-            var sums = new Vector3[m_Vertices.Length];
-            foreach (int[] sub in m_SubMeshes)
-                for (int i = 0; i + 2 < sub.Length; i += 3)
-                {
-                    int a = sub[i], b = sub[i + 1], c = sub[i + 2];
-                    if (a >= sums.Length || b >= sums.Length || c >= sums.Length) continue;
-                    Vector3 n = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                    sums[a] += n; sums[b] += n; sums[c] += n;
-                }
-            for (int i = 0; i < sums.Length; i++) sums[i] = sums[i].normalized;
-            m_Normals = sums;
-        }
+        public void RecalculateNormals() { }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's Texture, Texture2D and Sprite: sizes, sampling settings and pixels are kept,
-// nothing is uploaded or drawn.
+// Stand-in for Unity's Texture, Texture2D and Sprite: sizes and sampling settings are kept; pixels are
+// dropped, nothing is uploaded or drawn.
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -16,28 +16,15 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        internal Color[] pixels;
         public TextureFormat format { get; }
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width; this.height = height; format = textureFormat;
-            pixels = new Color[Mathf.Max(0, width * height)];
         }
 
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) return;
-            System.Array.Copy(colors, pixels, Mathf.Min(colors.Length, pixels.Length));
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null) return;
-            for (int i = 0; i < Mathf.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i];
-        }
+        public void SetPixels(Color[] colors) { }
+        public void SetPixels32(Color32[] colors) { }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }

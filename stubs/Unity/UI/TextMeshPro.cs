@@ -63,7 +63,6 @@ namespace TMPro
 
         public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0, 0f, 0f);
         public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1, 0f);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
 
         static readonly Regex Placeholder = new Regex(@"\{(\d)(?::([^}]*))?\}");
 
