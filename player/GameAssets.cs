@@ -37,8 +37,6 @@ namespace MissionMoon.Player
         internal static TMP_FontAsset Font { get; private set; }
         internal static UniversalRenderPipelineAsset RenderPipeline { get; private set; }
 
-        internal static CarryableItem Item(SupplyItemId id) => Catalog.Find(id)?.itemPrefab;
-
         // A cached silent clip asset of the given name.
         internal static AudioClip Clip(string name, float seconds = 1f)
         {
@@ -116,12 +114,8 @@ namespace MissionMoon.Player
             Catalog.saucerPrefab = SaucerPrefab;
             Catalog.saucerEffects = SaucerEffects();
             Catalog.warpMaterial = Art.Material("MM_Warp_Flash");
-            Catalog.orePerIngot = 2;
-            Catalog.smeltSeconds = 5f;
             Catalog.orePrefab = OrePrefab;
             Catalog.ingotPrefab = IngotPrefab;
-            Catalog.deliverySeconds = 30f;
-            Catalog.saucerHoverHeight = 12f;
 
             var crate = new Vector3(.5f, .4f, .5f);
             var platform = Product(SupplyItemId.Platform, "ПЛОЩАДКА", "ПЛ", "Ровный настил для солнечной панели, печи и станции.", 2, IronMaterial.Ore,
@@ -179,14 +173,7 @@ namespace MissionMoon.Player
             item.material = material;
             item.model = Art.Box("Model", root.transform, Vector3.zero, size, false);
             item.gripModel = Glove;
-            item.grip = Vector3.zero;
-            item.heldEuler = Vector3.zero;
-            item.gripAxis = Vector3.up;
-            item.palmDirection = Vector3.left;
-            item.gloveScale = 1f;
-            item.wrist = new Vector3(0, -.14f, -.05f);
             item.heldScale = Mathf.Min(1f, .45f / Mathf.Max(size.x, size.y, size.z));
-            item.viewPosition = new Vector3(.29f, -.25f, .6f);
             return item;
         }
 

@@ -15,7 +15,7 @@ namespace MissionMoon.Player
 {
     internal static class MoonCrashScene
     {
-        // Where the mission objects lie (world). /work/notes/map.md and the README give the same table.
+        // Where the mission objects lie (world). The README gives the same table.
         internal const float GroundHalfSize = 300f;
         internal static readonly Vector3 FilterSite = new Vector3(-25f, 0f, 25f);
         internal static readonly Vector3 RoverSite = new Vector3(40f, 0f, 30f);
@@ -52,9 +52,9 @@ namespace MissionMoon.Player
             // Mission objects.
             AirFilterMission filter = BuildAirFilter(visual);
             var director = new GameObject("Mission director");
-            var crash = BuildCrashStates(ship, visual, lander);
-            var power = BuildSolarPanel(visual, lander);
-            LunarCargoRover rover = BuildRover(ground);
+            var crash = BuildCrashStates(ship, lander);
+            var power = BuildSolarPanel();
+            BuildRover(ground);
             BuildOreField();
 
             var d = director.AddComponent<MoonCrashDirector>();
@@ -80,20 +80,16 @@ namespace MissionMoon.Player
             shipPower.engineDisplay = lander.engineDisplay; shipPower.powerLamp = lander.powerLamp;
 
             var network = director.AddComponent<LunarPowerNetwork>();
-            network.maximumCableLength = 8f;
             network.socketPrefab = GameAssets.SocketPrefab;
             network.plugPrefab = GameAssets.PlugPrefab;
             network.cableMaterial = GameAssets.CableMaterial;
 
             BuildCave(d, ground);
             BuildDayNight();
-            BuildLandingSoil(d, ship, visual);
+            BuildLandingSoil(d, visual);
             BuildPauseMenu(player.GetComponent<FirstPersonPlayer>());
             new GameObject("EventSystem", typeof(EventSystem));
-            _ = rover;
         }
-
-        // ---------------------------------------------------------------- ground and scenery
 
         static MeshCollider BuildGround()
         {
@@ -149,8 +145,6 @@ namespace MissionMoon.Player
                     .transform.rotation = Quaternion.Euler(0f, -a * Mathf.Rad2Deg + 90f, 0f);
             }
         }
-
-        // ---------------------------------------------------------------- the lander
 
         sealed class Lander
         {
@@ -267,10 +261,9 @@ namespace MissionMoon.Player
             return part;
         }
 
-        static ShipCrashStates BuildCrashStates(Transform ship, Transform visual, Lander l)
+        static ShipCrashStates BuildCrashStates(Transform ship, Lander l)
         {
             var crash = ship.gameObject.AddComponent<ShipCrashStates>();
-            crash.deployment = 1f; crash.damage = 0f;
             crash.parts = l.parts.ToArray();
             crash.debris = l.debris;
             crash.debrisAttachedPosition = l.debris.localPosition; crash.debrisAttachedRotation = l.debris.localRotation;
@@ -292,8 +285,6 @@ namespace MissionMoon.Player
             };
             return clip;
         }
-
-        // ---------------------------------------------------------------- camera, player, director UI
 
         static Camera BuildCamera()
         {
@@ -357,8 +348,7 @@ namespace MissionMoon.Player
 
             var look = go.AddComponent<AstronautPlayerVisual>();
             look.animator = animator; look.eye = eye; look.view = view; look.body = suit; look.landingDuration = 0.25f;
-            var oxygen = go.AddComponent<OxygenReserve>();
-            oxygen.capacity = 100f;
+            go.AddComponent<OxygenReserve>();
             var inventory = go.AddComponent<RightHandInventory>();
             Art.Set(inventory, "startingPickaxe", GameAssets.Pickaxe);
             go.AddComponent<SupplyPlacement>();
@@ -396,8 +386,6 @@ namespace MissionMoon.Player
             ui.hint = Label("Hint", canvas.transform, new Vector2(0.5f, 0f), new Vector2(0f, 45f), new Vector2(1400f, 36f), 20, TextAlignmentOptions.Center);
             return ui;
         }
-
-        // ---------------------------------------------------------------- mission 1: the air filter
 
         static AirFilterMission BuildAirFilter(Transform visual)
         {
@@ -440,15 +428,12 @@ namespace MissionMoon.Player
             light.type = LightType.Point; light.color = new Color(.14f, 1f, .38f); light.range = 1.5f; light.intensity = .5f;
             zone.SetActive(false);
             mission.installZone = zone;
-            mission.interactionRange = 1.8f;
             return mission;
         }
 
-        // ---------------------------------------------------------------- missions 3-4: the solar panel
-
         sealed class SolarParts { public GameObject loose, installed, ghost, cable; public Transform socket; }
 
-        static SolarParts BuildSolarPanel(Transform visual, Lander l)
+        static SolarParts BuildSolarPanel()
         {
             var p = new SolarParts();
             var root = new GameObject("Solar panel mission").transform;
@@ -458,7 +443,7 @@ namespace MissionMoon.Player
             p.loose.transform.SetPositionAndRotation(LoosePanelSite + new Vector3(0f, 0.12f, 0f), Quaternion.Euler(6f, 30f, 4f));
             Art.Box("Loose panel cells", p.loose.transform, Vector3.zero, new Vector3(1.6f, 0.05f, 1f)).GetComponent<MeshRenderer>().sharedMaterial = Art.Material("MM_Solar_Cell");
             Art.Box("Loose panel frame", p.loose.transform, new Vector3(0f, -0.05f, 0f), new Vector3(1.7f, 0.06f, 1.1f), false);
-            // Where it goes: a platform by the lander (the HUD bearing while carrying it).
+            // The mission's panel socket by the lander; the panel itself mounts on any placed platform.
             p.socket = Art.Node("Solar panel site", root, PanelSocketSite).transform;
             p.ghost = Art.Box("Solar panel ghost", p.socket, new Vector3(0f, 0.9f, 0f), new Vector3(1.6f, 0.05f, 1f), false);
             p.ghost.GetComponent<MeshRenderer>().sharedMaterial = Art.Material("MM_Install_Ghost");
@@ -470,7 +455,6 @@ namespace MissionMoon.Player
             p.installed.transform.SetParent(root, false);
             p.installed.transform.position = PanelSocketSite;
             var device = p.installed.AddComponent<PowerDevice>();
-            device.kind = PowerDeviceKind.Solar; device.solarRate = 5f; device.switchedOn = true;
             var array = Art.Node("Panel array", p.installed.transform, new Vector3(0f, 0.6f, 0f)).transform;
             var cell = new GameObject("Solar cell", typeof(MeshFilter), typeof(MeshRenderer), typeof(BoxCollider));
             cell.transform.SetParent(array, false);
@@ -486,8 +470,6 @@ namespace MissionMoon.Player
             p.installed.SetActive(false);
             return p;
         }
-
-        // ---------------------------------------------------------------- mission 2: the rover
 
         static LunarCargoRover BuildRover(MeshCollider ground)
         {
@@ -538,8 +520,6 @@ namespace MissionMoon.Player
             return rover;
         }
 
-        // ---------------------------------------------------------------- ore
-
         static void BuildOreField()
         {
             var root = new GameObject("Iron ore field").transform;
@@ -560,8 +540,6 @@ namespace MissionMoon.Player
                 rock.ironDropModel = GameAssets.OreDrop;
             }
         }
-
-        // ---------------------------------------------------------------- missions 8-9: the methane cave
 
         // Cave space (origin at CaveSite, the lake 32 m straight below): a trench ramp down from the west to a tunnel at
         // -10 m, the rubble, a 10 m chasm over the fall trigger, then ramps down a chamber (within 22 m of the
@@ -603,7 +581,7 @@ namespace MissionMoon.Player
                 material.SetColor("_BaseColor", new Color(.45f, .42f, .4f));
                 go.GetComponent<MeshRenderer>().sharedMaterial = material;
                 var piece = go.AddComponent<CaveRubbleRock>();
-                piece.cutsRequired = 4; piece.barrier = barrier;
+                piece.barrier = barrier;
                 rocks.Add(piece);
             }
             barrier.rocks = rocks.ToArray();
@@ -639,7 +617,6 @@ namespace MissionMoon.Player
                 pockets.Add(pocket.transform);
             }
             var mine = root.AddComponent<MethaneMine>();
-            mine.depth = 32f; mine.lakeRadius = 4.5f; mine.safeRadius = 22f;
             mine.director = director;
             mine.sourceTerrainMesh = ground.sharedMesh;
             mine.rubble = barrier;
@@ -660,8 +637,6 @@ namespace MissionMoon.Player
             go.GetComponent<MeshRenderer>().sharedMaterial = material;
         }
 
-        // ---------------------------------------------------------------- day and night, soil, pause menu
-
         static void BuildDayNight()
         {
             var root = new GameObject("Lunar day and night");
@@ -676,10 +651,9 @@ namespace MissionMoon.Player
             earth.GetComponent<MeshRenderer>().sharedMaterial = Art.Material("MM_Earth");
             var cycle = root.AddComponent<LunarDayNight>();
             cycle.sun = sun; cycle.earth = earth.transform; cycle.observer = observer;
-            cycle.cycleSeconds = 720f; cycle.phase = 0.15f;
         }
 
-        static void BuildLandingSoil(MoonCrashDirector director, Transform ship, Transform visual)
+        static void BuildLandingSoil(MoonCrashDirector director, Transform visual)
         {
             var soil = new GameObject("Landing gear soil");
             var piles = Art.Node("Touchdown soil piles", visual, Vector3.zero);
@@ -740,8 +714,6 @@ namespace MissionMoon.Player
             text.text = label;
             return button;
         }
-
-        // ---------------------------------------------------------------- small helpers
 
         static TextMeshPro WorldText(string name, Transform parent, Vector3 at, string text)
         {

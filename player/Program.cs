@@ -157,8 +157,7 @@ namespace MissionMoon.Player
         static bool Seen(GameObject go, Camera camera)
         {
             Canvas canvas = go.GetComponentInParent<Canvas>();
-            bool inWorld = canvas == null ? !(go.transform is RectTransform) || go.GetComponent<TextMeshPro>() : canvas.renderMode == RenderMode.WorldSpace;
-            if (go.GetComponent<TextMeshPro>()) inWorld = true;
+            bool inWorld = go.GetComponent<TextMeshPro>() || (canvas == null ? !(go.transform is RectTransform) : canvas.renderMode == RenderMode.WorldSpace);
             if (!inWorld) return true;
             if (!camera) return false;
             Vector3 offset = go.transform.position - camera.transform.position;
