@@ -7,23 +7,19 @@ using static MissionMoon.SupplyItemId;
 namespace MissionMoon.Tests
 {
     // J12 placing and moving structures, J13 the solar panel, J14 wiring, and the rules of CanConnect.
-    public sealed class BuildTests : FieldPlay
+    public sealed class BuildTests : Play
     {
         const SupplyItemId Station = SupplyItemId.ChargingStation;
         static PlacedSupply Placed(SupplyItemId kind) => All<PlacedSupply>().Single(p => p.kind == kind);
-        static SupplyPlacement Placement => Director.player.GetComponent<SupplyPlacement>();
-        static ShipPowerMission Ship => Director.GetComponent<ShipPowerMission>();
-        static LunarPowerNetwork Network => Director.GetComponent<LunarPowerNetwork>();
         static Transform Cell => Ship.installedPanel.GetComponentsInChildren<MeshFilter>().First(f => f.name == "Solar cell").transform;
-        static PowerPort Port(Component on, PowerPortDirection way, int n = 0) => on.GetComponentsInChildren<PowerPort>().Where(p => p.direction == way).ElementAt(n);
 
         [Test]
         public void KitsArePlacedRotatedAndMovedWithWhatStandsOnThem()
         {
-            MissionCheckpoint.Save save = Save(0);
+            MissionCheckpoint.Save save = Checkpoint(3);
             save.items = new[] { Item(Platform, 0), Item(Furnace, 1), Item(Station, 2) };
             Continue(save);
-            LeaveCabin();
+            WalkOut(9.4f);
             Assert.That(Do("press 1", "wait 0.3"), Does.Contain("E — УСТАНОВИТЬ"));
             Do("press e");
             Assert.That(LookAt(0f, 0f, 12.4f), Does.Contain("E — ПОСТАВИТЬ · T — ПОВЕРНУТЬ · ESC / ПКМ — ОТМЕНА"));
@@ -63,11 +59,11 @@ namespace MissionMoon.Tests
         [Test]
         public void ThePanelIsTakenMountedOnAPlatformAndLiftedAgain()
         {
-            MissionCheckpoint.Save save = Save(0);
+            MissionCheckpoint.Save save = Checkpoint(3);
             save.loosePanel = Pose(1.5f, 0.12f, 10.5f, 30f);
-            save.structures = new[] { Put(Platform, 0f, 13f) };
+            save.structures = new[] { Put(Platform, 0f, 0.02f, 13f) };
             Continue(save);
-            LeaveCabin();
+            WalkOut(9.4f);
             Assert.That(Do("wait 0.2"), Does.Contain("E — ЗАБРАТЬ СОЛНЕЧНУЮ ПАНЕЛЬ"));
             Do("press e", "wait 1.2");
             Assert.That(Ship.Carrying, Is.True);
@@ -93,7 +89,7 @@ namespace MissionMoon.Tests
         [Test]
         public void TheCellGeneratesOnlyWhileItSeesTheSun()
         {
-            MissionCheckpoint.Save save = Save(0, mounted: true);
+            MissionCheckpoint.Save save = Checkpoint(5);
             save.daylightPhase = 0.8f;
             Continue(save);
             PowerDevice solar = Ship.installedPanel.GetComponent<PowerDevice>();
@@ -116,16 +112,16 @@ namespace MissionMoon.Tests
         [Test]
         public void CablesRunFromPortToPortWithinEightMetresAndPowerTheFurnace()
         {
-            MissionCheckpoint.Save save = Save(0, carried: true);
+            MissionCheckpoint.Save save = Checkpoint(4);
             save.structures = new[]
             {
-                Put(Platform, 0f, 13f), Put(Platform, 2.6f, 13f), Put(Platform, -3f, 13f), Put(Platform, 10f, 11f),
-                Put(Furnace, 2.6f, 13f, 90f, 0.29f), Put(Station, -3f, 13f, 90f, 0.29f), Put(Furnace, 10f, 11f, 90f, 0.29f),
+                Put(Platform, 0f, 0.02f, 13f), Put(Platform, 2.6f, 0.02f, 13f), Put(Platform, -3f, 0.02f, 13f), Put(Platform, 10f, 0.02f, 11f),
+                Put(Furnace, 2.6f, 0.29f, 13f, 90f), Put(Station, -3f, 0.29f, 13f, 90f), Put(Furnace, 10f, 0.29f, 11f, 90f),
             };
             Continue(save);
             PowerPort[] furnaces = All<PlacedSupply>().Where(p => p.kind == Furnace).OrderBy(p => p.transform.position.x).Select(p => Port(p, Input)).ToArray();
             PowerPort near = furnaces[0], far = furnaces[1], station = Port(Placed(Station), Input);
-            LeaveCabin();
+            WalkOut(9.4f);
             WalkTo(-1.5f, 10.8f);
             LookAt(0f, 0.27f, 12.2f);
             Do("press e", "wait 1.2");
@@ -175,8 +171,9 @@ namespace MissionMoon.Tests
         [Test]
         public void CanConnectRefusesEachWrongPairing()
         {
-            MissionCheckpoint.Save save = Save(0, mounted: true);
-            save.structures = new[] { Put(Station, 12f, 6f), Put(Station, 14f, 6f), Put(Furnace, 12f, 9f), Put(Furnace, 14f, 9f) };
+            MissionCheckpoint.Save save = Checkpoint(5);
+            save.panel = Pose(7f, 0f, 6f);
+            save.structures = new[] { Put(Station, 12f, 0.02f, 6f), Put(Station, 14f, 0.02f, 6f), Put(Furnace, 12f, 0.02f, 9f), Put(Furnace, 14f, 0.02f, 9f) };
             Continue(save);
             PlacedSupply[] at = All<PlacedSupply>().OrderBy(p => p.transform.position.z).ThenBy(p => p.transform.position.x).ToArray();
             PowerPort In(int i) => Port(at[i], Input);

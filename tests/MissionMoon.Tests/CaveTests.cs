@@ -5,16 +5,15 @@ using UnityEngine;
 namespace MissionMoon.Tests
 {
     // J17 the cave and the methane lake, then the rules it rests on.
-    public sealed class CaveTests : LateMissionTests
+    public sealed class CaveTests : Play
     {
         static MethaneMine Mine => Object.FindAnyObjectByType<MethaneMine>();
-        static OxygenReserve Suit => Director.player.GetComponent<OxygenReserve>();
 
         [Test]
         public void DrillTheRubbleJetAcrossTheChasmAndFillTheTankAtTheLake()
         {
             var save = Checkpoint(8);
-            save.items = new[] { Held(SupplyItemId.Drill, 0, 1f), Held(SupplyItemId.OxygenTank, 1, 0.5f), Held(SupplyItemId.MethaneTank, 2) };
+            save.items = new[] { Item(SupplyItemId.Drill, 0, 1f), Item(SupplyItemId.OxygenTank, 1, 0.5f), Item(SupplyItemId.MethaneTank, 2) };
             save.items[0].drillBattery = true;
             Continue(save);
             // East, 47 m south, then east down the trench ramp to the rubble.
@@ -25,12 +24,12 @@ namespace MissionMoon.Tests
             Assert.That(Object.FindObjectsByType<CaveRubbleRock>(FindObjectsInactive.Include, FindObjectsSortMode.None).Count(r => r.Broken), Is.EqualTo(1));
             Assert.That(Hand.SlotItem(0).charge, Is.EqualTo(1f - 4 * 0.015f).Within(1e-4), "four cuts");
             // Through the gap, O2 tank in hand: the pocket before the chasm tops up the suit and the tank.
-            float suit = Suit.Amount;
+            float suit = Air.Amount;
             Do("hold a", "wait 0.25", "release a", "press 2", "hold w", "wait 7", "release w");
-            Assert.That(Hand.SlotItem(1).charge > 0.8f && Suit.Amount > suit, Is.True);
+            Assert.That(Hand.SlotItem(1).charge > 0.8f && Air.Amount > suit, Is.True);
             // Facing back west at the brink: backing off, a charged jump, and the palm jets (Shift) push east over the gap.
             Do("look 1895 0", "hold s space", "wait 1.2", "release space", "hold shift", "wait 4", "release shift s", "wait 1");
-            Vector3 ledge = Director.player.transform.position;
+            Vector3 ledge = Body.position;
             Assert.That(ledge.x > 74f && ledge.y > -10.5f && !Director.PlayerFailed, Is.True, "landed on the far ledge at " + ledge);
             // North up to the gallery, west along it, south down the chamber ramp, then to the lake.
             Do("look 947 0", "hold w", "wait 10", "release w", "look -947 0", "hold w", "wait 10", "release w");
@@ -44,7 +43,7 @@ namespace MissionMoon.Tests
         public void TheOxygenTankFillsInTheCabinAndFeedsTheSuitOutsideAndTheMedkitHealsLegs()
         {
             var save = Checkpoint(8);
-            save.items = new[] { Held(SupplyItemId.OxygenTank, 0), Held(SupplyItemId.Medkit, 1) };
+            save.items = new[] { Item(SupplyItemId.OxygenTank, 0), Item(SupplyItemId.Medkit, 1) };
             Continue(save);
             Assert.That(Do("press 1", "press e", "wait 0.2"), Does.Contain("БАЛЛОН O2 ЗАПОЛНЕН"));
             CarryableItem tank = Hand.SlotItem(0);
@@ -53,12 +52,12 @@ namespace MissionMoon.Tests
 
             Do(OutOfTheHatch);
             Do("wait 3", "release w");
-            float lacking = Suit.capacity - Suit.Amount;
+            float lacking = Air.capacity - Air.Amount;
             Assert.That(Do("press 1", "press e", "wait 0.2"), Does.Contain("КИСЛОРОД ПОПОЛНЕН"));
-            Assert.That(tank.charge, Is.EqualTo(1f - lacking / Suit.capacity).Within(0.01f));
+            Assert.That(tank.charge, Is.EqualTo(1f - lacking / Air.capacity).Within(0.01f));
 
             // A gust throws the astronaut up; the landing hurts the legs.
-            Director.player.GetComponent<FirstPersonPlayer>().ApplyStormGust(new Vector3(0f, 2f, 0f));
+            Player.ApplyStormGust(new Vector3(0f, 2f, 0f));
             Assert.That(Do("press 2", "wait 3"), Does.Contain("E — ВЫЛЕЧИТЬ НОГИ"));
             Assert.That(Do("press e", "wait 0.2"), Does.Contain("НОГИ ВЫЛЕЧЕНЫ · СКОРОСТЬ ВОССТАНОВЛЕНА"));
             Assert.That(Hand.SlotItem(1), Is.Null);
@@ -68,7 +67,7 @@ namespace MissionMoon.Tests
         public void LakeAndSafeDepthBoundsPocketsRespawnAndTheChasmIsFatal()
         {
             var save = Checkpoint(8);
-            save.items = new[] { Held(SupplyItemId.OxygenTank, 0) };
+            save.items = new[] { Item(SupplyItemId.OxygenTank, 0) };
             Continue(save);
             MethaneMine mine = Mine;
             Vector3 lake = mine.transform.position + Vector3.up * (mine.LakeY - mine.transform.position.y);
@@ -79,19 +78,18 @@ namespace MissionMoon.Tests
 
             // Empty suit and tank in a pocket: they take 20 and 25 a second until its 160 are gone.
             Transform pocket = mine.oxygenPockets[1];
-            FirstPersonPlayer body = Director.player.GetComponent<FirstPersonPlayer>();
-            body.Teleport(pocket.position + Vector3.down * 1.2f);
-            Suit.VentForDeparture(0f);
+            Player.Teleport(pocket.position + Vector3.down * 1.2f);
+            Air.VentForDeparture(0f);
             Do("press 1", "wait 4");
             Assert.That(pocket.gameObject.activeSelf, Is.False, "the spent pocket vanishes");
-            Assert.That((Hand.SlotItem(0).charge + Suit.Amount / Suit.capacity) * Suit.capacity, Is.EqualTo(160f).Within(5f));
+            Assert.That((Hand.SlotItem(0).charge + Air.Amount / Air.capacity) * Air.capacity, Is.EqualTo(160f).Within(5f));
             Do("wait 10");
             Assert.That(pocket.gameObject.activeSelf, Is.False);
             Do("wait 2.2");
             Assert.That(pocket.gameObject.activeSelf, Is.True, "and comes back after twelve seconds");
 
             // Off the tunnel's end into the chasm.
-            body.Teleport(mine.transform.position + new Vector3(-1f, -9.5f, 0f));
+            Player.Teleport(mine.transform.position + new Vector3(-1f, -9.5f, 0f));
             Do("wait 4");
             Assert.That(Director.PlayerFailed, Is.True);
             Assert.That(host.Screen(), Does.Contain("Вы погибли").And.Contain("Падение в пропасть").And.Contain("[Главное меню]"));

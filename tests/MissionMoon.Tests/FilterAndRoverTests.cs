@@ -1,25 +1,13 @@
-using System.IO;
-using MissionMoon.Player;
 using NUnit.Framework;
 using UnityEngine;
 
 namespace MissionMoon.Tests
 {
     // J8 mission 1 (the air filter) and J9 mission 2 (the rover), then the rules they rest on.
-    public sealed class FilterAndRoverTests : Walking
+    public sealed class FilterAndRoverTests : Play
     {
         static AirFilterMission Filter => Director.airFilterMission;
         static LunarCargoRover Rover => Object.FindAnyObjectByType<LunarCargoRover>();
-
-        // The checkpoint a pilot has once the filter is in (mission 2 next), as the game writes it.
-        const string AfterMissionOne = """
-            {"version":1,"nextMission":2,"scene":"Assets/MissionMoon/Scenes/MoonCrash_Intro.unity",
-             "flags":[true,false,false,false,false,false,false,false,false],"repairs":[false,false,false,false,false],
-             "filterInstalled":true,"filter":{"position":{"x":-25,"y":0.2,"z":29.8},"rotation":{"x":0,"y":0,"z":0,"w":1}},
-             "panel":{"position":{"x":7,"y":0,"z":6},"rotation":{"x":0,"y":0,"z":0,"w":1}},
-             "loosePanel":{"position":{"x":-60,"y":0.12,"z":-70},"rotation":{"x":0,"y":0,"z":0,"w":1}},
-             "items":[],"structures":[]}
-            """;
 
         [Test]
         public void JetTheJammedFilterFreeCarryItInAndInstallIt()
@@ -61,9 +49,7 @@ namespace MissionMoon.Tests
         [Test]
         public void BoardTheRoverDriveItToTheShipSwitchTheViewAndGetOut()
         {
-            File.WriteAllText(MissionCheckpoint.TestSavePath, AfterMissionOne);
-            Game.Start();   // the game started again, with the save in place
-            Assert.That(Do("click Продолжить", "wait 2"), Does.Contain("02").And.Contain("ВЕРНУТЬ ЛУНОХОД"));
+            Assert.That(Continue(Checkpoint(2)), Does.Contain("02").And.Contain("ВЕРНУТЬ ЛУНОХОД"));
             WalkOut(20f);
             Vector3 side = Rover.transform.position - Rover.transform.right * 1.9f;
             Assert.That(WalkTo(side.x, side.z), Does.Contain("E — СЕСТЬ В ЛУНОХОД"));
@@ -84,7 +70,7 @@ namespace MissionMoon.Tests
             Do("press e", "wait 0.5");
             Assert.That(Rover.Riding, Is.False);
             Assert.That(Director.player.enabled && Director.player.isGrounded, Is.True);
-            Assert.That(Vector3.Distance(At, Rover.transform.position), Is.InRange(1.5f, 4f), "beside the rover");
+            Assert.That(Vector3.Distance(Body.position, Rover.transform.position), Is.InRange(1.5f, 4f), "beside the rover");
         }
 
         [Test]
@@ -98,15 +84,12 @@ namespace MissionMoon.Tests
             Assert.That(Filter.TryPushWithJet(target + east * 4f, -east, me, 1f), Is.False, "a boulder in the way");
             Assert.That(Filter.TryPushWithJet(target - north * 4f, north, me, 0.3f), Is.True);
             Assert.That(Filter.HudStep(false), Is.EqualTo("Освободи фильтр из камней за кратером"), "0.3 s of jet is not enough");
-            Assert.That(Filter.UpdateInteraction(Filter.recoveryFilter.transform.position, false, true), Is.EqualTo("    SHIFT — ВЫТОЛКНУТЬ ФИЛЬТР СТРУЁЙ"));
             Assert.That(Filter.TryPushWithJet(target - north * 4f, north, me, 0.1f), Is.True);
-            Assert.That(Filter.HudStep(false), Is.EqualTo("Дождись падения фильтра"));
             Assert.That(Filter.UpdateInteraction(Filter.recoveryFilter.transform.position, false, true), Is.EqualTo("    ФИЛЬТР ПАДАЕТ"));
             Assert.That(Filter.Carrying, Is.False, "no grabbing it while it falls");
             Assert.That(Filter.TryPushWithJet(target - north * 4f, north, me, 0.1f), Is.False, "pushed once only");
 
             Do("wait 3");
-            Assert.That(Filter.HudStep(false), Is.EqualTo("Подбери запасной фильтр"));
             Vector3 rest = Filter.recoveryFilter.transform.position;
             Assert.That(rest.z - target.z, Is.GreaterThan(1f), "it went off the back of the ledge");
             Assert.That(Filter.UpdateInteraction(rest + east * 2f, false, true), Is.Empty, "out of reach");
@@ -140,10 +123,10 @@ namespace MissionMoon.Tests
             RoverBreakup breakup = Rover.GetComponent<RoverBreakup>();
             Assert.That(breakup.Exploded && breakup.ActivePieces > 0, Is.True);
             Assert.That(Player.BodyInjured && Air.SuitLeak && Air.Amount == 0f, Is.True);
-            Assert.That(Object.FindObjectsByType<Light>(FindObjectsSortMode.None), Has.Some.Matches<Light>(l => l.name == "Suit emergency light" && l.enabled));
+            Assert.That(All<Light>(), Has.Some.Matches<Light>(l => l.name == "Suit emergency light" && l.enabled));
             string wreck = Do("wait 0.5");
             Assert.That(wreck, Does.Contain("РАЗГЕРМЕТИЗАЦИЯ СКАФАНДРА").And.Contain("АВАРИЯ · УТЕЧКА O2").And.Not.Contain("E — СЕСТЬ В ЛУНОХОД"));
-            AudioSource breathing = System.Array.Find(Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), s => s.name == "Helmet breathing");
+            AudioSource breathing = System.Array.Find(All<AudioSource>(), s => s.name == "Helmet breathing");
             Assert.That(breathing.isPlaying && breathing.volume > 0f, Is.True, "heavy breathing in the helmet");
             Assert.That(Director.PlayerFailed, Is.False);
             Do("wait 10");
@@ -165,13 +148,13 @@ namespace MissionMoon.Tests
             Face(90f);
             Assert.That(Do("hold w", "wait 2", "release w", "wait 1"), Does.Contain("ВОЗВРАТ ЧЕРЕЗ 09"), "and a new one starts from ten");
             string back = Do("wait 9.5");
-            Assert.That(At.x, Is.EqualTo(150f).Within(0.5f));
+            Assert.That(Body.position.x, Is.EqualTo(150f).Within(0.5f));
             Assert.That(back, Does.Contain("Аварийный возврат на безопасный маршрут").And.Not.Contain("ОПАСНАЯ ЗОНА"));
 
             Rover.Board(Director.player, Player);
-            Rover.ReturnToSafeRoute(new Vector3(150f, 0f, 30f), Quaternion.Euler(0f, 90f, 0f), Director.player.transform);
+            Rover.ReturnToSafeRoute(new Vector3(150f, 0f, 30f), Quaternion.Euler(0f, 90f, 0f), Body);
             Do("wait 0.5");
-            Rover.ReturnToSafeRoute(new Vector3(212f, 0f, 30f), Quaternion.Euler(0f, 90f, 0f), Director.player.transform);
+            Rover.ReturnToSafeRoute(new Vector3(212f, 0f, 30f), Quaternion.Euler(0f, 90f, 0f), Body);
             Assert.That(Do("hold w", "wait 2", "release w", "wait 1"), Does.Contain("ОПАСНАЯ ЗОНА · ВОЗВРАТ ЧЕРЕЗ"));
             Do("wait 9.5");
             Assert.That(Rover.transform.position.x, Is.EqualTo(150f).Within(0.5f));

@@ -1,4 +1,3 @@
-using MissionMoon.Player;
 using NUnit.Framework;
 
 namespace MissionMoon.Tests
@@ -9,13 +8,13 @@ namespace MissionMoon.Tests
         [Test]
         public void TheHudFollowsTheMissionFromStageToStage()
         {
-            MissionCheckpoint.Save save = Saves.Reached(3);
-            save.loosePanel = Saves.At(0f, .12f, 9f);
-            save.rover = Saves.At(30f, 0f, 12f);
-            Saves.Write(save);
-            Game.Start();
+            MissionCheckpoint.Save save = Checkpoint(3);
+            save.loosePanel = Pose(0f, .12f, 9f);
+            save.rover = Pose(30f, 0f, 12f);
+            save.items = new[] { Pickaxe };
 
-            string three = Do("click Продолжить", "wait 4");
+            Continue(save);
+            string three = Do("wait 3");
             Assert.That(three, Does.Contain("03").And.Contain("НАЙТИ СОЛНЕЧНУЮ ПАНЕЛЬ").And.Contain("Доберись до панели и забери её"));
             Assert.That(three, Does.Contain("КИСЛОРОД").And.Contain("100%").And.Contain("Кирка"));
             Assert.That(three, Does.Contain("180°").And.Match("[‹›]"), "the panel's marker at the edge: it lies behind");

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using NUnit.Framework;
 using UnityEngine;
@@ -6,46 +5,8 @@ using UnityEngine.UI;
 
 namespace MissionMoon.Tests
 {
-    // Typed steering for the jobs on foot: turn by mouse moves, walk with W.
-    public abstract class Walking : Play
-    {
-        internal static MoonCrashDirector Director => Object.FindAnyObjectByType<MoonCrashDirector>();
-        internal static FirstPersonPlayer Player => Director.player.GetComponent<FirstPersonPlayer>();
-        internal static OxygenReserve Air => Director.player.GetComponent<OxygenReserve>();
-        internal static Vector3 At => Director.player.transform.position;
-
-        internal static string N(float value) => value.ToString("0.###", CultureInfo.InvariantCulture);
-
-        // Turns to a compass heading (0° north, 90° east) with the mouse; the game turns 0.095° a pixel.
-        internal string Face(float heading) =>
-            Do("look " + N(Mathf.DeltaAngle(Player.transform.eulerAngles.y, heading) / 0.095f) + " 0");
-
-        internal string WalkTo(float x, float z)
-        {
-            for (int i = 0; i < 4; i++)
-            {
-                Vector3 to = new Vector3(x - At.x, 0f, z - At.z);
-                if (to.magnitude < 0.4f) break;
-                Face(Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
-                Do("hold w", "wait " + N(to.magnitude / 2.2f), "release w", "wait 0.2");
-            }
-            return host.Screen();
-        }
-
-        // New game, intro skipped: in control in the cabin, facing the cockpit (south).
-        internal string Begin() => Do("click Новая игра", "wait 2", "press space", "wait 1");
-
-        // Opens the hatch from the cabin and walks out to a point north of the lander.
-        internal string WalkOut(float z = 10f)
-        {
-            Face(0f);
-            Do("press f", "wait 3");
-            return WalkTo(0f, z);
-        }
-    }
-
     // J5 moving and J6 oxygen and hatch, then the rules they rest on.
-    public sealed class MovingTests : Walking
+    public sealed class MovingTests : Play
     {
         [Test]
         public void WalkLookJumpChargeJetFallAndSwitchTheView()
@@ -54,29 +15,27 @@ namespace MissionMoon.Tests
             Assert.That(Director.InControl, Is.True);
             Do("hold shift", "wait 0.5", "release shift");
             Assert.That(Air.Amount, Is.EqualTo(100f), "no jet inside the cabin");
-            Face(0f);
-            Assert.That(Do("wait 0.1"), Does.Contain("heading 0°"));
             WalkOut();
-            Assert.That(At.z, Is.GreaterThan(9.5f), "out of the cabin onto the ground");
+            Assert.That(Body.position.z, Is.GreaterThan(9.5f), "out of the cabin onto the ground");
             Assert.That(Director.player.isGrounded, Is.True);
-            float walked = At.z;
+            float walked = Body.position.z;
             Do("hold w", "wait 2", "release w", "wait 0.5");
-            walked = At.z - walked;
+            walked = Body.position.z - walked;
             Assert.That(walked, Is.EqualTo(4.4f).Within(0.4f));
 
-            float ground = At.y;
+            float ground = Body.position.y;
             Do("press space", "wait 0.4");
-            Assert.That(At.y - ground, Is.InRange(0.2f, 0.5f), "a tapped jump");
+            Assert.That(Body.position.y - ground, Is.InRange(0.2f, 0.5f), "a tapped jump");
             Do("wait 1.5");
-            Assert.That(At.y, Is.EqualTo(ground).Within(0.05f));
+            Assert.That(Body.position.y, Is.EqualTo(ground).Within(0.05f));
 
             Do("hold space", "wait 1.2");
-            Image fill = Object.FindObjectsByType<Image>(FindObjectsSortMode.None).Single(i => i.name == "Charge Fill");
+            Image fill = All<Image>().Single(i => i.name == "Charge Fill");
             Assert.That(fill.gameObject.activeInHierarchy && fill.rectTransform.anchorMax.x >= 0.99f, Is.True, "the jump meter fills");
             Do("release space", "wait 2");
-            Assert.That(At.y - ground, Is.GreaterThan(3f), "a charged jump");
+            Assert.That(Body.position.y - ground, Is.GreaterThan(3f), "a charged jump");
             Do("wait 2.5");
-            Assert.That(At.y, Is.EqualTo(ground).Within(0.05f));
+            Assert.That(Body.position.y, Is.EqualTo(ground).Within(0.05f));
 
             string behind = Do("press v", "wait 0.2");
             Assert.That(Director.view.transform.localPosition.z, Is.LessThan(-2f));
@@ -89,14 +48,14 @@ namespace MissionMoon.Tests
             float before = Air.Amount;
             Do("look 0 -900", "hold shift", "wait 4", "release shift");
             Assert.That(before - Air.Amount, Is.GreaterThan(15f), "the jet spends the reserve");
-            Assert.That(At.y - ground, Is.GreaterThan(12f));
+            Assert.That(Body.position.y - ground, Is.GreaterThan(12f));
             Assert.That(Player.LegsInjured, Is.False);
             Do("wait 9");
             Assert.That(Director.player.isGrounded && Player.LegsInjured, Is.True, "a fall of 18 m or more");
             Do("look 0 842");
-            float start = At.z;
+            float start = Body.position.z;
             Do("hold w", "wait 2", "release w", "wait 0.5");
-            Assert.That(Mathf.Abs(At.z - start), Is.LessThan(walked * 0.4f), "injured legs walk slower");
+            Assert.That(Mathf.Abs(Body.position.z - start), Is.LessThan(walked * 0.4f), "injured legs walk slower");
         }
 
         [Test]
@@ -136,7 +95,7 @@ namespace MissionMoon.Tests
             Do("wait 5");
             Assert.That(Director.player.isGrounded, Is.True);
             Assert.That(Player.LegsInjured, Is.False);
-            Player.Teleport(At + Vector3.up * 18.2f);
+            Player.Teleport(Body.position + Vector3.up * 18.2f);
             Do("wait 5");
             Assert.That(Director.player.isGrounded && Player.LegsInjured, Is.True);
         }

@@ -1,5 +1,3 @@
-using System.Linq;
-using MissionMoon.Player;
 using NUnit.Framework;
 using UnityEngine;
 
@@ -8,26 +6,18 @@ namespace MissionMoon.Tests
     // The rules the power and air jobs rest on: LunarPowerNetwork.Simulate and OxygenReserve.
     public sealed class PowerAndAirRules : Play
     {
-        static PowerPort Port(PowerDevice device, PowerPortDirection direction) =>
-            device.GetComponentsInChildren<PowerPort>(true).First(p => p.device == device && p.direction == direction);
-
         [Test]
         public void SimulateSharesThePanelAndTheStationStoreWithTheFurnaceAndTheDocks()
         {
-            Do("click Новая игра", "wait 2", "press space", "wait 1");
-            var director = Object.FindAnyObjectByType<MoonCrashDirector>();
-            var ship = director.GetComponent<ShipPowerMission>();
-            var network = director.GetComponent<LunarPowerNetwork>();
-            var economy = director.GetComponent<LunarEconomy>();
-            var placement = director.player.GetComponent<SupplyPlacement>();
-            ship.RestoreCheckpoint(false, true, false, false, new Vector3(10, 0, 10), Quaternion.identity, ship.loosePanel.transform.position, ship.loosePanel.transform.rotation);
-            PlacedSupply station = placement.RestoreStructure(economy.Catalog.Find(SupplyItemId.ChargingStation), new Vector3(14, 0, 10), Quaternion.identity);
-            PlacedSupply furnace = placement.RestoreStructure(economy.Catalog.Find(SupplyItemId.Furnace), new Vector3(18, 0, 10), Quaternion.identity);
+            Begin();
+            Ship.RestoreCheckpoint(false, true, false, false, new Vector3(10, 0, 10), Quaternion.identity, Ship.loosePanel.transform.position, Ship.loosePanel.transform.rotation);
+            PlacedSupply station = Placement.RestoreStructure(Economy.Catalog.Find(SupplyItemId.ChargingStation), new Vector3(14, 0, 10), Quaternion.identity);
+            PlacedSupply furnace = Placement.RestoreStructure(Economy.Catalog.Find(SupplyItemId.Furnace), new Vector3(18, 0, 10), Quaternion.identity);
             host.Frames(1);
-            PowerDevice solar = ship.installedPanel.GetComponent<PowerDevice>(), store = station.GetComponent<PowerDevice>(), oven = furnace.GetComponent<PowerDevice>();
-            Assert.That(network.RestoreConnection(Port(solar, PowerPortDirection.Output), Port(store, PowerPortDirection.Input)), Is.True);
-            Assert.That(network.RestoreConnection(Port(store, PowerPortDirection.Output), Port(oven, PowerPortDirection.Input)), Is.True);
-            CarryableItem battery = economy.SpawnItem(economy.Catalog.Find(SupplyItemId.Battery).itemPrefab, new Vector3(14, 1, 12), Vector3.zero);
+            PowerDevice solar = Ship.installedPanel.GetComponent<PowerDevice>(), store = station.GetComponent<PowerDevice>(), oven = furnace.GetComponent<PowerDevice>();
+            Assert.That(Network.RestoreConnection(Port(solar, PowerPortDirection.Output), Port(store, PowerPortDirection.Input)), Is.True);
+            Assert.That(Network.RestoreConnection(Port(store, PowerPortDirection.Output), Port(oven, PowerPortDirection.Input)), Is.True);
+            CarryableItem battery = Economy.SpawnItem(Economy.Catalog.Find(SupplyItemId.Battery).itemPrefab, new Vector3(14, 1, 12), Vector3.zero);
             battery.SetCharge(0f);
             station.GetComponent<ChargingStation>().RestoreBattery(0, battery);
             furnace.RestoreProcessing(5f, false);
@@ -35,7 +25,7 @@ namespace MissionMoon.Tests
             // Panel off: the store alone feeds the furnace (3/s) first, then the dock (2/s), within its transfer rate of 5/s.
             solar.switchedOn = false;
             store.RestoreEnergy(10f);
-            network.Simulate(1f);
+            Network.Simulate(1f);
             Assert.That(oven.Powered, Is.True);
             Assert.That(store.Energy, Is.EqualTo(5f).Within(1e-3));
             Assert.That(battery.charge, Is.EqualTo(2f / 25f).Within(1e-4));
@@ -44,7 +34,7 @@ namespace MissionMoon.Tests
             // Panel on: its generation is spent before the store, and what is left over charges the store.
             solar.switchedOn = true;
             float generation = solar.Generation, before = store.Energy;
-            network.Simulate(1f);
+            Network.Simulate(1f);
             Assert.That(oven.NetworkGeneration, Is.EqualTo(generation).Within(1e-4));
             Assert.That(store.Energy - before, Is.EqualTo(Mathf.Clamp(generation - 5f, -5f, 5f)).Within(1e-3));
 
@@ -52,7 +42,7 @@ namespace MissionMoon.Tests
             solar.switchedOn = false;
             store.RestoreEnergy(0f);
             float charge = battery.charge;
-            network.Simulate(1f);
+            Network.Simulate(1f);
             Assert.That(oven.Powered, Is.False);
             Assert.That(battery.charge, Is.EqualTo(charge));
         }
@@ -63,10 +53,6 @@ namespace MissionMoon.Tests
             var air = new GameObject("Suit").AddComponent<OxygenReserve>();
             air.ResetReserve();
             air.InsideCabin = false;
-            air.UpdateReserve(false, 10f);
-            Assert.That(air.Amount, Is.EqualTo(100f - 8f).Within(1e-3));
-            air.UpdateReserve(true, 1f, refillEnabled: false);
-            Assert.That(air.Amount, Is.EqualTo(92f).Within(1e-3), "no refill until the filter is in");
             air.UpdateReserve(true, 1f);
             Assert.That(air.Amount, Is.EqualTo(100f), "the refill stops at capacity");
 

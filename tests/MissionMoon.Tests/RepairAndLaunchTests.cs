@@ -5,7 +5,7 @@ using UnityEngine;
 namespace MissionMoon.Tests
 {
     // J18 repair, J19 fuel, check and launch, then the refusals they rest on.
-    public sealed class RepairAndLaunchTests : LateMissionTests
+    public sealed class RepairAndLaunchTests : Play
     {
         // Out of the hatch and turned to the left engine nozzle, hammer in hand.
         static readonly string[] AtTheNozzle = { "wait 2.3", "release w", "press 1", "look 1421 -196", "wait 0.3" };
@@ -16,7 +16,7 @@ namespace MissionMoon.Tests
             // Back at the ship with the full CH4 tank (mission 9 done), a hammer, five ingots.
             var save = Checkpoint(9);
             save.ingots = 5;
-            save.items = new[] { Held(SupplyItemId.Hammer, 0), Held(SupplyItemId.MethaneTank, 1, 1f) };
+            save.items = new[] { Item(SupplyItemId.Hammer, 0), Item(SupplyItemId.MethaneTank, 1, 1f) };
             Assert.That(Continue(save), Does.Contain("10").And.Contain("ПОЧИНИТЬ КОРАБЛЬ"));
             Do(OutOfTheHatch);
             Assert.That(Do(AtTheNozzle), Does.Contain("ЛКМ — ПОЧИНИТЬ ДВИГАТЕЛЬ И КРЫШКА · 1 СЛИТОК"));
@@ -37,7 +37,7 @@ namespace MissionMoon.Tests
         public void FuelCheckAndLaunchThenTheEndingReturnsToTheMenu()
         {
             var save = Checkpoint(11);
-            save.items = new[] { Held(SupplyItemId.MethaneTank, 0, 1f) };
+            save.items = new[] { Item(SupplyItemId.MethaneTank, 0, 1f) };
             Continue(save);
             Assert.That(Do("hold w", "wait 2", "release w", "press 1"), Does.Contain("E — ЗАПРАВИТЬ КОРАБЛЬ МЕТАНОМ"));
             Assert.That(Do("press e", "wait 0.3"), Does.Contain("КОРАБЛЬ ЗАПРАВЛЕН МЕТАНОМ").And.Contain("12"));
@@ -60,7 +60,7 @@ namespace MissionMoon.Tests
         {
             var save = Checkpoint(10);
             save.filterInstalled = false;
-            save.items = new[] { Held(SupplyItemId.Hammer, 0) };
+            save.items = new[] { Item(SupplyItemId.Hammer, 0) };
             Continue(save);
             Do(OutOfTheHatch);
             Do(AtTheNozzle);
@@ -70,8 +70,7 @@ namespace MissionMoon.Tests
             // Back in through the open hatch to the pilot seat, empty-handed.
             Do("look 474 196", "hold w", "wait 5", "release w", "press 3");
             Assert.That(Do("press e", "wait 0.3"), Does.Contain("E — ПРОВЕРИТЬ СИСТЕМЫ"));
-            ShipPowerMission ship = Director.GetComponent<ShipPowerMission>();
-            PowerDevice panel = ship.installedPanel.GetComponent<PowerDevice>();
+            PowerDevice panel = Ship.installedPanel.GetComponent<PowerDevice>();
             string Check() => Do("press e", "wait 0.2");
             Assert.That(Check(), Does.Contain("ОТКАЗ · ВОССТАНОВИ ПОДАЧУ ВОЗДУХА"));
             Director.airFilterMission.RestoreCheckpoint(false, true, Vector3.zero, Quaternion.identity);
@@ -81,18 +80,18 @@ namespace MissionMoon.Tests
             Assert.That(Check(), Does.Contain("ЗАКРОЙ ЛЮК ПЕРЕД ПРОВЕРКОЙ"));
             Director.SetHatch(false);
             Assert.That(Check(), Does.Contain("ПИТАНИЕ ЕСТЬ · ПОВРЕЖДЁН КОНТУР ДВИГАТЕЛЯ"));
-            Assert.That(ship.EngineChecked && !ship.FinalSystemsChecked, Is.True);
+            Assert.That(Ship.EngineChecked && !Ship.FinalSystemsChecked, Is.True);
             for (int group = 0; group < 5; group++) Director.crashStates.Repair(group);
             Assert.That(Check(), Does.Contain("ОТКАЗ · ЗАПРАВЬ КОРАБЛЬ МЕТАНОМ"));
             CarryableItem tank = Economy.SpawnItem(Economy.Catalog.Find(SupplyItemId.MethaneTank).itemPrefab, Vector3.up, Vector3.zero);
-            Assert.That(ship.TryFuel(tank), Is.False, "an empty tank fuels nothing");
+            Assert.That(Ship.TryFuel(tank), Is.False, "an empty tank fuels nothing");
             tank.SetCharge(1f);
-            ship.TryFuel(tank);
-            Director.player.GetComponent<OxygenReserve>().VentForDeparture(0.5f);
+            Ship.TryFuel(tank);
+            Air.VentForDeparture(0.5f);
             Assert.That(Check(), Does.Contain("ДОЖДИСЬ ПОПОЛНЕНИЯ КИСЛОРОДА В КАБИНЕ"));
             Do("wait 6");
             Assert.That(Check(), Does.Contain("СИСТЕМЫ ГОТОВЫ · E — ЗАПУСК КОРАБЛЯ"));
-            Assert.That(ship.FinalSystemsChecked, Is.True);
+            Assert.That(Ship.FinalSystemsChecked, Is.True);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace MissionMoon.Tests
         [Test]
         public void EscPausesAndThePauseMenuResumesRestartsAndLeaves()
         {
-            Do("click Новая игра", "wait 2", "press space", "wait 1");
+            Begin();
             string paused = Do("press esc");
             Assert.That(paused, Does.Contain("Пауза").And.Contain("<Volume Slider 100>").And.Contain("[Продолжить]")
                 .And.Contain("[Главное меню]").And.Contain("[Перезапустить миссию]"));

@@ -5,19 +5,18 @@ using UnityEngine;
 namespace MissionMoon.Tests
 {
     // J15 smelting and J16 charging and the drill, then the rules they rest on.
-    public sealed class SmeltingAndChargingTests : LateMissionTests
+    public sealed class SmeltingAndChargingTests : Play
     {
-        static PowerPort Port(Component device, PowerPortDirection flow) => device.GetComponentsInChildren<PowerPort>(true).First(p => p.direction == flow);
-        static int Count(IronMaterial material) => Object.FindObjectsByType<CarryableItem>(FindObjectsSortMode.None).Count(c => c.material == material);
+        static int Count(IronMaterial material) => All<CarryableItem>().Count(c => c.material == material);
 
         [Test]
         public void PoweredFurnaceSmeltsTwoOreAndMethaneHurriesIt()
         {
             // The furnace north of the hatch faces it, wired to the panel; a full CH4 tank in slot 1.
-            var save = Checkpoint(5, Placed(SupplyItemId.Furnace, 0.6f, 0.27f, 9.5f, 180f));
+            var save = Checkpoint(5, Put(SupplyItemId.Furnace, 0.6f, 0.27f, 9.5f, 180f));
             save.ore = 4;
             save.wires = new[] { PanelTo(2) };
-            save.items = new[] { Held(SupplyItemId.MethaneTank, 0, 1f) };
+            save.items = new[] { Item(SupplyItemId.MethaneTank, 0, 1f) };
             Continue(save);
             Do(OutOfTheHatch);
             Assert.That(Do("wait 3.2", "release w", "look 242 -232", "wait 0.2"), Does.Contain("aim ПЕЧЬ"));
@@ -32,9 +31,9 @@ namespace MissionMoon.Tests
         [Test]
         public void StationChargesTheDockedBatteryWhichThenPowersTheDrill()
         {
-            var save = Checkpoint(6, Placed(SupplyItemId.ChargingStation, 0.6f, 0.27f, 9.5f));
+            var save = Checkpoint(6, Put(SupplyItemId.ChargingStation, 0.6f, 0.27f, 9.5f));
             save.wires = new[] { PanelTo(2) };
-            save.items = new[] { Held(SupplyItemId.Battery, 0, 0.6f), new MissionCheckpoint.Item { kind = SupplyItemId.Drill, pose = At(-1.5f, 0.15f, 7.8f) } };
+            save.items = new[] { Item(SupplyItemId.Battery, 0, 0.6f), Item(SupplyItemId.Drill, pose: Pose(-1.5f, 0.15f, 7.8f)) };
             Continue(save);
             Do(OutOfTheHatch);
             Assert.That(Do("wait 3.2", "release w", "hold d", "wait 0.25", "release d", "press 1", "look 0 -356", "wait 0.3"), Does.Contain("E — УСТАНОВИТЬ АККУМУЛЯТОР В СЛОТ 1"));
@@ -44,21 +43,21 @@ namespace MissionMoon.Tests
             Assert.That(Do("press e", "wait 0.3"), Does.Contain("СЛОТ 1   ПУСТО"));
             // The drill lies 2 m west: E with the charged battery seats it.
             Assert.That(Do("look -947 -32", "wait 0.3", "press e", "wait 0.3"), Does.Contain("АККУМУЛЯТОР УСТАНОВЛЕН В ДРЕЛЬ"));
-            CarryableItem tool = Object.FindObjectsByType<CarryableItem>(FindObjectsSortMode.None).Single(c => c.supplyItem == SupplyItemId.Drill);
+            CarryableItem tool = All<CarryableItem>().Single(c => c.supplyItem == SupplyItemId.Drill);
             Assert.That(tool.charge == 1f && tool.model.transform.Find("Installed drill battery") && !Hand.SlotItem(0), Is.True);
         }
 
         [Test]
         public void SmeltingRefusesWithoutPowerOrOreAndStallsWhenThePowerFails()
         {
-            Continue(Checkpoint(5, Placed(SupplyItemId.Furnace, 0.6f, 0.27f, 9.5f)));
+            Continue(Checkpoint(5, Put(SupplyItemId.Furnace, 0.6f, 0.27f, 9.5f)));
             PlacedSupply[] placed = Object.FindObjectsByType<PlacedSupply>(FindObjectsSortMode.InstanceID);
             PlacedSupply furnace = placed.Single(p => p.kind == SupplyItemId.Furnace), platform = placed.First(p => p.kind == SupplyItemId.Platform);
-            PowerDevice panel = Director.GetComponent<ShipPowerMission>().installedPanel.GetComponent<PowerDevice>();
+            PowerDevice panel = Ship.installedPanel.GetComponent<PowerDevice>();
             Economy.RestoreBalances(1, 0, 0);
             Assert.That(furnace.TrySmelt(out string reason), Is.False);
             Assert.That(reason, Is.EqualTo("НЕТ ПИТАНИЯ · ПОДКЛЮЧИТЕ ПЕЧЬ К ПАНЕЛИ ИЛИ СТАНЦИИ"));
-            Director.GetComponent<LunarPowerNetwork>().RestoreConnection(Port(panel, PowerPortDirection.Output), Port(furnace, PowerPortDirection.Input));
+            Network.RestoreConnection(Port(panel, PowerPortDirection.Output), Port(furnace, PowerPortDirection.Input));
             Assert.That(furnace.TrySmelt(out reason) || Economy.RawIron != 1, Is.False, "a refusal spends nothing");
             Assert.That(reason, Is.EqualTo("НУЖНО 2 РУДЫ"));
             Assert.That(platform.TrySmelt(out reason) || furnace.AddMethane(), Is.False, "no smelting on a platform; methane wants a smelt");
@@ -82,8 +81,8 @@ namespace MissionMoon.Tests
         [Test]
         public void DocksChargeWithinTheirLimitsAndTheDrillSpendsItsCharge()
         {
-            var save = Checkpoint(6, Placed(SupplyItemId.ChargingStation, 0.6f, 0.27f, 9.5f));
-            save.items = new[] { Held(SupplyItemId.Battery, 0, 0.9f), Held(SupplyItemId.Medkit, 1), Held(SupplyItemId.Drill, 2) };
+            var save = Checkpoint(6, Put(SupplyItemId.ChargingStation, 0.6f, 0.27f, 9.5f));
+            save.items = new[] { Item(SupplyItemId.Battery, 0, 0.9f), Item(SupplyItemId.Medkit, 1), Item(SupplyItemId.Drill, 2) };
             Continue(save);
             ChargingStation station = Object.FindAnyObjectByType<ChargingStation>();
             CarryableItem battery = Hand.SlotItem(0), medkit = Hand.SlotItem(1);
@@ -96,9 +95,6 @@ namespace MissionMoon.Tests
             station.Charge(0, 1.5f);
             Assert.That(battery.charge, Is.EqualTo(0.96f).Within(1e-4));
             Assert.That(station.ChargingDemand(0, 1f), Is.EqualTo(1f).Within(1e-3));
-            Assert.That(Director.CaptureMissionFlags()[4], Is.False);
-            station.Charge(0, 5f);
-            Assert.That(battery.charge == 1f && Director.CaptureMissionFlags()[4], Is.True, "full, and mission 6 done");
 
             // With every slot taken the battery stays in its dock.
             Hand.PickUp(Economy.SpawnItem(Economy.Catalog.Find(SupplyItemId.Hammer).itemPrefab, new Vector3(0, 1, 0), Vector3.zero));

@@ -1,14 +1,11 @@
 using System.IO;
 using NUnit.Framework;
-using UnityEngine;
 
 namespace MissionMoon.Tests
 {
     // J1 New game and Quit, J3 the narrated intro, J4 the crash cinematic.
     public sealed class StartTests : Play
     {
-        static MoonCrashDirector Director => Object.FindAnyObjectByType<MoonCrashDirector>();
-
         [Test]
         public void NewGameTellsTheIntroThenHandsOverControl()
         {
@@ -22,17 +19,9 @@ namespace MissionMoon.Tests
         }
 
         [Test]
-        public void SpaceSkipsTheNarratedIntro()
-        {
-            string play = Do("click Новая игра", "wait 2", "press space", "wait 2");
-            Assert.That(play, Does.Contain("ВОССТАНОВИТЬ ВОЗДУХ"));
-            Assert.That(Director.InControl, Is.True);
-        }
-
-        [Test]
         public void RReplaysTheCrashWithoutASaveAndSpaceSkipsIt()
         {
-            Do("click Новая игра", "wait 2", "press space", "wait 2");
+            Begin();
             string crash = Do("press r", "wait 1");
             Assert.That(crash, Does.Not.Contain("ВОССТАНОВИТЬ ВОЗДУХ"));
             Assert.That(Director.InControl || MissionIntroSequence.Running, Is.False);

@@ -2,43 +2,38 @@ using System.Linq;
 using MissionMoon.Player;
 using NUnit.Framework;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace MissionMoon.Tests
 {
     // J22 day, night and the dust storm, J23 sound; then the storm's states.
     public sealed class WeatherAndSoundTests : Play
     {
-        static MoonCrashDirector Director => Object.FindAnyObjectByType<MoonCrashDirector>();
-
         [Test]
         public void AnEclipseBringsAStormThatThrowsAnExposedPilotButNotOneInTheClosedCabin()
         {
-            MissionCheckpoint.Save save = Saves.Reached(2);
+            MissionCheckpoint.Save save = Checkpoint(2);
             save.daylightPhase = .73f;
-            Saves.Write(save);
-            Game.Start();
-            string warning = Do("click Продолжить", "wait 1");
+            string warning = Continue(save);
             LunarDayNight cycle = LunarDayNight.Instance;
             Assert.That(warning, Does.Contain("БУРЯ ЧЕРЕЗ 1").And.Contain("Доберись до ближайшего укрытия"));
             Assert.That(cycle.phase, Is.GreaterThan(.73f));
             Assert.That(cycle.SunVisibility < .25f && Mathf.Approximately(cycle.sun.intensity, 1.4f * cycle.SunVisibility), Is.True);
 
-            Vector3 spawn = Director.player.transform.position;
+            Vector3 spawn = Body.position;
             string sheltered = Do("wait 15", "wait 4.5");
             Assert.That(sheltered, Does.Contain("ПЫЛЕВАЯ БУРЯ").And.Contain("В УКРЫТИИ").And.Not.Contain("ПОРЫВ"));
-            Assert.That(Vector3.Distance(Director.player.transform.position, spawn), Is.LessThan(.05f));
+            Assert.That(Vector3.Distance(Body.position, spawn), Is.LessThan(.05f));
 
             string exposed = Do("press f", "wait 3.5");
             Assert.That(exposed, Does.Contain("Порывы сносят с ног").And.Contain("ТРАВМА НОГ"));
-            Assert.That(Vector3.Distance(Director.player.transform.position, spawn), Is.GreaterThan(.5f));
-            Assert.That(Director.player.GetComponent<FirstPersonPlayer>().LegsInjured, Is.True);
+            Assert.That(Vector3.Distance(Body.position, spawn), Is.GreaterThan(.5f));
+            Assert.That(Player.LegsInjured, Is.True);
         }
 
         [Test]
         public void TheStormWarnsOnceANightThenBlowsAndCalms()
         {
-            Do("click Новая игра", "wait 2", "press space", "wait 1");
+            Begin();
             LunarDayNight cycle = LunarDayNight.Instance;
             LunarDustStorm storm = cycle.GetComponent<LunarDustStorm>();
             Assert.That(cycle.SunVisibility, Is.EqualTo(1f));
@@ -61,20 +56,20 @@ namespace MissionMoon.Tests
             Assert.That(storm.Warning, Is.True, "the next night");
         }
 
-        static AudioSource Source(string name) => Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).First(a => a.name == name);
+        static AudioSource Source(string name) => All<AudioSource>().First(a => a.name == name);
 
-        static int Voices(string clip) => Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
+        static int Voices(string clip) => All<AudioSource>()
             .Count(a => a.name.StartsWith("Effect voice") && a.isPlaying && a.clip && a.clip.name == clip);
 
         [Test]
         public void CuesLoopsAndInterfaceSoundsPlayOnTheirEvents()
         {
-            MissionCheckpoint.Save save = Saves.Reached(2);
-            save.panelInstalled = true; save.rover = Saves.At(16f, 0f, -1f, 90f);
-            save.structures = new[] { new MissionCheckpoint.Structure { kind = SupplyItemId.Furnace, pose = Saves.At(6f, 0f, 9f), remaining = 60f } };
-            save.wires = new[] { new MissionCheckpoint.Wire { from = 0, to = 1 } };
-            save.items = save.items.Append(new MissionCheckpoint.Item { kind = SupplyItemId.Drill, name = "Drill(Clone)", charge = 1f, pose = Saves.At(0f, 0f, 1f), slot = 0 }).ToArray();
-            Saves.Write(save);
+            MissionCheckpoint.Save save = Checkpoint(2, Put(SupplyItemId.Furnace, 6f, 0f, 9f));
+            save.panelInstalled = true; save.rover = Pose(16f, 0f, -1f, 90f);
+            save.structures[0].remaining = 60f;
+            save.wires = new[] { PanelTo(0) };
+            save.items = new[] { Item(SupplyItemId.Drill, 0, 1f) };
+            Write(save);
             Game.Start();
             Do("wait 0.3");
             Assert.That(Source("Menu ambience").isPlaying, Is.True);
