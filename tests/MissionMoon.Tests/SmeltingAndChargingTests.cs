@@ -101,11 +101,17 @@ namespace MissionMoon.Tests
             Assert.That(station.InteractDock(0, true, Hand), Is.EqualTo("ИНВЕНТАРЬ ПОЛОН · ОСВОБОДИТЕ СЛОТ"));
             Assert.That(station.BatteryAt(0), Is.SameAs(battery));
 
-            // A drill with less charge than a cut costs refuses and keeps it.
+            // A drill with less charge than a cut costs refuses and is spent, so the charged battery goes in.
+            CarryableItem drill = Hand.SlotItem(2);
             Hand.SelectSlot(2);
-            Hand.SlotItem(2).SetCharge(0.03f);
-            Assert.That(Economy.ConsumeDrillCharge(0.04f) || Hand.SlotItem(2).charge != 0.03f, Is.False);
+            drill.SetCharge(0.03f);
+            Assert.That(Economy.ConsumeDrillCharge(0.04f) || drill.charge != 0f, Is.False);
             Assert.That(Economy.Status, Is.EqualTo("БУР РАЗРЯЖЕН · ЗАРЯДИТЕ АККУМУЛЯТОР"));
+            Do("press q", "wait 1.5");
+            station.InteractDock(0, true, Hand);
+            LookAt(drill.transform.position);
+            Assert.That(Do("press e", "wait 0.3"), Does.Contain("АККУМУЛЯТОР УСТАНОВЛЕН В ДРЕЛЬ"));
+            Assert.That(drill.charge, Is.EqualTo(0.96f).Within(1e-4));
         }
     }
 }

@@ -83,6 +83,19 @@ namespace MissionMoon.Tests
         }
 
         [Test]
+        public void TheTabletsPointerSaysWhyAnOrderIsRefusedAndOrdersWithTheLeftButton()
+        {
+            MissionCheckpoint.Save save = Checkpoint(3);
+            save.ore = 1;
+            Continue(save);
+            // The pointer starts at the centre of the screen; the platform's Заказать sits up and to the right.
+            Assert.That(Do("press tab", "wait 0.5", "look 452 168", "press lmb", "wait 0.2"), Does.Contain("НЕ ХВАТАЕТ РУДЫ"));
+            Assert.That(Economy.RawIron, Is.EqualTo(1), "two ore for a platform");
+            Assert.That(Do("look 20 -394", "press lmb", "wait 0.2"), Does.Contain("ДОСТАВКА ЧЕРЕЗ 30 с"));
+            Assert.That(Economy.RawIron, Is.EqualTo(0), "the medkit costs one");
+        }
+
+        [Test]
         public void CanOrderTrySpendAndTheRefundFollowTheBalances()
         {
             MissionCheckpoint.Save save = Checkpoint(3);
