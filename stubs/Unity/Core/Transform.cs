@@ -88,7 +88,7 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
-        static Vector3 Divide(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
+        internal static Vector3 Divide(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -244,8 +244,7 @@ namespace UnityEngine
             Rect area = parent.rect;
             Vector2 anchor = rect.anchorMin + Vector2.Scale(rect.anchorMax - rect.anchorMin, rect.pivot);
             Vector3 offset = rect.localPosition + (Vector3)(new Vector2(area.xMin, area.yMin) + Vector2.Scale(anchor, area.size) + rect.anchoredPosition);
-            Vector3 local = Quaternion.Inverse(rect.localRotation) * (InRect(parent, world) - offset), scale = rect.localScale;
-            return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
+            return Transform.Divide(Quaternion.Inverse(rect.localRotation) * (InRect(parent, world) - offset), rect.localScale);
         }
     }
 }
