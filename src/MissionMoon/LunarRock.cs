@@ -21,6 +21,7 @@ namespace MissionMoon
 
         internal void RestoreMining(int hits)
         {
+            ResetMining();
             MiningHits = Mathf.Clamp(hits, 0, HitsToMine);
             if (MiningHits == HitsToMine) ApplyDepletion();
         }

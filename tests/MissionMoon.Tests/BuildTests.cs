@@ -70,6 +70,7 @@ namespace MissionMoon.Tests
             Assert.That(LookAt(0f, 0.27f, 12.2f), Does.Contain("Установи панель на свободную площадку").And.Contain("E — УСТАНОВИТЬ НА ПЛОЩАДКУ"));
             Assert.That(Do("press e", "wait 1.2"), Does.Contain("ПЕРЕПЛАВИТЬ РУДУ"));
             Assert.That(Ship.PanelInstalled, Is.True);
+            Assert.That(Vector3.Distance(Ship.installedPanel.transform.position, Placed(Platform).Surface), Is.LessThan(1f), "seated on the platform");
 
             // In sunlight it generates, the ship's display shows the network and the tracker turns it to the sun.
             Assert.That(Ship.installedPanel.GetComponent<PowerDevice>().Generation, Is.GreaterThan(1f));

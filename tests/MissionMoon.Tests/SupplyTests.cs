@@ -115,9 +115,14 @@ namespace MissionMoon.Tests
             Assert.That(economy.TrySpend(IronMaterial.Ingot, 1), Is.False);
             Assert.That(Reason(Index(Furnace)), Is.EqualTo("НЕ ХВАТАЕТ РУДЫ"));
 
-            // A placed platform takes the delivery.
-            economy.TryOrder(Index(Medkit));
-            Do("wait 31");
+            // A placed platform takes the delivery; a courier without its effects clip still stretches the beam to it once.
+            AnimationClip effects = catalog.saucerEffects;
+            catalog.saucerEffects = null;
+            try { economy.TryOrder(Index(Medkit)); Do("wait 29"); }
+            finally { catalog.saucerEffects = effects; }
+            Transform beam = All<SaucerCourierVisual>().Single().GetComponentsInChildren<Transform>().Single(t => t.name == "CARGO_LIGHT");
+            Assert.That(beam.localScale.z, Is.EqualTo((beam.position.y - All<PlacedSupply>()[0].Surface.y) / 2.5f).Within(0.01f));
+            Do("wait 2");
             Vector3 medkit = All<CarryableItem>().Single(i => i.supplyItem == Medkit).transform.position;
             Assert.That(Vector2.Distance(new Vector2(medkit.x, medkit.z), new Vector2(0f, -9f)), Is.LessThan(0.3f));
             Assert.That(medkit.y, Is.GreaterThan(All<PlacedSupply>()[0].Surface.y - 0.01f), "it rests on the deck");

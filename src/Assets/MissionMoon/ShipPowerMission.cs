@@ -82,11 +82,11 @@ public sealed class ShipPowerMission : MonoBehaviour
             if(!platform||platform.kind!=SupplyItemId.Platform)return"";
             if(interact)
             {
-                var bounds=new Bounds(installedPanel.transform.position,Vector3.zero);bool first=true;
+                installedPanel.SetActive(true);var bounds=new Bounds(installedPanel.transform.position,Vector3.zero);bool first=true;
                 foreach(var renderer in installedPanel.GetComponentsInChildren<Renderer>(true))if(!renderer.GetComponentInParent<PowerPort>()){if(first){bounds=renderer.bounds;first=false;}else bounds.Encapsulate(renderer.bounds);}
                 Vector3 top=new Vector3(bounds.center.x,bounds.min.y,bounds.center.z);
                 installedPanel.transform.position+=platform.Surface-top+Vector3.up*.025f;
-                Carrying=false;PanelInstalled=true;installedPanel.SetActive(true);panelGhost.SetActive(false);cable.SetActive(false);
+                Carrying=false;PanelInstalled=true;panelGhost.SetActive(false);cable.SetActive(false);
             }
             return PanelInstalled?"ПАНЕЛЬ УСТАНОВЛЕНА":"E — УСТАНОВИТЬ НА ПЛОЩАДКУ";
         }

@@ -108,7 +108,7 @@ namespace MissionMoon
             for(int edge=0;edge<4;edge++)
             for(float f=0f;f<=1f;f+=0.027777777f)
             {
-                float x=Mathf.Lerp(bounds.min.x+16,bounds.max.x-16,f),z=edge<2?(edge==0?bounds.min.z+16:bounds.max.z-16):x;
+                float x=Mathf.Lerp(bounds.min.x+16,bounds.max.x-16,f),z=edge<2?(edge==0?bounds.min.z+16:bounds.max.z-16):Mathf.Lerp(bounds.min.z+16,bounds.max.z-16,f);
                 if(edge>=2)x=edge==2?bounds.min.x+16:bounds.max.x-16;
                 GameObject c=new GameObject("Boundary cliff",typeof(MeshFilter),typeof(MeshRenderer),typeof(BoxCollider));
                 c.transform.SetParent(scenery.transform,false);c.GetComponent<MeshFilter>().sharedMesh=source.sharedMesh;

@@ -203,7 +203,7 @@ namespace MissionMoon
                 if (pressed && Time.time >= miningSwingUntil)
                 {
                     if (!economy.ConsumeDrillCharge(0.015f)) return "ДРЕЛЬ РАЗРЯЖЕНА · E — ЗАРЯДИТЬ АККУМУЛЯТОРОМ";
-                    miningSwingDuration = ThrowChargeDelay;
+                    miningSwingDuration = 0.14f;
                     miningSwingUntil = Time.time + miningSwingDuration;
                     rockfall.Cut(hit.point, hit.normal);
                     GameAudio.DrillAt(hit.point);

@@ -12,7 +12,7 @@ namespace MissionMoon
         private Renderer skyFlash, nearFlash;
         private LineRenderer streak;
         private Light cargoLight;
-        private float beamLength = 2.5f, hoverHeight;
+        private float beamLength = 2.5f, hoverHeight, beamDepth;
         private Mesh flashMesh;
         private MaterialPropertyBlock properties;
         private AudioSource propulsion;
@@ -30,6 +30,7 @@ namespace MissionMoon
                     renderer.forceRenderingOff = true;
             effects = authoredEffects; view = camera;
             beam = System.Linq.Enumerable.FirstOrDefault(model.GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("CARGO_LIGHT"));
+            if (beam != null) beamDepth = beam.localScale.z;
             if (effects != null)
             {
                 effects.SampleAnimation(model.gameObject, 2.2f);
@@ -109,6 +110,7 @@ namespace MissionMoon
                 float timelineAge = age < dropAt - 1f ? Mathf.Lerp(0f, 2f, Mathf.InverseLerp(start + JumpSeconds, dropAt - 1f, age))
                     : age < dropAt + 1f ? Mathf.Lerp(2f, 3.4f, Mathf.InverseLerp(dropAt - 1f, dropAt + 1f, age))
                     : Mathf.Lerp(3.4f, 5f, Mathf.InverseLerp(dropAt + 1f, end, age));
+                if (beam != null) beam.localScale = new Vector3(beam.localScale.x, beam.localScale.y, beamDepth);
                 if (effects != null) effects.SampleAnimation(model.gameObject, timelineAge);
                 if (beam != null)
                 {

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Renderer, MeshRenderer, SkinnedMeshRenderer and MeshFilter: they keep their
-// materials, meshes and property blocks and draw nothing; bounds come from the mesh in world space.
+// materials, meshes and property blocks and draw nothing; bounds come from the mesh in world space
+// (empty, at the origin, while the object is inactive, as Unity gives them).
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -34,7 +35,7 @@ namespace UnityEngine
             set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
-        public Bounds bounds => WorldBounds();
+        public Bounds bounds => gameObject.activeInHierarchy ? WorldBounds() : new Bounds(Vector3.zero, Vector3.zero);
 
         internal virtual Bounds WorldBounds()
         {
