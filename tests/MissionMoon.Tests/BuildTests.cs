@@ -6,7 +6,7 @@ using static MissionMoon.SupplyItemId;
 
 namespace MissionMoon.Tests
 {
-    // J12 placing and moving structures, J13 the solar panel, J14 wiring, and the rules of CanConnect.
+    // Placing and moving structures, the solar panel, wiring, and the rules of CanConnect.
     public sealed class BuildTests : Play
     {
         const SupplyItemId Station = SupplyItemId.ChargingStation;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace MissionMoon.Tests
 {
-    // J17 the cave and the methane lake, then the rules it rests on.
+    // The cave and the methane lake, then the rules it rests on.
     public sealed class CaveTests : Play
     {
         static MethaneMine Mine => Object.FindAnyObjectByType<MethaneMine>();

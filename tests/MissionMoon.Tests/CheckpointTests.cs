@@ -9,7 +9,7 @@ using Save = MissionMoon.MissionCheckpoint.Save;
 
 namespace MissionMoon.Tests
 {
-    // J1 Continue, J20 the checkpoint; then the save checks.
+    // Continue and the checkpoint; then the save checks.
     public sealed class CheckpointTests : Play
     {
         static Save Read() => JsonUtility.FromJson<Save>(File.ReadAllText(MissionCheckpoint.SavePath));

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MissionMoon.Tests
 {
-    // J8 mission 1 (the air filter) and J9 mission 2 (the rover), then the rules they rest on.
+    // Mission 1 (the air filter) and mission 2 (the rover), then the rules they rest on.
     public sealed class FilterAndRoverTests : Play
     {
         static AirFilterMission Filter => Director.airFilterMission;

@@ -2,7 +2,7 @@ using NUnit.Framework;
 
 namespace MissionMoon.Tests
 {
-    // J21 the mission HUD across two stages.
+    // The mission HUD across two stages.
     public sealed class HudTests : Play
     {
         [Test]

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace MissionMoon.Tests
 {
-    // J5 moving and J6 oxygen and hatch, then the rules they rest on.
+    // Moving, oxygen and hatch, then the rules they rest on.
     public sealed class MovingTests : Play
     {
         [Test]

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace MissionMoon.Tests
 {
-    // The rules the power and air jobs rest on: LunarPowerNetwork.Simulate and OxygenReserve.
+    // The rules that power and air rest on: LunarPowerNetwork.Simulate and OxygenReserve.
     public sealed class PowerAndAirRules : Play
     {
         [Test]

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace MissionMoon.Tests
 {
-    // J18 repair, J19 fuel, check and launch, then the refusals they rest on.
+    // Repair, fuel, check and launch, then the refusals they rest on.
     public sealed class RepairAndLaunchTests : Play
     {
         // Out of the hatch and turned to the left engine nozzle, hammer in hand.

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace MissionMoon.Tests
 {
-    // J2 settings in the main menu, J7 the pause menu; then the preferences' limits.
+    // Settings in the main menu, the pause menu; then the preferences' limits.
     public sealed class SettingsTests : Play
     {
         RenderPipelineAsset pipeline;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace MissionMoon.Tests
 {
-    // J15 smelting and J16 charging and the drill, then the rules they rest on.
+    // Smelting, charging and the drill, then the rules they rest on.
     public sealed class SmeltingAndChargingTests : Play
     {
         static int Count(IronMaterial material) => All<CarryableItem>().Count(c => c.material == material);

@@ -3,7 +3,7 @@ using NUnit.Framework;
 
 namespace MissionMoon.Tests
 {
-    // J1 New game and Quit, J3 the narrated intro, J4 the crash cinematic.
+    // New game and Quit, the narrated intro, the crash cinematic.
     public sealed class StartTests : Play
     {
         [Test]

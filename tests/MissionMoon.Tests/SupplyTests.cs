@@ -7,7 +7,7 @@ using Object = UnityEngine.Object;
 
 namespace MissionMoon.Tests
 {
-    // J10 mining and the inventory, J11 the tablet and deliveries, and LunarEconomy's rules.
+    // Mining and the inventory, the tablet and deliveries, and LunarEconomy's rules.
     public sealed class SupplyTests : Play
     {
         static Vector3 Rock(int n) => All<LunarRock>().First(r => r.name == $"Iron ore rock {n:00}").transform.position;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace MissionMoon.Tests
 {
-    // J22 day, night and the dust storm, J23 sound; then the storm's states.
+    // Day, night and the dust storm, sound; then the storm's states.
     public sealed class WeatherAndSoundTests : Play
     {
         [Test]
