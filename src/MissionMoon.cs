@@ -25,7 +25,7 @@ namespace MissionMoon
 			base.gameObject.SetActive(!Broken);
 		}
 
-		public float Progress => Mathf.Clamp01((float)Cuts / (float)cutsRequired);
+		public float Progress => Mathf.Clamp01((float)Cuts / cutsRequired);
 
 		internal void Cut(Vector3 point, Vector3 normal)
 		{
@@ -44,9 +44,9 @@ namespace MissionMoon
 			{
 				damage = new MaterialPropertyBlock();
 			}
-			MeshRenderer component = GetComponent<MeshRenderer>();
-			damage.SetColor("_BaseColor", component.sharedMaterial.GetColor("_BaseColor") * (1f - Progress * 0.16f));
-			component.SetPropertyBlock(damage);
+			MeshRenderer meshRenderer = GetComponent<MeshRenderer>();
+			damage.SetColor("_BaseColor", meshRenderer.sharedMaterial.GetColor("_BaseColor") * (1f - Progress * 0.16f));
+			meshRenderer.SetPropertyBlock(damage);
 		}
 
 		internal void ResetRock()
@@ -91,45 +91,45 @@ namespace MissionMoon
 			network = owner;
 			font = typeface;
 			Transform[] componentsInChildren = GetComponentsInChildren<Transform>(includeInactive: true);
-			Transform transform = componentsInChildren.FirstOrDefault((Transform t) => t.name == "MM_PowerSocket");
-			if (!transform)
+			Transform socket = componentsInChildren.FirstOrDefault((Transform t) => t.name == "MM_PowerSocket");
+			if (!socket)
 			{
 				throw new InvalidOperationException("Charging station has no power socket");
 			}
-			PowerPort powerPort = transform.gameObject.AddComponent<PowerPort>();
+			PowerPort powerPort = socket.gameObject.AddComponent<PowerPort>();
 			powerPort.Initialize(device, PowerPortDirection.Input, "СТАНЦИЯ · ВХОД ОТ ПАНЕЛИ");
-			Vector3 vector = base.transform.InverseTransformPoint(powerPort.Position);
+			Vector3 socketLocal = base.transform.InverseTransformPoint(powerPort.Position);
 			for (int i = 0; i < 3; i++)
 			{
-				owner.AddPort(device, base.transform.TransformPoint(new Vector3(0f - Mathf.Abs(vector.x) + 0.025f, 0.49f + (float)i * 0.27f, vector.z)), -base.transform.right, PowerPortDirection.Output, "СТАНЦИЯ · ВЫХОД " + (i + 1));
+				owner.AddPort(device, base.transform.TransformPoint(new Vector3(-Mathf.Abs(socketLocal.x) + 0.025f, 0.49f + i * 0.27f, socketLocal.z)), -base.transform.right, PowerPortDirection.Output, "СТАНЦИЯ · ВЫХОД " + (i + 1));
 			}
 			for (int j = 0; j < 2; j++)
 			{
 				mounts[j] = componentsInChildren.Single((Transform t) => t.name == "BatteryDock_" + ((j == 0) ? "A" : "B"));
-				GameObject gameObject = new GameObject("Battery slot " + (j + 1));
-				gameObject.transform.SetParent(base.transform, worldPositionStays: false);
+				GameObject slot = new GameObject("Battery slot " + (j + 1));
+				slot.transform.SetParent(base.transform, worldPositionStays: false);
 				Vector3 localPosition = base.transform.InverseTransformPoint(mounts[j].position);
 				localPosition.y = 0.4f;
-				localPosition.z = (0f - GetComponent<PlacedSupply>().footprint.z) * 0.5f - 0.035f;
-                gameObject.transform.localPosition = localPosition;
-				BatteryDock batteryDock = gameObject.AddComponent<BatteryDock>();
+				localPosition.z = -GetComponent<PlacedSupply>().footprint.z * 0.5f - 0.035f;
+                slot.transform.localPosition = localPosition;
+				BatteryDock batteryDock = slot.AddComponent<BatteryDock>();
 				batteryDock.station = this;
 				batteryDock.index = j;
-				SphereCollider obj = gameObject.AddComponent<SphereCollider>();
-				obj.isTrigger = true;
-				obj.radius = 0.13f;
+				SphereCollider trigger = slot.AddComponent<SphereCollider>();
+				trigger.isTrigger = true;
+				trigger.radius = 0.13f;
 			}
-			Transform transform2 = componentsInChildren.FirstOrDefault((Transform t) => t.name == "ScreenDemo");
-			if ((bool)transform2)
+			Transform screenDemo = componentsInChildren.FirstOrDefault((Transform t) => t.name == "ScreenDemo");
+			if (screenDemo)
 			{
-				transform2.gameObject.SetActive(value: false);
+				screenDemo.gameObject.SetActive(value: false);
 			}
 			BuildScreen(componentsInChildren);
 		}
 
 		public bool Insert(int index, CarryableItem battery, RightHandInventory inventory)
 		{
-			if (index < 0 || index >= 2 || (bool)batteries[index] || !battery || battery.supplyItem != SupplyItemId.Battery)
+			if (index < 0 || index >= 2 || batteries[index] || !battery || battery.supplyItem != SupplyItemId.Battery)
 			{
 				return false;
 			}
@@ -160,7 +160,7 @@ namespace MissionMoon
 		internal string InteractDock(int index, bool pressed, RightHandInventory inventory)
 		{
 			CarryableItem carryableItem = batteries[index];
-			if ((bool)carryableItem)
+			if (carryableItem)
 			{
 				if (pressed && !Take(index, inventory))
 				{
@@ -186,15 +186,15 @@ namespace MissionMoon
 			{
 				return 0f;
 			}
-			return Mathf.Min((1f - batteries[index].charge) * 25f, 2f * seconds);
+			return Mathf.Min((1f - batteries[index].charge) * BatteryEnergy, BatteryChargeRate * seconds);
 		}
 
 		internal void Charge(int index, float energy)
 		{
-			if ((bool)batteries[index] && !(energy <= 0f))
+			if (batteries[index] && !(energy <= 0f))
 			{
-				batteries[index].SetCharge(batteries[index].charge + energy / 25f);
-				if (batteries[index].charge >= 0.99f && (bool)network)
+				batteries[index].SetCharge(batteries[index].charge + energy / BatteryEnergy);
+				if (batteries[index].charge >= 0.99f && network)
 				{
 					network.GetComponent<MoonCrashDirector>()?.RecordChargedBattery();
 				}
@@ -203,11 +203,11 @@ namespace MissionMoon
 
 		private void ClearVisual(int index)
 		{
-			if ((bool)visuals[index])
+			if (visuals[index])
 			{
 				UnityEngine.Object.Destroy(visuals[index]);
 			}
-			visuals[index] = (visualSources[index] = null);
+			visuals[index] = visualSources[index] = null;
 		}
 
 		private void UpdateVisual(int index)
@@ -218,20 +218,19 @@ namespace MissionMoon
 				return;
 			}
 			ClearVisual(index);
-			GameObject gameObject = new GameObject("Docked battery visual");
-			gameObject.transform.SetParent(base.transform, worldPositionStays: false);
-			gameObject.transform.SetPositionAndRotation(mounts[index].position, base.transform.rotation);
-			GameObject gameObject2 = UnityEngine.Object.Instantiate(carryableItem.model, gameObject.transform);
-			gameObject2.transform.localPosition = carryableItem.model.transform.localPosition;
-			gameObject2.transform.localRotation = carryableItem.model.transform.localRotation;
-			gameObject2.transform.localScale = carryableItem.model.transform.localScale;
-			gameObject2.SetActive(value: true);
-			Collider[] componentsInChildren = gameObject2.GetComponentsInChildren<Collider>(includeInactive: true);
-			foreach (Collider obj in componentsInChildren)
+			GameObject visual = new GameObject("Docked battery visual");
+			visual.transform.SetParent(base.transform, worldPositionStays: false);
+			visual.transform.SetPositionAndRotation(mounts[index].position, base.transform.rotation);
+			GameObject model = UnityEngine.Object.Instantiate(carryableItem.model, visual.transform);
+			model.transform.localPosition = carryableItem.model.transform.localPosition;
+			model.transform.localRotation = carryableItem.model.transform.localRotation;
+			model.transform.localScale = carryableItem.model.transform.localScale;
+			model.SetActive(value: true);
+			foreach (Collider collider in model.GetComponentsInChildren<Collider>(includeInactive: true))
 			{
-				obj.enabled = false;
+				collider.enabled = false;
 			}
-			visuals[index] = gameObject;
+			visuals[index] = visual;
 			visualSources[index] = carryableItem.model;
 		}
 
@@ -256,7 +255,7 @@ namespace MissionMoon
 		{
 			for (int i = 0; i < batteries.Length; i++)
 			{
-				if ((bool)batteries[i])
+				if (batteries[i])
 				{
 					batteries[i].Drop(base.transform.position - base.transform.forward + Vector3.up * 0.4f);
 				}
@@ -268,29 +267,29 @@ namespace MissionMoon
 		private void BuildScreen(Transform[] transforms)
 		{
 			Vector3 position = transforms.Single((Transform t) => t.name == "ScreenCenter").position;
-			Vector3 vector = transforms.Single((Transform t) => t.name == "ScreenRight").position - position;
-			Vector3 vector2 = transforms.Single((Transform t) => t.name == "ScreenTop").position - position;
-			Vector3 normalized = Vector3.Cross(vector, vector2).normalized;
-			RectTransform component = new GameObject("Station live display", typeof(RectTransform), typeof(Canvas)).GetComponent<RectTransform>();
-			component.SetParent(base.transform, worldPositionStays: false);
-			component.SetPositionAndRotation(position - normalized * 0.003f, Quaternion.LookRotation(normalized, vector2));
-			component.sizeDelta = new Vector2(1000f, 330f);
-			float num = vector.magnitude * 2f;
-			component.localScale = Vector3.one * (num / 1000f / base.transform.lossyScale.x);
-			component.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
-			Label(component, "Energy caption", "ЭНЕРГИЯ", 40f, 25f, 500f, 44f, 35, new Color32(byte.MaxValue, 178, 77, byte.MaxValue));
-			reserve = Label(component, "Energy reserve", "", 550f, 20f, 410f, 60f, 46, Color.white, TextAlignmentOptions.Right);
-			Bar(component, "Reserve track", 40f, 96f, 920f, 9f, new Color(0.14f, 0.25f, 0.28f));
-			reserveBar = Bar(component, "Reserve fill", 40f, 96f, 0f, 9f, new Color(1f, 0.7f, 0.3f));
-			rates = Label(component, "Network rates", "", 40f, 122f, 920f, 36f, 25, new Color(0.69f, 0.83f, 0.82f));
+			Vector3 right = transforms.Single((Transform t) => t.name == "ScreenRight").position - position;
+			Vector3 up = transforms.Single((Transform t) => t.name == "ScreenTop").position - position;
+			Vector3 normal = Vector3.Cross(right, up).normalized;
+			RectTransform screen = new GameObject("Station live display", typeof(RectTransform), typeof(Canvas)).GetComponent<RectTransform>();
+			screen.SetParent(base.transform, worldPositionStays: false);
+			screen.SetPositionAndRotation(position - normal * 0.003f, Quaternion.LookRotation(normal, up));
+			screen.sizeDelta = new Vector2(1000f, 330f);
+			float width = right.magnitude * 2f;
+			screen.localScale = Vector3.one * (width / 1000f / base.transform.lossyScale.x);
+			screen.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+			Label(screen, "Energy caption", "ЭНЕРГИЯ", 40f, 25f, 500f, 44f, 35, new Color32(255, 178, 77, 255));
+			reserve = Label(screen, "Energy reserve", "", 550f, 20f, 410f, 60f, 46, Color.white, TextAlignmentOptions.Right);
+			Bar(screen, "Reserve track", 40f, 96f, 920f, 9f, new Color(0.14f, 0.25f, 0.28f));
+			reserveBar = Bar(screen, "Reserve fill", 40f, 96f, 0f, 9f, new Color(1f, 0.7f, 0.3f));
+			rates = Label(screen, "Network rates", "", 40f, 122f, 920f, 36f, 25, new Color(0.69f, 0.83f, 0.82f));
 			for (int i = 0; i < 2; i++)
 			{
-				float num2 = 40 + i * 500;
-				batteryLabels[i] = Label(component, "Slot " + (i + 1) + " label", "", num2, 197f, 420f, 40f, 29, Color.white);
-				Bar(component, "Slot track", num2, 250f, 420f, 10f, new Color(0.14f, 0.25f, 0.28f));
-				batteryBars[i] = Bar(component, "Slot fill", num2, 250f, 0f, 10f, new Color(0.4f, 1f, 0.78f));
+				float left = 40 + i * 500;
+				batteryLabels[i] = Label(screen, "Slot " + (i + 1) + " label", "", left, 197f, 420f, 40f, 29, Color.white);
+				Bar(screen, "Slot track", left, 250f, 420f, 10f, new Color(0.14f, 0.25f, 0.28f));
+				batteryBars[i] = Bar(screen, "Slot fill", left, 250f, 0f, 10f, new Color(0.4f, 1f, 0.78f));
 			}
-			Label(component, "Slot control", "E НА ГНЕЗДО — УСТАНОВИТЬ / ЗАБРАТЬ", 40f, 286f, 920f, 28f, 22, new Color(0.69f, 0.83f, 0.82f));
+			Label(screen, "Slot control", "E НА ГНЕЗДО — УСТАНОВИТЬ / ЗАБРАТЬ", 40f, 286f, 920f, 28f, 22, new Color(0.69f, 0.83f, 0.82f));
 		}
 
 		private TextMeshProUGUI Label(Transform parent, string name, string text, float x, float y, float width, float height, int size, Color color, TextAlignmentOptions alignment = TextAlignmentOptions.Left)
@@ -319,8 +318,8 @@ namespace MissionMoon
 		private static void Place(RectTransform rect, Transform parent, float x, float y, float width, float height)
 		{
 			rect.SetParent(parent, worldPositionStays: false);
-			rect.pivot = (rect.anchorMax = (rect.anchorMin = new Vector2(0f, 1f)));
-			rect.anchoredPosition = new Vector2(x, 0f - y);
+			rect.pivot = rect.anchorMax = rect.anchorMin = new Vector2(0f, 1f);
+			rect.anchoredPosition = new Vector2(x, -y);
 			rect.sizeDelta = new Vector2(width, height);
 		}
 	}

@@ -99,10 +99,10 @@ namespace MissionMoon
             float height = -100f;
             Ray ray = new Ray(point + Vector3.up * 20f, Vector3.down);
             if (economy.Ground && economy.Ground.Raycast(ray, out var hit, 80f)) height = hit.point.y;
-            foreach (RaycastHit hit2 in Physics.RaycastAll(point + Vector3.up * 20f, Vector3.down, 80f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit structureHit in Physics.RaycastAll(point + Vector3.up * 20f, Vector3.down, 80f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
-                PlacedSupply structure = hit2.collider.GetComponentInParent<PlacedSupply>();
-                if (structure && structure.kind == SupplyItemId.Platform && Vector3.Dot(hit2.normal, Vector3.up) >= 0.35f) height = Mathf.Max(height, hit2.point.y);
+                PlacedSupply structure = structureHit.collider.GetComponentInParent<PlacedSupply>();
+                if (structure && structure.kind == SupplyItemId.Platform && Vector3.Dot(structureHit.normal, Vector3.up) >= 0.35f) height = Mathf.Max(height, structureHit.point.y);
             }
             return height;
         }
@@ -351,7 +351,7 @@ namespace MissionMoon
                 float served = 0f;
                 PowerDevice[] storage = group.Where(d => d.kind == PowerDeviceKind.Storage && d.switchedOn).ToArray();
                 Dictionary<PowerDevice, float> budget = storage.ToDictionary(d => d, d => Mathf.Min(d.Energy, d.transferRate * seconds));
-                float Available() { return renewable + budget.Sum(go => go.Value); }
+                float Available() { return renewable + budget.Sum(entry => entry.Value); }
                 float Draw(float demand)
                 {
                     float supplied = Mathf.Min(demand, Available());
@@ -386,10 +386,10 @@ namespace MissionMoon
                 {
                     if (battery.Station)
                     {
-                        for (int port = 0; port < 2; port++)
+                        for (int slot = 0; slot < 2; slot++)
                         {
-                            float demand = battery.Station.ChargingDemand(port, seconds);
-                            if (demand > 0f) battery.Station.Charge(port, Draw(demand));
+                            float demand = battery.Station.ChargingDemand(slot, seconds);
+                            if (demand > 0f) battery.Station.Charge(slot, Draw(demand));
                         }
                     }
                 }

@@ -54,8 +54,8 @@ namespace MissionMoon
                 remaining = Mathf.Max(0f, remaining - Time.deltaTime);
                 if (remaining == 0f)
                 {
-                    Vector3 local = Surface + transform.forward * (.4f + footprint.z * .5f) + Vector3.up * .15f;
-                    economy.SpawnItem(economy.Catalog.ingotPrefab, local, Vector3.up * .2f);
+                    Vector3 spawn = Surface + transform.forward * (.4f + footprint.z * .5f) + Vector3.up * .15f;
+                    economy.SpawnItem(economy.Catalog.ingotPrefab, spawn, Vector3.up * .2f);
                     GameAudio.Play(AudioCue.Success, transform.position, .6f);
                 }
             }

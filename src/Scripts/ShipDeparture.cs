@@ -209,9 +209,9 @@ namespace MissionMoon
 
         void BuildEffects()
         {
-            var emission=director.thruster.main;
-            emission.startLifetime=.42f; emission.startSpeed=20f; emission.startSize=.38f;
-            emission.startColor=new Color(.25f,.65f,1f,.8f); emission.loop=true;
+            var thrusterMain=director.thruster.main;
+            thrusterMain.startLifetime=.42f; thrusterMain.startSpeed=20f; thrusterMain.startSize=.38f;
+            thrusterMain.startColor=new Color(.25f,.65f,1f,.8f); thrusterMain.loop=true;
             var shape=director.thruster.shape;
             shape.angle=7f;
             shape.radius=.19f;

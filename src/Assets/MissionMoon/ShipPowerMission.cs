@@ -84,8 +84,8 @@ public sealed class ShipPowerMission : MonoBehaviour
             {
                 installedPanel.SetActive(true);var bounds=new Bounds(installedPanel.transform.position,Vector3.zero);bool first=true;
                 foreach(var renderer in installedPanel.GetComponentsInChildren<Renderer>(true))if(!renderer.GetComponentInParent<PowerPort>()){if(first){bounds=renderer.bounds;first=false;}else bounds.Encapsulate(renderer.bounds);}
-                Vector3 top=new Vector3(bounds.center.x,bounds.min.y,bounds.center.z);
-                installedPanel.transform.position+=platform.Surface-top+Vector3.up*.025f;
+                Vector3 bottom=new Vector3(bounds.center.x,bounds.min.y,bounds.center.z);
+                installedPanel.transform.position+=platform.Surface-bottom+Vector3.up*.025f;
                 Carrying=false;PanelInstalled=true;panelGhost.SetActive(false);cable.SetActive(false);
             }
             return PanelInstalled?"ПАНЕЛЬ УСТАНОВЛЕНА":"E — УСТАНОВИТЬ НА ПЛОЩАДКУ";

@@ -74,15 +74,15 @@ namespace MissionMoon
             foreach (var source in voices) source.Stop();
             foreach (var source in new[] { breathing, jet, vehicle, drill, machine }) { source.Stop(); source.volume = 0f; }
             director = FindAnyObjectByType<MoonCrashDirector>();
-            bool listener = false;
+            bool hasListener = false;
             foreach (AudioListener item in FindObjectsByType<AudioListener>(FindObjectsSortMode.None))
-                if (item.isActiveAndEnabled) listener = true;
+                if (item.isActiveAndEnabled) hasListener = true;
             var camera = director ? director.view : Camera.main;
-            if (!listener && camera)
+            if (!hasListener && camera)
             {
-                var content = camera.GetComponent<AudioListener>();
-                if (!content) content = camera.gameObject.AddComponent<AudioListener>();
-                content.enabled = true;
+                var cameraListener = camera.GetComponent<AudioListener>();
+                if (!cameraListener) cameraListener = camera.gameObject.AddComponent<AudioListener>();
+                cameraListener.enabled = true;
             }
             menuScene = scene.path == "Assets/MissionMoon/Scenes/Main Menu.unity";
             checkpoint = null; oxygen = null; power = null; tablet = null; activeMachine = null; inventory = null;

@@ -100,7 +100,7 @@ namespace MissionMoon
                 var visual = Instantiate(catalog.saucerPrefab, courier.transform).transform;
                 foreach (var animator in visual.GetComponentsInChildren<Animator>(true)) animator.enabled = false;
                 foreach (var animation in visual.GetComponentsInChildren<Animation>(true)) animation.enabled = false;
-                foreach (var color in visual.GetComponentsInChildren<Collider>(true)) color.enabled = false;
+                foreach (var collider in visual.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
                 Transform saucerRoot = visual.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "MM_07_SUPPLY_SAUCER");
                 if (saucerRoot) visual.localPosition -= courier.transform.InverseTransformPoint(saucerRoot.position);
                 foreach (var part in visual.GetComponentsInChildren<Transform>(true))
@@ -242,8 +242,8 @@ namespace MissionMoon
         }
         internal bool ConsumeDrillCharge(float amount = .04f)
         {
-            var drill = DrillCharge; if (drill + .00001f < amount) { if (drill > 0) inventory.VisibleItem.SetCharge(0); Notify("БУР РАЗРЯЖЕН · ЗАРЯДИТЕ АККУМУЛЯТОР"); return false; }
-            inventory.VisibleItem.SetCharge(Mathf.Max(0, drill - amount)); return true;
+            var charge = DrillCharge; if (charge + .00001f < amount) { if (charge > 0) inventory.VisibleItem.SetCharge(0); Notify("БУР РАЗРЯЖЕН · ЗАРЯДИТЕ АККУМУЛЯТОР"); return false; }
+            inventory.VisibleItem.SetCharge(Mathf.Max(0, charge - amount)); return true;
         }
         private void OnDisable() { RefundPending(); if (courier) Destroy(courier); courier = null; }
         internal void ResetState()

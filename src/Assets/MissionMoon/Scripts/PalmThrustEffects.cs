@@ -79,9 +79,9 @@ namespace MissionMoon
 
         private ParticleSystem CreateJet(string name)
         {
-            GameObject obj = new GameObject(name);
-            obj.transform.SetParent(transform, false);
-            ParticleSystem p = obj.AddComponent<ParticleSystem>();
+            GameObject jetObject = new GameObject(name);
+            jetObject.transform.SetParent(transform, false);
+            ParticleSystem p = jetObject.AddComponent<ParticleSystem>();
             p.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = p.main;
             main.playOnAwake = false;
