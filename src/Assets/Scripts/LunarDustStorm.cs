@@ -155,7 +155,7 @@ namespace MissionMoon
 
         private void ApplyEffects()
         {
-            bool shltered = director.InStormShelter;
+            bool sheltered = director.InStormShelter;
             bool visible = state != Weather.Calm;
             banner.alpha = visible ? 1f : 0f;
             if (visible)
@@ -166,7 +166,7 @@ namespace MissionMoon
                     : $"ПЫЛЕВАЯ БУРЯ · {seconds:00} С";
                 instruction.text =
                     Warning ? "Доберись до ближайшего укрытия"
-                    : shltered ? "В УКРЫТИИ · Дождись окончания бури"
+                    : sheltered ? "В УКРЫТИИ · Дождись окончания бури"
                     : "Порывы сносят с ног. Укройся в корабле";
 
                 int beep = Warning && (seconds == Mathf.CeilToInt(warningSeconds) || seconds == 10 || seconds <= 5)
@@ -201,11 +201,11 @@ namespace MissionMoon
                 grains.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             }
 
-            wind.volume = Strength * (shltered ? .035f : .20f);
+            wind.volume = Strength * (sheltered ? .035f : .20f);
             if (Strength > 0f && !wind.isPlaying)
                 wind.Play();
-            muffler.cutoffFrequency = shltered ? 650f : 6000f;
-            haze.color = new Color(.38F, .36F, .32F, shltered ? 0f : Strength * .27F);
+            muffler.cutoffFrequency = sheltered ? 650f : 6000f;
+            haze.color = new Color(.38F, .36F, .32F, sheltered ? 0f : Strength * .27F);
 
             if (Strength > 0f)
             {

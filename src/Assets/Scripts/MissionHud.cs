@@ -92,10 +92,10 @@ namespace MissionMoon
             var root = (RectTransform)hud.transform;
             root.SetParent(canvas.transform, false);
             root.anchorMin = Vector2.zero; root.anchorMax = Vector2.one; root.sizeDelta = Vector2.zero; root.anchoredPosition = Vector2.zero;
-            var component = hud.GetComponent<MissionHud>();
-            component.Build(style.font);
+            var missionHud = hud.GetComponent<MissionHud>();
+            missionHud.Build(style.font);
             hud.SetActive(false);
-            return component;
+            return missionHud;
         }
 
         void RestoreBindings(TMP_FontAsset typeface)
@@ -132,7 +132,7 @@ namespace MissionMoon
             {
                 if (!component) continue;
                 foreach (var duplicate in GetComponentsInChildren(component.GetType(), true))
-                    if ((Object)duplicate != component && duplicate.name == component.name) duplicate.gameObject.SetActive(false);
+                    if (duplicate != component && duplicate.name == component.name) duplicate.gameObject.SetActive(false);
             }
         }
 
@@ -420,10 +420,10 @@ namespace MissionMoon
             throwFill.fillOrigin = (int)UnityEngine.UI.Image.Origin360.Top; throwFill.fillClockwise = true; throwFill.fillAmount = 0;
             throwReady = new GameObject("Throw ready marks", typeof(RectTransform));
             throwReady.transform.SetParent(throwMeter, false);
-            var green = new Color32(255, 186, 103, 255);
+            var readyColor = new Color32(255, 186, 103, 255);
             foreach (var side in new[] { Vector2.up, Vector2.right, Vector2.down, Vector2.left })
             {
-                var tick = FirstPersonPlayer.MakeMeterImage("Ready tick", throwReady.transform, green);
+                var tick = FirstPersonPlayer.MakeMeterImage("Ready tick", throwReady.transform, readyColor);
                 var normal = side * 51.52f; var horizontal = side.x != 0;
                 Place(tick, center, normal.x, normal.y, horizontal ? 5 : 2, horizontal ? 2 : 5);
             }
@@ -562,8 +562,8 @@ namespace MissionMoon
 
         TextMeshProUGUI Label(string name, string text, Vector2 anchor, float x, float y, float width, float height, int size, Color color, TextAlignmentOptions alignment)
         {
-            var gameObject = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI));
-            var label = gameObject.GetComponent<TextMeshProUGUI>(); label.rectTransform.SetParent(transform, false);
+            var labelObject = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI));
+            var label = labelObject.GetComponent<TextMeshProUGUI>(); label.rectTransform.SetParent(transform, false);
             Place(label.rectTransform, anchor, x, y, width, height); label.font = font;
             label.fontSize = size; label.fontStyle = FontStyles.Bold; label.color = color; label.alignment = alignment;
             label.text = text; label.raycastTarget = false;

@@ -80,7 +80,6 @@ namespace MissionMoon
             }
             bodyWithHand = visual.body.sharedMesh;
             GameObject localSleeve = new("Equipped right sleeve", typeof(MeshFilter), typeof(MeshRenderer));
-            localSleeve.name = "Equipped right sleeve";
             sleeve = localSleeve.transform;
             sleeveMesh = CreateSleeveMesh();
             localSleeve.GetComponent<MeshFilter>().sharedMesh = sleeveMesh;
@@ -228,7 +227,7 @@ namespace MissionMoon
                 if (!rock.CanMineIron) return "РУДА ДОБЫТА · E — ПОДОБРАТЬ";
             }
             return (tool.supplyItem == SupplyItemId.Drill ? "ЛКМ — БУРИТЬ · " : "ЛКМ — УДАРИТЬ КИРКОЙ · ") +
-                rock.MiningHits + "/" + 3;
+                rock.MiningHits + "/" + LunarRock.HitsToMine;
         }
         public string Interact(Vector3 reach, bool pressed)
         {
@@ -315,10 +314,10 @@ namespace MissionMoon
         public void ResetInventory()
         {
             CancelThrowCharge(); miningSwingUntil = 0;
-            foreach (CarryableItem crater in minedDrops)
+            foreach (CarryableItem drop in minedDrops)
             {
-                items.Remove(crater);
-                if (crater) { crater.gameObject.SetActive(false); Destroy(crater.gameObject); }
+                items.Remove(drop);
+                if (drop) { drop.gameObject.SetActive(false); Destroy(drop.gameObject); }
             }
             minedDrops.Clear();
             items.RemoveAll(item => !item);
@@ -338,8 +337,8 @@ namespace MissionMoon
         void LateUpdate()
         {
             CarryableItem wanted = VisibleItem;
-            bool hazardBlocked = thrustEffects && thrustEffects.PresentationPose > 0.001f;
-            bool wantedChanged = wanted != displayed || hazardBlocked;
+            bool thrustBlocked = thrustEffects && thrustEffects.PresentationPose > 0.001f;
+            bool wantedChanged = wanted != displayed || thrustBlocked;
             if (displayed && !displayed.Stored) equipPose = 0;
             equipPose = Mathf.MoveTowards(equipPose, wantedChanged || !wanted ? 0f : 1f, Time.deltaTime * 5f);
             if (wantedChanged && equipPose <= 0.001f)
@@ -347,7 +346,7 @@ namespace MissionMoon
                 if (heldModel) Destroy(heldModel.gameObject);
                 if (glove) Destroy(glove.gameObject);
                 heldModel = glove = null;
-                displayed = hazardBlocked ? null : wanted;
+                displayed = thrustBlocked ? null : wanted;
                 if (displayed && displayed.gripModel)
                 {
                     heldModel = Instantiate(displayed.model).transform;

@@ -221,12 +221,12 @@ namespace MissionMoon
                 var rowColor = i == selection ? FocusColor : PanelColor;
                 rows[i].color = hovered ? Color.Lerp(rowColor, Muted, 0.16f) : rowColor;
                 bool available = economy.CanOrder(i, out _);
-                bool hoveredOrder = IsOpen && i == this.hoveredOrder;
-                bool anyPress = IsOpen && ((hoveredOrder && i == pressedOrder)
+                bool orderHovered = IsOpen && i == hoveredOrder;
+                bool anyPress = IsOpen && ((orderHovered && i == pressedOrder)
                     || (i == clickedOrder && Time.unscaledTime < orderFeedbackUntil));
                 var buttonColor = available ? Accent : Color.Lerp(Accent, PanelColor, 0.18f);
                 if (anyPress) buttonColor = Color.Lerp(buttonColor, ScreenColor, 0.23f);
-                else if (hoveredOrder) buttonColor = Color.Lerp(buttonColor, Pale, 0.45f);
+                else if (orderHovered) buttonColor = Color.Lerp(buttonColor, Pale, 0.45f);
                 orderButtons[i].color = buttonColor;
                 var target = rows[i].rectTransform;
                 float scale = Mathf.MoveTowards(target.localScale.x, hovered ? HoverScale : 1f,
@@ -386,9 +386,9 @@ namespace MissionMoon
                 TextAlignmentOptions.Left);
             Label(screen, "Title", "Магазин", 34, 51, 620, 58, 44, Pale, TextAlignmentOptions.Left);
             PaymentIcon(screen, "Ore balance icon", IronMaterial.Ore, 656, 59, 42);
-            walletLabel = Label(screen, "Currency", "", 703, 54, 78, MaxCardHeight, 25, Pale, TextAlignmentOptions.Left);
+            walletLabel = Label(screen, "Currency", "", 703, 54, 78, 52, 25, Pale, TextAlignmentOptions.Left);
             PaymentIcon(screen, "Ingot balance icon", IronMaterial.Ingot, 795, 59, 42);
-            ingotWalletLabel = Label(screen, "Metal currency", "", 842, 54, 123, MaxCardHeight, 25, Pale, TextAlignmentOptions.Left);
+            ingotWalletLabel = Label(screen, "Metal currency", "", 842, 54, 123, 52, 25, Pale, TextAlignmentOptions.Left);
             Label(screen, "Catalog", "КАТАЛОГ  /  ОРБИТАЛЬНАЯ ДОСТАВКА", 36, 114, 550, 24, 17, Muted,
                 TextAlignmentOptions.Left);
 

@@ -52,7 +52,7 @@ namespace MissionMoon
         bool hasPlatform, hasFurnace, hasChargingStation, hasDrill, hasOxygenTank, oxygenTankFull, hasMethaneTank, hasHammer;
         CarryableItem drillFound;
         float oxygenReturnMessageUntil;
-        bool suitOxygenDepleted;
+        bool playerFailed;
         float hypoxia;
         Light suitAlarmLight;
         GameObject roverBurst;
@@ -63,7 +63,7 @@ namespace MissionMoon
         Vector3 landing = new Vector3(0, -.15f, 0);
         Quaternion landedRotation = LandedRotation;
 
-        internal bool PlayerFailed => suitOxygenDepleted;
+        internal bool PlayerFailed => playerFailed;
 
         internal void EnterDeparture()
         {
@@ -169,7 +169,7 @@ namespace MissionMoon
             if (crashStates) crashStates.ResetRepairs();
             if (shipRepair) shipRepair.Clear();
             if (roverBurst) { roverBurst.SetActive(false); Destroy(roverBurst); roverBurst = null; }
-            suitOxygenDepleted = false; hypoxia = 0;
+            playerFailed = false; hypoxia = 0;
             if (suitAlarmLight) suitAlarmLight.enabled = false;
             ResetTablet();
             if (rover) { rover.Exit(player, player.GetComponent<FirstPersonPlayer>(), view); rover.ResetDrive(); }
@@ -208,7 +208,7 @@ namespace MissionMoon
 
         public void Seek(float seconds)
         {
-            suitOxygenDepleted = false; hypoxia = 0;
+            playerFailed = false; hypoxia = 0;
             if (suitAlarmLight) suitAlarmLight.enabled = false;
             ResetTablet();
             if (InControl && shipPower && shipPower.PilotSeated) shipPower.LeavePilot();
@@ -259,7 +259,7 @@ namespace MissionMoon
 
         void Update()
         {
-            if (PauseMenu.BlocksGameplayInput || suitOxygenDepleted) return;
+            if (PauseMenu.BlocksGameplayInput || playerFailed) return;
             if (Application.isFocused && Keys != null && Keys.rKey.wasPressedThisFrame)
             {
                 if (checkpoint) checkpoint.Recover();
@@ -326,13 +326,13 @@ namespace MissionMoon
             float fall = t < 8.5f ? t / 8.5f : t < RescueSeconds ? (t - 8.5f) / 1.5f : 1;
             if (t < 8.5f)
             {
-                ship.position = Vector3.Lerp(new Vector3(-70f, 75f, 150f), new Vector3(-8f, RescueSeconds, 32f), fall);
-                ship.rotation = Quaternion.Euler(RescueSeconds + 4f * Mathf.Sin(t * 1.5f), 180, 8 * Mathf.Sin(t * 2.2f));
+                ship.position = Vector3.Lerp(new Vector3(-70f, 75f, 150f), new Vector3(-8f, 10f, 32f), fall);
+                ship.rotation = Quaternion.Euler(10f + 4f * Mathf.Sin(t * 1.5f), 180, 8 * Mathf.Sin(t * 2.2f));
             }
             else if (t < RescueSeconds)
             {
                 float rescueFall = (t - 8.5f) / 1.5f;
-                ship.position = Vector3.Lerp(new Vector3(-8f, RescueSeconds, 32f), new Vector3(0, landing.y + .08f, 14), rescueFall);
+                ship.position = Vector3.Lerp(new Vector3(-8f, 10f, 32f), new Vector3(0, landing.y + .08f, 14), rescueFall);
                 ship.rotation = Quaternion.Euler(Mathf.Lerp(14f, 0, rescueFall), 180, Mathf.Lerp(6f, 0, rescueFall));
             }
             else
@@ -356,25 +356,25 @@ namespace MissionMoon
                 look = ship.position + Vector3.up * 2.4f; view.fieldOfView = 49;
             }
             else { desired = cockpit.position; look = cockpitLook.position; view.fieldOfView = 68; }
-            float normalShake = t - RescueSeconds;
-            float quakeFade = normalShake >= 0 && normalShake < 1.7f ? Mathf.Exp(-normalShake * 3.3f) : 0;
-            bool combatCamera = t >= 3.2f && t < 12.5f;
-            if (combatCamera)
+            float sinceImpact = t - RescueSeconds;
+            float quakeFade = sinceImpact >= 0 && sinceImpact < 1.7f ? Mathf.Exp(-sinceImpact * 3.3f) : 0;
+            bool exteriorShot = t >= 3.2f && t < 12.5f;
+            if (exteriorShot)
             {
                 desired = look + Quaternion.Euler(introPitch, introYaw, 0) * (desired - look);
                 desired.y = Mathf.Max(.65f, desired.y);
             }
             view.transform.position = desired;
-            if (combatCamera)
+            if (exteriorShot)
                 view.transform.position += new Vector3(Mathf.Sin(t * 49f), Mathf.Sin(t * 37f), 0) * shake;
-            view.transform.rotation = Quaternion.LookRotation(look - view.transform.position, combatCamera ? Vector3.up : ship.up);
-            if (!combatCamera) view.transform.rotation *= Quaternion.Euler(introPitch, introYaw, 0);
-            if (combatCamera && quakeFade > 0)
+            view.transform.rotation = Quaternion.LookRotation(look - view.transform.position, exteriorShot ? Vector3.up : ship.up);
+            if (!exteriorShot) view.transform.rotation *= Quaternion.Euler(introPitch, introYaw, 0);
+            if (exteriorShot && quakeFade > 0)
             {
-                Vector3 tremor = new Vector3(Mathf.Sin(normalShake * 43f + .6f) * .47f,
-                    Mathf.Cos(normalShake * 53f) * .54f, Mathf.Sin(normalShake * 36f) * .29f);
+                Vector3 tremor = new Vector3(Mathf.Sin(sinceImpact * 43f + .6f) * .47f,
+                    Mathf.Cos(sinceImpact * 53f) * .54f, Mathf.Sin(sinceImpact * 36f) * .29f);
                 view.transform.position += view.transform.rotation * (tremor * quakeFade);
-                view.transform.rotation *= Quaternion.Euler(tremor.y * RescueSeconds * quakeFade,
+                view.transform.rotation *= Quaternion.Euler(tremor.y * 10f * quakeFade,
                     tremor.x * 9f * quakeFade, tremor.x * 13f * quakeFade);
             }
             warningLight.intensity = t < RescueSeconds ? (Mathf.Sin(t * 9) > 0 ? 5 : .3f) : 1.1f;
@@ -397,7 +397,7 @@ namespace MissionMoon
 
         void BeginControl()
         {
-            Vector3 afterward = view.transform.forward;
+            Vector3 facing = view.transform.forward;
             InControl = true;
             ship.position = landing; ship.rotation = landedRotation;
             player.transform.position = spawn.position + Vector3.up * 0.03f;
@@ -405,7 +405,7 @@ namespace MissionMoon
             view.transform.SetParent(look.eye, false);
             view.transform.localPosition = Vector3.zero;
             view.transform.localRotation = Quaternion.identity;
-            look.Begin(afterward);
+            look.Begin(facing);
             if (oxygen) oxygen.ResetReserve(1f);
             oxygenReturnMessageUntil = 0;
             player.enabled = true; bars.SetActive(false);
@@ -498,15 +498,15 @@ namespace MissionMoon
             else if (wiringActive && keys != null && keys.escapeKey.wasPressedThisFrame)
                 look.MovePlayer(Vector2.zero, false, Time.deltaTime, 0, false);
             else if (!shipPower || !shipPower.PilotSeated) look.Tick();
-            bool nearSuitThenHatch = !riding && (!shipPower || !shipPower.PilotSeated) && !TabletInUse && !PlacementInUse && !WiringInUse &&
+            bool nearHatch = !riding && (!shipPower || !shipPower.PilotSeated) && !TabletInUse && !PlacementInUse && !WiringInUse &&
                 Vector3.Distance(player.transform.position, exitPoint.position) < 7f;
-            if (nearSuitThenHatch && keys != null && keys.fKey.wasPressedThisFrame) { HatchOpen = !HatchOpen; keys = null; }
+            if (nearHatch && keys != null && keys.fKey.wasPressedThisFrame) { HatchOpen = !HatchOpen; keys = null; }
             oxygen.InsideCabin = IsInsideCabin();
             bool use = keys != null && keys.eKey.wasPressedThisFrame && !mineBusy && !wiringActive && !WiringInUse && !PlacementInUse;
             bool heldBeforeShip = shipPower && shipPower.Carrying;
             string shipInteraction = shipPower && !riding ? shipPower.Interact(player.transform.TransformPoint(player.center), oxygen.InsideCabin, use, keys) : "";
             bool pickupConsumedUse = shipPower && heldBeforeShip != shipPower.Carrying || !string.IsNullOrEmpty(shipInteraction) && shipInteraction.StartsWith("E", System.StringComparison.Ordinal);
-            string airFilterInteraction = airFilterMission && !riding && (!shipPower || !shipPower.PilotSeated) ?
+            string interaction = airFilterMission && !riding && (!shipPower || !shipPower.PilotSeated) ?
                 airFilterMission.UpdateInteraction(player.transform.TransformPoint(player.center), oxygen.InsideCabin,
                     use && !pickupConsumedUse) : "";
             bool pressurized = oxygen.SuitLeak || !airFilterMission || airFilterMission.Installed;
@@ -518,20 +518,20 @@ namespace MissionMoon
             UpdateSuitAlarm(look.eye);
             if (unrecoverableLeak && hypoxia >= 1) FailMission("Кислород закончился");
             else if (!oxygen.SuitLeak && oxygen.Amount <= 0) FailMission("Кислород закончился");
-            if (!string.IsNullOrEmpty(shipInteraction) && (string.IsNullOrEmpty(airFilterInteraction) || shipPower && shipPower.PilotSeated))
-                airFilterInteraction = shipInteraction;
-            string portableInteraction = economy && !riding && !TabletInUse && !PlacementInUse && string.IsNullOrEmpty(airFilterInteraction) &&
+            if (!string.IsNullOrEmpty(shipInteraction) && (string.IsNullOrEmpty(interaction) || shipPower && shipPower.PilotSeated))
+                interaction = shipInteraction;
+            string portableInteraction = economy && !riding && !TabletInUse && !PlacementInUse && string.IsNullOrEmpty(interaction) &&
                 string.IsNullOrEmpty(shipInteraction) ? economy.Interact(use) : "";
-            if (!string.IsNullOrEmpty(portableInteraction)) airFilterInteraction = portableInteraction;
-            if (equipment && !riding && !PlacementInUse && !WiringInUse && !wiringActive && string.IsNullOrEmpty(shipInteraction) && string.IsNullOrEmpty(airFilterInteraction))
+            if (!string.IsNullOrEmpty(portableInteraction)) interaction = portableInteraction;
+            if (equipment && !riding && !PlacementInUse && !WiringInUse && !wiringActive && string.IsNullOrEmpty(shipInteraction) && string.IsNullOrEmpty(interaction))
             {
-                airFilterInteraction = equipment.Interact(player.transform.TransformPoint(player.center), use);
+                interaction = equipment.Interact(player.transform.TransformPoint(player.center), use);
                 if (keys != null && !use)
                 {
                     string toolMessage = equipment.MineAt(view, Mouse.current?.leftButton.isPressed ?? false);
                     if (!string.IsNullOrEmpty(toolMessage) &&
-                        (string.IsNullOrEmpty(airFilterInteraction) || equipment.VisibleItem && equipment.VisibleItem.canMineIron))
-                        airFilterInteraction = toolMessage;
+                        (string.IsNullOrEmpty(interaction) || equipment.VisibleItem && equipment.VisibleItem.canMineIron))
+                        interaction = toolMessage;
                 }
             }
             if (shipRepair)
@@ -541,28 +541,28 @@ namespace MissionMoon
                 {
                     string repair = shipRepair.TickRepair(equipment,
                         keys != null && Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame);
-                    if (!string.IsNullOrEmpty(repair)) airFilterInteraction = repair;
+                    if (!string.IsNullOrEmpty(repair)) interaction = repair;
                 }
             }
-            if (mine && !string.IsNullOrEmpty(mine.Hint) && string.IsNullOrEmpty(airFilterInteraction)) airFilterInteraction = mine.Hint;
-            if (pilotFueling && shipPower && !shipPower.MethaneFueled) airFilterInteraction = "E — ЗАПРАВИТЬ КОРАБЛЬ МЕТАНОМ";
-            if (string.IsNullOrEmpty(airFilterInteraction) && equipment.VisibleItem)
+            if (mine && !string.IsNullOrEmpty(mine.Hint) && string.IsNullOrEmpty(interaction)) interaction = mine.Hint;
+            if (pilotFueling && shipPower && !shipPower.MethaneFueled) interaction = "E — ЗАПРАВИТЬ КОРАБЛЬ МЕТАНОМ";
+            if (string.IsNullOrEmpty(interaction) && equipment.VisibleItem)
             {
                 var item = equipment.VisibleItem;
                 if (item.supplyItem == SupplyItemId.Furnace || item.supplyItem == SupplyItemId.Platform ||
                     item.supplyItem == SupplyItemId.ChargingStation)
-                    airFilterInteraction = "E — УСТАНОВИТЬ";
+                    interaction = "E — УСТАНОВИТЬ";
                 else if (item.supplyItem == SupplyItemId.Medkit)
-                    airFilterInteraction = look.LegsInjured ? "E — ВЫЛЕЧИТЬ НОГИ" : "АПТЕЧКА · НОГИ ЗДОРОВЫ";
+                    interaction = look.LegsInjured ? "E — ВЫЛЕЧИТЬ НОГИ" : "АПТЕЧКА · НОГИ ЗДОРОВЫ";
                 else if (item.supplyItem == SupplyItemId.OxygenTank || item.supplyItem == SupplyItemId.MethaneTank ||
                          item.supplyItem == SupplyItemId.Battery)
-                    airFilterInteraction = $"E — ИСПОЛЬЗОВАТЬ / ЗАПРАВИТЬ · {item.charge * 100:0}%";
+                    interaction = $"E — ИСПОЛЬЗОВАТЬ / ЗАПРАВИТЬ · {item.charge * 100:0}%";
             }
-            if (PlacementInUse) airFilterInteraction = placement.Hint;
-            if (wiringActive && !string.IsNullOrEmpty(powerNetwork.Hint)) airFilterInteraction = powerNetwork.Hint;
-            if (riding) airFilterInteraction = "WASD — УПРАВЛЕНИЕ    V — КАМЕРА    E — ВЫЙТИ";
-            else if (string.IsNullOrEmpty(airFilterInteraction) && rover && rover.IsNear(player.transform.position))
-                airFilterInteraction = "E — СЕСТЬ В ЛУНОХОД";
+            if (PlacementInUse) interaction = placement.Hint;
+            if (wiringActive && !string.IsNullOrEmpty(powerNetwork.Hint)) interaction = powerNetwork.Hint;
+            if (riding) interaction = "WASD — УПРАВЛЕНИЕ    V — КАМЕРА    E — ВЫЙТИ";
+            else if (string.IsNullOrEmpty(interaction) && rover && rover.IsNear(player.transform.position))
+                interaction = "E — СЕСТЬ В ЛУНОХОД";
             if (hud.BodyStatus)
             {
                 float legDamage = look.LegsInjured ? Mathf.PingPong(Time.time * 3f, 1f) : 0f;
@@ -572,10 +572,10 @@ namespace MissionMoon
                     look.BodyInjured ? .55f + Mathf.PingPong(Time.time * 2f, .45f) : 0f);
             }
             UpdateMissionProgress();
-            GetMissionObjective(out string missionStep, out string missionDetail, out Transform target, out string targetName);
-            hud.Refresh(oxygen, airFilterMission, riding ? view.transform : look.eye, keys, nearSuitThenHatch && !TabletInUse, HatchOpen, pressurized,
-                TabletInUse ? "" : airFilterInteraction, exitPoint, target, shipPower, equipment,
-                missionStep, missionDetail, targetName);
+            GetMissionObjective(out string missionTitle, out string missionStep, out Transform target, out string targetName);
+            hud.Refresh(oxygen, airFilterMission, riding ? view.transform : look.eye, keys, nearHatch && !TabletInUse, HatchOpen, pressurized,
+                TabletInUse ? "" : interaction, exitPoint, target, shipPower, equipment,
+                missionTitle, missionStep, targetName);
             float contactVeil = Mathf.SmoothStep(0, .23f, Mathf.InverseLerp(0, .34f, hypoxia));
             float strain = Mathf.SmoothStep(0, .36f, Mathf.InverseLerp(.27f, .72f, hypoxia));
             float tunnelVision = Mathf.SmoothStep(0, .37f, Mathf.InverseLerp(.65f, 1, hypoxia));
@@ -583,7 +583,7 @@ namespace MissionMoon
             float alpha = Mathf.Min(.88f, contactVeil + strain + tunnelVision + rhythm * (1 - hypoxia));
             fade.color = Color.Lerp(new Color(.68f, .74f, .77f, alpha),
                 new Color(.21f, .25f, .29f, alpha), tunnelVision / .37f);
-            subtitle.text = suitOxygenDepleted ? "" :
+            subtitle.text = playerFailed ? "" :
                 oxygen.SuitLeak && !oxygen.Pressurized ? "РАЗГЕРМЕТИЗАЦИЯ СКАФАНДРА    •    ВЕРНИСЬ В КАБИНУ" :
                 Time.time < oxygenReturnMessageUntil ? "КИСЛОРОД ЗАКОНЧИЛСЯ    •    ВОЗВРАТ В КАБИНУ" : "";
             if (player.transform.position.y < -20f)
@@ -797,8 +797,8 @@ namespace MissionMoon
 
         void FailMission(string reason)
         {
-            if (suitOxygenDepleted) return;
-            suitOxygenDepleted = true;
+            if (playerFailed) return;
+            playerFailed = true;
             FailureReason = reason;
             ResetTablet();
             player.GetComponent<FirstPersonPlayer>().CancelJumpCharge();
