@@ -191,7 +191,7 @@ namespace UnityEngine
             {
                 if (parentField is RectTransform p) return p.rect.size;
                 Canvas canvas = GetComponent<Canvas>();
-                return canvas != null && canvas.renderMode != RenderMode.WorldSpace ? new Vector2(1920, 1080) : Vector2.zero;
+                return canvas != null && canvas.renderMode != RenderMode.WorldSpace ? new Vector2(Camera.ScreenWidth, Camera.ScreenHeight) : Vector2.zero;
             }
         }
 
@@ -201,7 +201,7 @@ namespace UnityEngine
             {
                 Canvas canvas = parentField is RectTransform ? null : GetComponent<Canvas>();
                 Vector2 size = canvas != null && canvas.renderMode != RenderMode.WorldSpace
-                    ? new Vector2(1920, 1080)
+                    ? new Vector2(Camera.ScreenWidth, Camera.ScreenHeight)
                     : Vector2.Scale(anchorMax - anchorMin, ParentSize) + sizeDelta;
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }

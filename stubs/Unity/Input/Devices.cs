@@ -44,8 +44,8 @@ namespace UnityEngine.InputSystem
                 default:
                     if (name != null && name.Length == 1 && (char.IsAsciiLetterLower(name[0]) || char.IsAsciiDigit(name[0])))
                     {
-                        string property = char.IsAsciiDigit(name[0]) ? "digit" + name + "Key" : name + "Key";
-                        if (typeof(Keyboard).GetProperty(property) is { } control) yield return (KeyControl)control.GetValue(this);
+                        string propertyName = char.IsAsciiDigit(name[0]) ? "digit" + name + "Key" : name + "Key";
+                        if (typeof(Keyboard).GetProperty(propertyName) is { } property) yield return (KeyControl)property.GetValue(this);
                     }
                     break;
             }

@@ -63,7 +63,7 @@ namespace UnityEngine
 
         public static void SyncTransforms() { }
 
-        // Host hook: the core calls this after each FixedUpdate pass.
+        // The player loop (Engine.Frame) calls this after each FixedUpdate pass.
         internal static void Step(float dt)
         {
             if (dt <= 0f) return;

@@ -105,7 +105,7 @@ namespace UnityEngine
             {
                 Vector3 pos = transform.position; var rot = transform.rotation;
                 var pivot = transform.TransformPoint(m_CenterOfMass);
-                var turn = Quaternion.AngleAxis(spinRate.magnitude * dt * 57.29578f, spinRate.normalized);
+                var turn = Quaternion.AngleAxis(spinRate.magnitude * dt * Mathf.Rad2Deg, spinRate.normalized);
                 transform.SetPositionAndRotation(pivot + turn * (pos - pivot), turn * rot);
                 if (Blocked(own, solids)) { transform.SetPositionAndRotation(pos, rot); spinRate = Vector3.zero; touched = true; }
             }
@@ -219,12 +219,12 @@ namespace UnityEngine
         bool Wheels(List<WheelCollider> wheels, List<Collider> live, float dt)
         {
             int grounded = 0; var normal = Vector3.zero; float error = 0f;
-            float wheelbase = 0f, steer = 0f, motor = 0f, brake = 0f; int steering = 0;
+            float frontZ = 0f, steer = 0f, motor = 0f, brake = 0f; int steering = 0;
             float rearZ = 0f; int rear = 0;
             foreach (var w in wheels)
             {
                 float z = transform.InverseTransformPoint(w.Origin).z;
-                if (Math.Abs(w.steerAngle) > 1e-3f) { steer += w.steerAngle; steering++; wheelbase += z; } else { rearZ += z; rear++; }
+                if (Math.Abs(w.steerAngle) > 1e-3f) { steer += w.steerAngle; steering++; frontZ += z; } else { rearZ += z; rear++; }
                 if (!w.Probe(live, out var hit, out float distance)) continue;
                 grounded++; normal += hit.normal; error += w.RestDistance - distance;
                 motor += w.motorTorque / Math.Max(0.01f, w.Radius); brake += Math.Abs(w.brakeTorque) / Math.Max(0.01f, w.Radius);
@@ -250,13 +250,13 @@ namespace UnityEngine
                 float yawRate = 0f;
                 if (steering > 0 && rear > 0)
                 {
-                    float length = Math.Abs(wheelbase / steering - rearZ / rear);
-                    if (length > 0.05f) yawRate = newSpeed * (float)Math.Tan(steer / steering * Math.PI / 180.0) / length;
+                    float wheelbase = Math.Abs(frontZ / steering - rearZ / rear);
+                    if (wheelbase > 0.05f) yawRate = newSpeed * (float)Math.Tan(steer / steering * Math.PI / 180.0) / wheelbase;
                 }
                 spinRate = normal * yawRate;
                 foreach (var w in wheels)
                 {
-                    w.spin += newSpeed / Math.Max(0.01f, w.Radius) * dt * 57.29578f;
+                    w.spin += newSpeed / Math.Max(0.01f, w.Radius) * dt * Mathf.Rad2Deg;
                 }
             }
             return grounded > 0;

@@ -4,7 +4,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, SingleSidedEdge = 12 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
