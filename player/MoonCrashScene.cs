@@ -71,7 +71,7 @@ namespace MissionMoon.Player
 
             var economy = director.AddComponent<LunarEconomy>();
             Art.Set(economy, "catalog", GameAssets.Catalog);
-            Art.Set(economy, "ground", (Collider)ground);
+            Art.Set(economy, "ground", ground);
 
             var shipPower = director.AddComponent<ShipPowerMission>();
             shipPower.loosePanel = power.loose; shipPower.installedPanel = power.installed; shipPower.panelGhost = power.ghost;
@@ -164,30 +164,30 @@ namespace MissionMoon.Player
         {
             var l = new Lander();
             Material hull = Art.Material("MM_Lander_Hull");
-            GameObject B(string name, Vector3 at, Vector3 size, bool solid = true)
+            GameObject Hull(string name, Vector3 at, Vector3 size, bool solid = true)
             {
                 var go = Art.Box(name, visual, at, size, solid);
                 go.GetComponent<MeshRenderer>().sharedMaterial = hull;
                 return go;
             }
-            B("Cabin floor", new Vector3(0f, 0.15f, 0f), new Vector3(4f, 0.3f, 7.2f));
-            B("Cabin roof", new Vector3(0f, 3.4f, 0f), new Vector3(4f, 0.2f, 7.2f));
-            B("Cabin wall.L", new Vector3(-1.9f, 1.8f, 0f), new Vector3(0.2f, 3.2f, 7.2f));
-            B("Cabin wall.R", new Vector3(1.9f, 1.8f, 0f), new Vector3(0.2f, 3.2f, 7.2f));
-            B("Cabin wall.Front", new Vector3(0f, 0.8f, 3.5f), new Vector3(4f, 1f, 0.2f));
+            Hull("Cabin floor", new Vector3(0f, 0.15f, 0f), new Vector3(4f, 0.3f, 7.2f));
+            Hull("Cabin roof", new Vector3(0f, 3.4f, 0f), new Vector3(4f, 0.2f, 7.2f));
+            Hull("Cabin wall.L", new Vector3(-1.9f, 1.8f, 0f), new Vector3(0.2f, 3.2f, 7.2f));
+            Hull("Cabin wall.R", new Vector3(1.9f, 1.8f, 0f), new Vector3(0.2f, 3.2f, 7.2f));
+            Hull("Cabin wall.Front", new Vector3(0f, 0.8f, 3.5f), new Vector3(4f, 1f, 0.2f));
             Art.Box("Windshield", visual, new Vector3(0f, 2.3f, 3.5f), new Vector3(3.6f, 2f, 0.1f));
-            B("Cabin wall.Rear.L", new Vector3(-1.3f, 1.85f, -3.5f), new Vector3(1.4f, 3.1f, 0.2f));
-            B("Cabin wall.Rear.R", new Vector3(1.3f, 1.85f, -3.5f), new Vector3(1.4f, 3.1f, 0.2f));
-            B("Hatch lintel", new Vector3(0f, 2.9f, -3.5f), new Vector3(1.2f, 0.8f, 0.2f));
-            var door = B("Hatch door", new Vector3(0f, 1.4f, -3.45f), new Vector3(1.2f, 2.2f, 0.1f));
+            Hull("Cabin wall.Rear.L", new Vector3(-1.3f, 1.85f, -3.5f), new Vector3(1.4f, 3.1f, 0.2f));
+            Hull("Cabin wall.Rear.R", new Vector3(1.3f, 1.85f, -3.5f), new Vector3(1.4f, 3.1f, 0.2f));
+            Hull("Hatch lintel", new Vector3(0f, 2.9f, -3.5f), new Vector3(1.2f, 0.8f, 0.2f));
+            var door = Hull("Hatch door", new Vector3(0f, 1.4f, -3.45f), new Vector3(1.2f, 2.2f, 0.1f));
             door.GetComponent<MeshRenderer>().sharedMaterial = Art.Material("MM_Hatch");
-            B("Hatch step", new Vector3(0f, 0.075f, -4.0f), new Vector3(1.4f, 0.15f, 0.8f));
+            Hull("Hatch step", new Vector3(0f, 0.075f, -4.0f), new Vector3(1.4f, 0.15f, 0.8f));
 
             // Cockpit: seat, console, three displays and the power lamp.
             l.pilotSeat = Art.Node("Pilot seat", visual, new Vector3(0f, 0.62f, 2.3f)).transform;   // on the cushion, where the hips sit
             Art.Box("Pilot seat cushion", l.pilotSeat, new Vector3(0f, -0.07f, 0f), new Vector3(0.6f, 0.15f, 0.6f), false);
             Art.Box("Pilot seat back", l.pilotSeat, new Vector3(0f, 0.38f, -0.3f), new Vector3(0.6f, 0.8f, 0.1f), false);
-            B("Cockpit console", new Vector3(0f, 0.8f, 3.1f), new Vector3(3.2f, 1f, 0.5f));
+            Hull("Cockpit console", new Vector3(0f, 0.8f, 3.1f), new Vector3(3.2f, 1f, 0.5f));
             var displays = Art.Node("Cockpit displays", visual, new Vector3(0f, 1.55f, 3.3f)).transform;
             displays.localRotation = Quaternion.Euler(0f, 180f, 0f);
             l.powerDisplay = WorldText("Power display", displays, new Vector3(0.7f, 0f, 0f), "НЕТ СЕТИ");
@@ -220,11 +220,11 @@ namespace MissionMoon.Player
             Leg(l, visual, "Landing leg.FR", new Vector3(2.35f, 0.6f, 2.9f), new Vector3(2f, 1.1f, 2.9f), -15f, true);
             Leg(l, visual, "Landing leg.RL", new Vector3(-2.35f, 0.6f, -2.9f), new Vector3(-2f, 1.1f, -2.9f), 15f, false);
             Leg(l, visual, "Landing leg.RR", new Vector3(2.35f, 0.6f, -2.9f), new Vector3(2f, 1.1f, -2.9f), -15f, false);
-            Part(l, B("Engine nozzle.L", new Vector3(-1.3f, 1f, -3.9f), new Vector3(0.6f, 0.6f, 0.6f)), new Vector3(0f, -0.08f, 0f), new Vector3(12f, 0f, 0f));
-            Part(l, B("Engine nozzle.R", new Vector3(1.3f, 1f, -3.9f), new Vector3(0.6f, 0.6f, 0.6f)), new Vector3(0f, -0.05f, 0f), new Vector3(-10f, 0f, 6f));
-            Part(l, B("Vent slot.002", new Vector3(0f, 3.05f, -3.65f), new Vector3(0.8f, 0.2f, 0.12f)), Vector3.zero, new Vector3(0f, 0f, 9f));
-            Part(l, B("Tank O2 cryo", new Vector3(2.3f, 1f, 0.5f), new Vector3(0.5f, 1.2f, 1.6f)), new Vector3(0.06f, -0.1f, 0f), new Vector3(0f, 0f, -8f));
-            Part(l, B("Hull side panel", new Vector3(-2.06f, 2.2f, -1f), new Vector3(0.12f, 1.2f, 2f)), new Vector3(-0.04f, 0f, 0f), new Vector3(0f, 5f, 0f));
+            Part(l, Hull("Engine nozzle.L", new Vector3(-1.3f, 1f, -3.9f), new Vector3(0.6f, 0.6f, 0.6f)), new Vector3(0f, -0.08f, 0f), new Vector3(12f, 0f, 0f));
+            Part(l, Hull("Engine nozzle.R", new Vector3(1.3f, 1f, -3.9f), new Vector3(0.6f, 0.6f, 0.6f)), new Vector3(0f, -0.05f, 0f), new Vector3(-10f, 0f, 6f));
+            Part(l, Hull("Vent slot.002", new Vector3(0f, 3.05f, -3.65f), new Vector3(0.8f, 0.2f, 0.12f)), Vector3.zero, new Vector3(0f, 0f, 9f));
+            Part(l, Hull("Tank O2 cryo", new Vector3(2.3f, 1f, 0.5f), new Vector3(0.5f, 1.2f, 1.6f)), new Vector3(0.06f, -0.1f, 0f), new Vector3(0f, 0f, -8f));
+            Part(l, Hull("Hull side panel", new Vector3(-2.06f, 2.2f, -1f), new Vector3(0.12f, 1.2f, 2f)), new Vector3(-0.04f, 0f, 0f), new Vector3(0f, 5f, 0f));
 
             l.exposed = Art.Node("Exposed equipment", visual, Vector3.zero);
             var abrasion = Art.Node("Impact abrasion", l.exposed.transform, Vector3.zero).transform;
@@ -627,7 +627,7 @@ namespace MissionMoon.Player
             mine.passageFloor = floor;
         }
 
-        // A sloped slab whose top surface runs from `from` to `to` (cave space), `raise` lifts a rail above it.
+        // A sloped slab whose top surface runs from `from` to `to` (cave space), `thickness` deep below it.
         static void Ramp(string name, Transform parent, Vector3 from, Vector3 to, float width, Material material, float thickness = 0.6f)
         {
             Vector3 along = to - from;
@@ -661,8 +661,8 @@ namespace MissionMoon.Player
                 foreach (float z in new[] { -2.9f, 2.9f })
                     Art.Box("Soil pile", piles.transform, new Vector3(x, 0.08f, z), new Vector3(0.9f, 0.16f, 0.7f), false);
             piles.SetActive(false);
-            var component = soil.AddComponent<LandingGearSoil>();
-            component.director = director; component.piles = piles;
+            var landingSoil = soil.AddComponent<LandingGearSoil>();
+            landingSoil.director = director; landingSoil.piles = piles;
         }
 
         static void BuildPauseMenu(FirstPersonPlayer player)
@@ -699,7 +699,7 @@ namespace MissionMoon.Player
             Art.Set(menu, "mainMenuButton", mainMenu);
             Art.Set(menu, "restartButton", restart);
             Art.Set(menu, "volumeSlider", slider);
-            Art.Set(menu, "volumeValue", (TMP_Text)volumeValue);
+            Art.Set(menu, "volumeValue", volumeValue);
             Art.Set(menu, "player", player);
         }
 

@@ -82,7 +82,7 @@ namespace MissionMoon.Tests
             Air.VentForDeparture(0f);
             Do("press 1", "wait 4");
             Assert.That(pocket.gameObject.activeSelf, Is.False, "the spent pocket vanishes");
-            Assert.That((Hand.SlotItem(0).charge + Air.Amount / Air.capacity) * Air.capacity, Is.EqualTo(160f).Within(5f));
+            Assert.That((Hand.SlotItem(0).charge + Air.Amount / Air.capacity) * Air.capacity, Is.EqualTo(mine.pocketCapacity).Within(5f));
             Do("wait 10");
             Assert.That(pocket.gameObject.activeSelf, Is.False);
             Do("wait 2.2");

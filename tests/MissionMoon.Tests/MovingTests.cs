@@ -14,7 +14,7 @@ namespace MissionMoon.Tests
             Begin();
             Assert.That(Director.InControl, Is.True);
             Do("hold shift", "wait 0.5", "release shift");
-            Assert.That(Air.Amount, Is.EqualTo(100f), "no jet inside the cabin");
+            Assert.That(Air.Amount, Is.EqualTo(Air.capacity), "no jet inside the cabin");
             WalkOut();
             Assert.That(Body.position.z, Is.GreaterThan(9.5f), "out of the cabin onto the ground");
             Assert.That(Director.player.isGrounded, Is.True);
@@ -64,7 +64,7 @@ namespace MissionMoon.Tests
             Begin();
             Assert.That(Do("press f", "wait 3"), Does.Contain("F  Закрыть люк"));
             Assert.That(Director.HatchOpen, Is.True);
-            Assert.That(Air.Amount, Is.LessThan(100f), "an open hatch lets the cabin air out");
+            Assert.That(Air.Amount, Is.LessThan(Air.capacity), "an open hatch lets the cabin air out");
             string closed = Do("press f", "wait 3");
             Assert.That(closed, Does.Contain("F  Открыть люк").And.Contain("ПОПОЛНЕНИЕ НЕДОСТУПНО"));
             float held = Air.Amount;

@@ -61,7 +61,7 @@ namespace MissionMoon.Tests
         {
             Transform eye = Camera.main.transform; Vector3 d = new Vector3(x, y, z) - eye.position;
             float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-            float dx = Mathf.DeltaAngle(eye.eulerAngles.y, yaw) / 0.095f, dy = -Mathf.DeltaAngle(eye.eulerAngles.x, pitch) / 0.095f;
+            float dx = Mathf.DeltaAngle(eye.eulerAngles.y, yaw) / Player.sensitivity, dy = -Mathf.DeltaAngle(eye.eulerAngles.x, pitch) / Player.sensitivity;
             return Do(FormattableString.Invariant($"look {dx:0.##} {dy:0.##}"), "wait 0.1");
         }
         protected string LookAt(Vector3 at) => LookAt(at.x, at.y, at.z);

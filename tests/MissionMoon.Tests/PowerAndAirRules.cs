@@ -54,7 +54,7 @@ namespace MissionMoon.Tests
             air.ResetReserve();
             air.InsideCabin = false;
             air.UpdateReserve(true, 1f);
-            Assert.That(air.Amount, Is.EqualTo(100f), "the refill stops at capacity");
+            Assert.That(air.Amount, Is.EqualTo(air.capacity), "the refill stops at capacity");
 
             air.StartSuitLeak();
             Assert.That(air.Amount, Is.Zero);
@@ -70,7 +70,7 @@ namespace MissionMoon.Tests
             Assert.That(velocity.y, Is.EqualTo(2.5f).Within(1e-4));
             Assert.That(air.Amount, Is.EqualTo(99.2f - 4f).Within(1e-3));
             velocity = air.ApplyThrust(new Vector3(0, 4.5f, 0), Vector3.up, 1f);
-            Assert.That(velocity.y, Is.EqualTo(5f).Within(1e-4), "capped at maxAirSpeed");
+            Assert.That(velocity.y, Is.EqualTo(air.maxAirSpeed).Within(1e-4), "capped at maxAirSpeed");
             Assert.That(air.Amount, Is.EqualTo(95.2f - 0.8f).Within(1e-3), "only the speed gained is paid for");
             air.UpdateReserve(true, 0f);
             Assert.That(air.ApplyThrust(Vector3.zero, Vector3.up, 1f), Is.EqualTo(Vector3.zero), "no jet while pressurised");
