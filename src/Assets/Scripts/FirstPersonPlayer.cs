@@ -184,14 +184,14 @@ namespace MissionMoon
                 && oxygen.Amount > 0f;
             float chargedHeight = Mathf.Lerp(jumpHeight, Mathf.Max(jumpHeight, chargedJumpHeight), Mathf.Clamp01(charge));
             bool leapingNow = jump && hadGround && chargedHeight > 0f;
-            float jumpStartPeak = 0f;
+            float jumpFlightTime = 0f;
             if (hadGround && fallSpeed < 0f)
                 fallSpeed = propelled ? 0f : -1f;
             if (leapingNow)
             {
                 float safeGravity = Mathf.Max(.01f, gravity);
                 fallSpeed = Mathf.Sqrt(2f * safeGravity * chargedHeight);
-                jumpStartPeak = 2f * fallSpeed / safeGravity;
+                jumpFlightTime = 2f * fallSpeed / safeGravity;
             }
             fallSpeed -= gravity * deltaTime;
             float walkSpeed = LegsInjured ? moveSpeed * InjuredWalkMultiplier
@@ -269,7 +269,7 @@ namespace MissionMoon
             {
                 Vector3 delta = transform.position - start; delta.y = 0f;
                 Vector3 local = transform.InverseTransformDirection(delta);
-                astronaut.Animate(jumpStartPeak, hadGround, hasGround,
+                astronaut.Animate(jumpFlightTime, hadGround, hasGround,
                 new Vector2(local.x, local.z), deltaTime, oxygen && oxygen.Thrusting);
             }
         }

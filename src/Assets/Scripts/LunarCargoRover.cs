@@ -221,8 +221,8 @@ namespace MissionMoon
             if (!body) return;
             if (Riding)
             {
-                var player = FindAnyObjectByType<MoonCrashDirector>();
-                if (player) Exit(player.player, player.player.GetComponent<FirstPersonPlayer>(), player.view);
+                var director = FindAnyObjectByType<MoonCrashDirector>();
+                if (director) Exit(director.player, director.player.GetComponent<FirstPersonPlayer>(), director.view);
             }
             var breakup = GetComponent<RoverBreakup>();
             if (breakup) breakup.ResetExplosion();

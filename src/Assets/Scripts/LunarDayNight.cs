@@ -13,7 +13,7 @@ namespace MissionMoon
         public Transform earth;
         public Camera observer;
         [Min(30f)] public float cycleSeconds = 720f;
-        [HeaderAttribute("Surface lighting")]
+        [Header("Surface lighting")]
         public bool useArtDirectedAmbient;
         public Color daySky = new Color(0.25f, 0.30f, 0.39f);
         public Color dayEquator = new Color(0.13f, 0.17f, 0.24f);

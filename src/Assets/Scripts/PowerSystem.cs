@@ -70,17 +70,17 @@ namespace MissionMoon
         {
             route.Clear(); Vector3 a = exitA.position, b = exitB.position; route.Add(a);
             Vector3 start = a + outwardA * .08f, end = b + outwardB * .08f; route.Add(start);
-            Vector3[] buried = network.PlanRoute(start, end, Output, Input) ?? new[]{ new Vector3(start.x,0,start.z), new Vector3(end.x,0,end.z) };
-            float lunarLength = 0; for (int i=1;i<buried.Length;i++) lunarLength += Vector2.Distance(new Vector2(buried[i-1].x,buried[i-1].z), new Vector2(buried[i].x,buried[i].z));
-            float arc = lunarLength * .35f + .15f; float walked = 0;
-            for (int i=1;i<buried.Length;i++)
+            Vector3[] waypoints = network.PlanRoute(start, end, Output, Input) ?? new[]{ new Vector3(start.x,0,start.z), new Vector3(end.x,0,end.z) };
+            float horizontalLength = 0; for (int i=1;i<waypoints.Length;i++) horizontalLength += Vector2.Distance(new Vector2(waypoints[i-1].x,waypoints[i-1].z), new Vector2(waypoints[i].x,waypoints[i].z));
+            float arc = horizontalLength * .35f + .15f; float walked = 0;
+            for (int i=1;i<waypoints.Length;i++)
             {
-                float measured = Vector3.Distance(buried[i-1], buried[i]); int steps = Mathf.Clamp(Mathf.CeilToInt(measured / .16f), 2, 80);
+                float measured = Vector3.Distance(waypoints[i-1], waypoints[i]); int steps = Mathf.Clamp(Mathf.CeilToInt(measured / .16f), 2, 80);
                 for (int step=1; step<=steps; step++)
                 {
-                    if (i==buried.Length-1 && step==steps) break;
-                    float t = Mathf.Clamp01((walked + measured*step/steps)/Mathf.Max(.001f,lunarLength));
-                    Vector3 p = Vector3.Lerp(buried[i-1], buried[i], (float)step/steps);
+                    if (i==waypoints.Length-1 && step==steps) break;
+                    float t = Mathf.Clamp01((walked + measured*step/steps)/Mathf.Max(.001f,horizontalLength));
+                    Vector3 p = Vector3.Lerp(waypoints[i-1], waypoints[i], (float)step/steps);
                     p.y = Mathf.Lerp(start.y,end.y,t) - Mathf.Sin(t*Mathf.PI)*arc;
                     p.y = Mathf.Max(p.y, network.SurfaceHeight(p, Output, Input) + .024f);
                     route.Add(p);

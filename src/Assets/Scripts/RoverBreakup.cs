@@ -41,32 +41,32 @@ namespace MissionMoon
             for (int i = 0; i < pieces.Length; i++)
             {
                 Piece piece = pieces[i]; if (piece.anchor == null || piece.mesh == null) continue;
-                GameObject obj = new GameObject("Rover fragment " + i); obj.layer = 2;
-                obj.transform.SetParent(debrisRoot.transform, false);
-                obj.transform.SetPositionAndRotation(piece.anchor.TransformPoint(piece.localCenter), piece.anchor.rotation);
-                obj.transform.localScale = piece.anchor.lossyScale;
-                obj.AddComponent<MeshFilter>().sharedMesh = piece.mesh;
-                obj.AddComponent<MeshRenderer>().sharedMaterials = piece.materials;
-                BoxCollider box = obj.AddComponent<BoxCollider>();
+                GameObject fragment = new GameObject("Rover fragment " + i); fragment.layer = 2;
+                fragment.transform.SetParent(debrisRoot.transform, false);
+                fragment.transform.SetPositionAndRotation(piece.anchor.TransformPoint(piece.localCenter), piece.anchor.rotation);
+                fragment.transform.localScale = piece.anchor.lossyScale;
+                fragment.AddComponent<MeshFilter>().sharedMesh = piece.mesh;
+                fragment.AddComponent<MeshRenderer>().sharedMaterials = piece.materials;
+                BoxCollider box = fragment.AddComponent<BoxCollider>();
                 box.center = piece.mesh.bounds.center;
                 Vector3 size = piece.mesh.bounds.size;
                 box.size = new Vector3(Mathf.Max(0.03f, size.x), Mathf.Max(0.03f, size.y), Mathf.Max(0.03f, size.z));
                 if (player != null) Physics.IgnoreCollision(box, player, true);
-                Rigidbody body = obj.AddComponent<Rigidbody>();
+                Rigidbody body = fragment.AddComponent<Rigidbody>();
                 body.useGravity = false; body.mass = Mathf.Clamp(box.bounds.size.magnitude * 0.08f, 0.025f, 0.35f);
                 body.maxDepenetrationVelocity = 1.5f;
                 body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
                 body.linearDamping = 0.04f; body.angularDamping = 0.08f;
                 // Every fourth piece drifts longer under weaker gravity so the blast spreads out.
-                Vector3 blastDir = obj.transform.position - blast; blastDir.y = Mathf.Max(0.15f, blastDir.y * 0.3f);
+                Vector3 blastDir = fragment.transform.position - blast; blastDir.y = Mathf.Max(0.15f, blastDir.y * 0.3f);
                 Vector3 escape = (blastDir.normalized + Random.insideUnitSphere * 0.25f).normalized;
-                bool earthside = i % 4 == 0;
+                bool longDrift = i % 4 == 0;
                 body.linearVelocity = escape * Random.Range(2.2f, 4.5f) + Vector3.up * Random.Range(1f, 2.7f) +
                                       Vector3.ClampMagnitude(inheritedVelocity, 5f) * 0.3f;
                 body.angularVelocity = Random.insideUnitSphere * Random.Range(2.5f, 7f);
-                flying.Add(new FlyingPiece { body = body, collider = box, scale = obj.transform.localScale,
-                    born = Time.time, lifetime = earthside ? Random.Range(9f, 13f) : Random.Range(4.5f, 8f),
-                    gravity = earthside ? 0.35f : 1.62f });
+                flying.Add(new FlyingPiece { body = body, collider = box, scale = fragment.transform.localScale,
+                    born = Time.time, lifetime = longDrift ? Random.Range(9f, 13f) : Random.Range(4.5f, 8f),
+                    gravity = longDrift ? 0.35f : 1.62f });
             }
             foreach (Renderer renderer in intactRenderers) if (renderer) renderer.enabled = false;
             foreach (Collider collider in intactColliders) if (collider) collider.enabled = false;

@@ -131,12 +131,12 @@ namespace MissionMoon
                 bool departingNow = departing >= 0; Vector3 flashAt = departingNow ? departureWarp : arrivalWarp;
                 ShowFlash(skyFlash, flashAt, departingNow ? departing - JumpSeconds : arriving, .5f, 9f);
                 ShowFlash(nearFlash, hover, departingNow ? departing : arriving - JumpSeconds, .3f, 4f);
-                float age2 = departingNow ? departing : arriving; streak.enabled = age2 >= 0f && age2 < .23f;
+                float streakAge = departingNow ? departing : arriving; streak.enabled = streakAge >= 0f && streakAge < .23f;
                 if (streak.enabled)
                 {
                     streak.SetPosition(0, departingNow ? hover : arrivalWarp);
                     streak.SetPosition(1, departingNow ? departureWarp : hover);
-                    SetLight(streak, 0f, (1f - age2 / .23f) * .8f);
+                    SetLight(streak, 0f, (1f - streakAge / .23f) * .8f);
                 }
             }
             return age >= end + .75f;

@@ -86,9 +86,9 @@ namespace MissionMoon
                 if (part.landingGear)
                 {
                     // Gear folds about its pivot; broken legs sag further with damage.
-                    Quaternion gear_rotation = Quaternion.AngleAxis(Mathf.Sign(part.pivot.z) * 125f * (1f - deployment), Vector3.right);
-                    position = part.pivot + gear_rotation * (position - part.pivot);
-                    rotation = gear_rotation * rotation;
+                    Quaternion gearRotation = Quaternion.AngleAxis(Mathf.Sign(part.pivot.z) * 125f * (1f - deployment), Vector3.right);
+                    position = part.pivot + gearRotation * (position - part.pivot);
+                    rotation = gearRotation * rotation;
                     part.target.gameObject.SetActive(deployment > 0.015f);
                     if (part.brokenGear)
                     {
@@ -101,8 +101,7 @@ namespace MissionMoon
                 part.target.localScale = part.scale;
                 if (part.landingGear && part.hasLandedPose)
                 {
-                    Vector3 landedPosition = part.target.localPosition;
-                    part.target.localPosition = Vector3.Lerp(landedPosition, part.landedPosition, amount);
+                    part.target.localPosition = Vector3.Lerp(part.target.localPosition, part.landedPosition, amount);
                     part.target.localRotation = Quaternion.Slerp(part.target.localRotation, part.landedRotation, amount);
                     part.target.localScale = Vector3.Lerp(part.scale, part.landedScale, amount);
                 }
@@ -145,7 +144,7 @@ namespace MissionMoon
         public void RestoreShip() => Apply(1f, 0f);
         private readonly bool[] repaired = new bool[5];
         public int RepairCount { get { int count = 0; foreach (bool state in repaired) if (state) count++; return count; } }
-        public bool AllRepaired => RepairCount == 5;
+        public bool AllRepaired => RepairCount == repaired.Length;
         public bool IsRepaired(int group) => group >= 0 && group < repaired.Length && repaired[group];
         public void Repair(int group)
         {
